@@ -1,0 +1,11 @@
+namespace Keza
+{
+    public enum BulletType
+    {
+        None,
+        Unordered,
+        Ordered,
+        Todo,
+        Done
+    }
+}

@@ -1,0 +1,11 @@
+namespace Keza
+{
+    /// <summary>
+    /// Direction used when stepping between search results.
+    /// </summary>
+    public enum SearchDirection
+    {
+        Next,
+        Previous,
+    }
+}
