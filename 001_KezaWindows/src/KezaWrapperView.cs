@@ -18,7 +18,7 @@ namespace Keza.Windows
 	{
 		#region Constants
 
-		private static readonly TheBrain.Sys.Logging.ILogger logger = TheBrain.Sys.Logging.LogManager.GetLogger("Keza.Windows.KezaWrapperView");
+		private static readonly WelreLio.Sys.Logging.ILogger logger = WelreLio.Sys.Logging.LogManager.GetLogger("Keza.Windows.KezaWrapperView");
 
 		#endregion // Constants		
 
@@ -928,7 +928,7 @@ namespace Keza.Windows
 			// are logged and ignored, and handled links return false.
 			if (!IsWebOrMailLink(link))
 			{
-				logger.Info(TheBrain.Sys.Logging.LogMessage.Create($"Not opening link with unsupported scheme: {link}"));
+				logger.Info(WelreLio.Sys.Logging.LogMessage.Create($"Not opening link with unsupported scheme: {link}"));
 				return false;
 			}
 
@@ -1165,7 +1165,7 @@ namespace Keza.Windows
 
 			offscreenKezaOrganizer.SaveToPdf(filePath, KezaPreferences.PrintPageWidth, KezaPreferences.PrintPageHeight, (int pages, float progress) =>
 				{
-					logger.Info(TheBrain.Sys.Logging.LogMessage.Create($"PDF exported {pages} pages ({(progress * 100).ToString("N1")}%)"));
+					logger.Info(WelreLio.Sys.Logging.LogMessage.Create($"PDF exported {pages} pages ({(progress * 100).ToString("N1")}%)"));
 				},
 				() =>
 				{
@@ -1236,7 +1236,7 @@ namespace Keza.Windows
 				}
 				catch (Exception ex)
 				{
-					logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"Exception printing: {ex})"));
+					logger.Error(WelreLio.Sys.Logging.LogMessage.Create($"Exception printing: {ex})"));
 				}
 			}));
 		}

@@ -416,13 +416,13 @@ namespace Keza
             var tag = "";
             switch (paragraphType)
             {
-                case ParagraphType.H1:
+                case ParagraphType.Heading1:
                     tag = "h1";
                     break;
-                case ParagraphType.H2:
+                case ParagraphType.Heading2:
                     tag = "h2";
                     break;
-                case ParagraphType.H3:
+                case ParagraphType.Heading3:
                     tag = "h3";
                     break;
                 case ParagraphType.BulletUnordered:

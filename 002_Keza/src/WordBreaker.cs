@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Keza;
-using WelreLio.Client.Core.Text;
 
 namespace Keza
 {

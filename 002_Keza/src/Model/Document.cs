@@ -49,7 +49,7 @@ namespace Keza.Model
 
 		#region Construction
 
-		public Document(DocumentType documentType, bool isSingleLine)
+		public Document(DocumentType documentType, bool isSingleLine = false)
 		{
 			Id = Guid.NewGuid().ToString();
 			this.DocumentType = documentType;
@@ -316,7 +316,7 @@ namespace Keza.Model
 		// sort by line number
 		private void SortRegionBorders()
 		{
-			regionBorders.Sort(comparer: delegate (RegionBorder x, RegionBorder y) { return (x.LineNumber - y.LineNumber); });
+			regionBorders.Sort(comparison: delegate (RegionBorder x, RegionBorder y) { return (x.LineNumber - y.LineNumber); });
 			regionBordersNeedSorting = false;
 		}
 
@@ -2528,7 +2528,7 @@ $"  </style>\r\n" +
 								// next line.
 								if (lastOnOffset < proposed.Offset && lastOffOffset >= proposed.Offset)
 								{
-									proposed = new TextPosition(proposed.LogicalLineNumber, (direction == DirectionPreference.Left || direction == DirectionPreference.Undefined) ? lastOnOffset : lastOffOffset + 1);
+									proposed = new TextPosition(proposed.LogicalLineNumber, (direction == DirectionPreference.Left || direction == DirectionPreference.None) ? lastOnOffset : lastOffOffset + 1);
 									if (proposed.Offset >= lineText.Length)
 									{
 										if (proposed.LogicalLineNumber < LineCount - 1)

@@ -5,8 +5,8 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using SkiaSharp;
-using TheBrain.Sys.Logging;
-using SkiaSharp.Extended.Svg;
+using WelreLio.Sys.Logging;
+using Svg.Skia;
 using System.Reflection;
 using System.Threading;
 
@@ -161,11 +161,11 @@ namespace Keza.Model
 				if (!IsLoaded)
 					return 0;
 				else if (IsShowingPlaceholder) {
-					return PlaceholderSvg.CanvasSize.Width;
+					return PlaceholderSvg.Picture.CullRect.Width;
 				} else if (bitmap != null) {
 					return bitmap.Width;
 				} else {
-					return svg.CanvasSize.Width;
+					return svg.Picture.CullRect.Width;
 				}
 			}
 		}
@@ -181,11 +181,11 @@ namespace Keza.Model
 				if (!IsLoaded)
 					return 0;
 				else if (IsShowingPlaceholder) {
-					return PlaceholderSvg.CanvasSize.Height;
+					return PlaceholderSvg.Picture.CullRect.Height;
 				} else if (bitmap != null) {
 					return bitmap.Height;
 				} else {
-					return svg.CanvasSize.Height;
+					return svg.Picture.CullRect.Height;
 				}
 			}
 		}

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using TheBrain.Sys.Logging;
+using WelreLio.Sys.Logging;
 
 namespace Keza.Model
 {

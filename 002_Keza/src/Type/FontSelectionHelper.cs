@@ -4,8 +4,8 @@ using System.Diagnostics;
 using System.Threading.Tasks;
 using System.Text;
 
-using TheBrain.Sys.Logging;
-using TheBrain.SkiaCommon;
+using WelreLio.Sys.Logging;
+using WelreLio.SkiaCommon;
 
 namespace Keza.Type
 {

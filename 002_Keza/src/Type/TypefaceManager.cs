@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
 
-using TheBrain.SkiaCommon;
+using WelreLio.SkiaCommon;
 using Keza.View;
 using System.Linq;
 using SkiaSharp;
-using TheBrain.Sys.Logging;
+using WelreLio.Sys.Logging;
 
 namespace Keza.Type
 {

@@ -6,9 +6,9 @@ using System.Diagnostics;
 using System.Text;
 using System.Linq;
 
-using TheBrain.Sys;
+using WelreLio.Sys;
 using SkiaSharp;
-using TheBrain.Sys.Logging;
+using WelreLio.Sys.Logging;
 
 namespace Keza.Type
 {

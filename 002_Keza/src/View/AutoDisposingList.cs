@@ -8,7 +8,7 @@ namespace Keza.View
     /// Auto disposes elements in list on manual clear or automatic disposal
     /// </summary>
     /// <typeparam name="TEntry"></typeparam>
-    public class AutoDisposingList<TEntry> : IEnumerable, IDisposable
+    public class AutoDisposingList<TEntry> : IEnumerable<TEntry>, IDisposable
     {
         /// <summary>
         /// Owns its elements: Clear and Dispose dispose every IDisposable entry, so items must not
@@ -21,9 +21,14 @@ namespace Keza.View
             list = new List<TEntry>();
         }
 
-        public IEnumerator GetEnumerator()
+        public IEnumerator<TEntry> GetEnumerator()
         {
             return list.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
         }
 
         public int Count { get { return list.Count; } }

@@ -24,8 +24,8 @@ namespace Keza.View
 			{
 				firstResize = false;
 
-				AdjustSheetStatuses();
-				CenterColumns();
+				AdjustSheetStatuses(1);
+				CenterColumns(1, 0);
 				PositionSheets();
 			}
 			else

@@ -23,7 +23,7 @@ namespace Keza.View
 
 			// Set on every resize, after base.OnResized has run.
 			MasterKezaSheet.HideSheetEdges = true;
-			MasterKezaSheet.FadeIn();
+			MasterKezaSheet.FadeIn(0);
 		}
 
 		public override void SetMargins(int left, int right, int top, int bottom)

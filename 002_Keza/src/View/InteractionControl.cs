@@ -1,6 +1,5 @@
 using SkiaSharp;
 using Keza;
-using WelreLio.Client.Core.Text;
 
 namespace Keza.View
 {

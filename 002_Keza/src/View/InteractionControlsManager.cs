@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 using Keza.Model;
 using SkiaSharp;
-using TheBrain.Sys.Logging;
+using WelreLio.Sys.Logging;
 
 namespace Keza.View
 {

@@ -6,13 +6,13 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
-using TheBrain.Sys;
-using TheBrain.Sys.Logging;
-using TheBrain.SkiaCommon;
+using WelreLio.Sys;
+using WelreLio.Sys.Logging;
+using WelreLio.SkiaCommon;
 using Keza.Core;
 using Keza.Model;
 using SkiaSharp;
-using SkiaSharp.Extended.Svg;
+using Svg.Skia;
 using Keza.Type;
 using System.Threading.Tasks;
 
@@ -815,8 +815,8 @@ namespace Keza.View
                     {
                         SKSvg svg = image.GetSvg();
                         // SVG is scaled by width alone, keeping the aspect ratio.
-                        float ratio = this.resizingState.Rect.Width / svg.CanvasSize.Width;
-                        SKMatrix matrix = SKMatrix.MakeScale(ratio, ratio);
+                        float ratio = this.resizingState.Rect.Width / svg.Picture.CullRect.Width;
+                        SKMatrix matrix = SKMatrix.CreateScale(ratio, ratio);
                         matrix.TransX = this.resizingState.Rect.Left;
                         matrix.TransY = this.resizingState.Rect.Top;
                         canvas.DrawPicture(svg.Picture, ref matrix);

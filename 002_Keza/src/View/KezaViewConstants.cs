@@ -1,5 +1,4 @@
-using TheBrain.Sys;
-using TheBrain.SkiaCommon.Util;
+using WelreLio.Sys;
 
 namespace Keza.View
 {

@@ -1,5 +1,4 @@
 using SkiaSharp;
-using Keza.Model.Text;
 
 namespace Keza.View
 {

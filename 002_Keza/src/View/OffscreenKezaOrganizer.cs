@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using Keza.Model;
-using Keza.Service;
 using Keza.Type;
 using SkiaSharp;
-using TheBrain.Sys.Logging;
-using TheBrain.Sys.Util;
-using TheBrain.SkiaCommon;
+using WelreLio.Sys.Logging;
+using WelreLio.SkiaCommon;
 
 namespace Keza.View
 {

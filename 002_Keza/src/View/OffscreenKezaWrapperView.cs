@@ -1,6 +1,5 @@
 using System;
 using Keza.Model;
-using BoldNoEat;
 using SkiaSharp;
 
 namespace Keza.View

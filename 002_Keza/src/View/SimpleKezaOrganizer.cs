@@ -5,7 +5,6 @@ using SkiaSharp;
 using Keza;
 using Keza.Model;
 using Keza.Type;
-using Ss.Common.Helpers;
 
 namespace Keza.View
 {
@@ -61,7 +60,7 @@ namespace Keza.View
         {
             // Document is created before the typeface info is assigned, and a subclass constructor
             // may replace it before the first resize builds the sheet.
-            Document = new Document(KezaPreferences.UseShortenedFormatTags ? DocumentType.Shortened : DocumentType.General, false);
+            Document = new Document(KezaPreferences.UseShortenedFormatTags ? DocumentType.CompactMarkdown : DocumentType.Markdown, false);
             KezaWrapperView = kezaWrapperView;
             ViewTypefaceInfo = new ViewTypefaceInfo(TypefaceManager.Instance.DefaultVariableWidthFontFamily, KezaViewConstants.NormalLineWeight);
             InitTimers();
@@ -1131,7 +1130,7 @@ namespace Keza.View
             {
                 alwaysShowArrowCursor = value;
                 // When this is false, the default cursor is set back to the text I-beam.
-                this.KezaWrapperView.SetDefaultCursor(alwaysShowArrowCursor ? CursorType.ArrowCursor : CursorType.IBeamCursor);
+                this.KezaWrapperView.SetDefaultCursor(alwaysShowArrowCursor ? CursorType.Arrow : CursorType.IBeam);
             }
         }
     }

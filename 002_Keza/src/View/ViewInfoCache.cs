@@ -4,13 +4,7 @@ using System.Linq;
 using Keza.Model;
 using SkiaSharp;
 using Keza.Type;
-using Keza.Render;
-using Keza.InputHandlers;
-using Keza.ViewHelpers;
-using TheBrain.SkiaUtils;
-using TheBrain.Sys.Extensions;
-using Keza.Logical;
-using TheBrain.Sys.Logging;
+using WelreLio.Sys.Logging;
 using System.Threading.Tasks;
 
 namespace Keza.View

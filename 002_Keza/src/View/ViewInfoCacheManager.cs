@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Concurrent;
 using Keza.Model;
-using Keza.Render;
 using Newtonsoft.Json;
 using SkiaSharp;
 using Keza.Type;
-using Keza.Theming;
-using Keza.ViewHelpers;
-using TheBrain.Sys.Logging;
+using WelreLio.Sys.Logging;
 
 namespace Keza.View
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Keza.Model;
 using SkiaSharp;
 using Keza.Type;
-using Keza.Theming;
 using Newtonsoft.Json;
 
 namespace Keza.View

@@ -1,8 +1,8 @@
 using SkiaSharp;
-using SkiaSharp.Extended.Svg;
+using Svg.Skia;
 using System.Collections.Generic;
 using System.Linq;
-using TheBrain.SkiaCommon;
+using WelreLio.SkiaCommon;
 
 namespace Keza.View
 {
@@ -371,8 +371,8 @@ namespace Keza.View
 									if (TextSequence.Image.IsSvg)
 									{
 										var svg = TextSequence.Image.GetSvg(); 
-										var scale = bounds.Width / svg.CanvasSize.Width;
-										var matrix = SKMatrix.MakeScale(scale, scale);
+										var scale = bounds.Width / svg.Picture.CullRect.Width;
+										var matrix = SKMatrix.CreateScale(scale, scale);
 										matrix.TransX = bounds.Left;
 										matrix.TransY = bounds.Top;
 
@@ -509,9 +509,9 @@ namespace Keza.View
 						shapePath.Close();
 						if (!TextSequence.IsBrainLink)
 						{
-							var matrix = SKMatrix.MakeTranslation(-15, 0);
+							var matrix = SKMatrix.CreateTranslation(-15, 0);
 							shapePath.Transform(matrix);
-							matrix = SKMatrix.MakeRotationDegrees(135);
+							matrix = SKMatrix.CreateRotationDegrees(135);
 							shapePath.Transform(matrix);
 						}
 						shapePath.AddRoundRect (new SKRoundRect (new SKRect (-32, -32, 32, 32), 15, 15), SKPathDirection.Clockwise);

@@ -1,19 +1,19 @@
-namespace Ixlerio.View
+namespace Keza.View
 {
-    using Ixlerio.Model;
+    using Keza.Model;
     using SkiaSharp;
     using System;
     using System.Collections.Generic;
     using System.Linq;
-    using TheBrain.Sys.Logging;
+    using WelreLio.Sys.Logging;
 
     public class SheetGeometry
     {
         #region Constructors/Destructors
 
-        public SheetGeometry(IxlerioSheet ixlerioSheet)
+        public SheetGeometry(KezaSheet ixlerioSheet)
         {
-            this.IxlerioSheet = ixlerioSheet;
+            this.KezaSheet = ixlerioSheet;
         }
 
         #endregion Constructors/Destructors
@@ -22,12 +22,12 @@ namespace Ixlerio.View
 
         private Document Document
         {
-            get { return this.IxlerioSheet.Document; }
+            get { return this.KezaSheet.Document; }
         }
 
         private ViewInfoCache ViewInfoCache
         {
-            get { return this.IxlerioSheet.ViewInfoCache; }
+            get { return this.KezaSheet.ViewInfoCache; }
         }
 
         #endregion Private Properties
@@ -78,7 +78,7 @@ namespace Ixlerio.View
                 if (isTable && currentPosition.Offset == 0 && currentPosition < endPosition)
                 {
                     secondRect = new SKRect(firstRect.Left, firstRect.Top, firstRect.Right, firstRect.Top + this.ViewInfoCache.GetLineHeight(firstLine.StartPosition.LogicalLineNumber));
-                    secondRect.Right += this.IxlerioSheet.TableCellPadding * 2 - 1;
+                    secondRect.Right += this.KezaSheet.TableCellPadding * 2 - 1;
                     secondLine = firstLine;
                     firstPositionOfNextLine = currentPosition;
                 }
@@ -101,7 +101,7 @@ namespace Ixlerio.View
 
                     if (includeLineEndings)
                     {
-                        secondRect.Right += IxlerioViewConstants.LineEndingSpace * this.IxlerioSheet.ZoomLevel / 100;
+                        secondRect.Right += KezaViewConstants.LineEndingSpace * this.KezaSheet.ZoomLevel / 100;
                     }
                 }
                 else if (firstLine.EndPosition < endPosition)
@@ -128,8 +128,8 @@ namespace Ixlerio.View
                         {
                             //We hit the beginning of a table line, dive in and calc cell background for our little padding so we can draw a rect there as well.
                             float x = this.GetStartingXForTextLine(firstLine, false) + firstLine.ContainingWidth;
-                            float y = this.ViewInfoCache.GetLineY(firstLine.StartPosition.LogicalLineNumber) + this.IxlerioSheet.YOffset;
-                            var tableRect = new SKRect(x, y, x + this.IxlerioSheet.TableCellPadding * 2, y + this.ViewInfoCache.GetLineHeight(firstLine.StartPosition.LogicalLineNumber));
+                            float y = this.ViewInfoCache.GetLineY(firstLine.StartPosition.LogicalLineNumber) + this.KezaSheet.YOffset;
+                            var tableRect = new SKRect(x, y, x + this.KezaSheet.TableCellPadding * 2, y + this.ViewInfoCache.GetLineHeight(firstLine.StartPosition.LogicalLineNumber));
                             result.Add(tableRect);
                         }
                     }
@@ -150,7 +150,7 @@ namespace Ixlerio.View
 
                         if (includeLineEndings)
                         {
-                            secondRect.Right += IxlerioViewConstants.LineEndingNewline * this.IxlerioSheet.ZoomLevel / 100;
+                            secondRect.Right += KezaViewConstants.LineEndingNewline * this.KezaSheet.ZoomLevel / 100;
                         }
                     }
                 }
@@ -194,12 +194,12 @@ namespace Ixlerio.View
 
             // The cursor is scaled from the text size at the position, and
             // CursorDistanceBelowBaseline sets how far it drops below the baseline.
-            heightAtPosition *= IxlerioViewConstants.CursorHeightFactor;
+            heightAtPosition *= KezaViewConstants.CursorHeightFactor;
 
-            var height = heightAtPosition * IxlerioViewConstants.CursorDistanceBelowBaseline;
-            var x = point.X - IxlerioViewConstants.CursorWidth / 2f;
+            var height = heightAtPosition * KezaViewConstants.CursorDistanceBelowBaseline;
+            var x = point.X - KezaViewConstants.CursorWidth / 2f;
             var y = point.Y - heightAtPosition + height;
-            var right = point.X + IxlerioViewConstants.CursorWidth / 2f;
+            var right = point.X + KezaViewConstants.CursorWidth / 2f;
 
             return new SKRect(x, y, right, point.Y + height);
         }
@@ -214,9 +214,9 @@ namespace Ixlerio.View
 
             var nextPoint = this.GetPointFromTextPosition(TextPosition.FromPosition(position, 1), out _, out _, out _, out _, out _);
 
-            heightAtPosition *= IxlerioViewConstants.CursorHeightFactor;
+            heightAtPosition *= KezaViewConstants.CursorHeightFactor;
 
-            var height = heightAtPosition * IxlerioViewConstants.CursorDistanceBelowBaseline;
+            var height = heightAtPosition * KezaViewConstants.CursorDistanceBelowBaseline;
             var y = point.Y - heightAtPosition + height;
 
             // The character's width runs from this position to the next one, so at the end of a
@@ -241,7 +241,7 @@ namespace Ixlerio.View
                 return SKPoint.Empty;
             }
 
-            float y = this.ViewInfoCache.GetLineY(position.LogicalLineNumber) + this.IxlerioSheet.YOffset;
+            float y = this.ViewInfoCache.GetLineY(position.LogicalLineNumber) + this.KezaSheet.YOffset;
             baselineOffset = 0;
 
             var textLineGroups = this.ViewInfoCache.GetTextLineGroups(position.LogicalLineNumber, false);
@@ -264,7 +264,7 @@ namespace Ixlerio.View
                     var height = line.GetHeight(this.Document);
                     heightSoFar += height;
 
-                    baselineOffset = line.GetBaselineOffset(this.IxlerioSheet.LineSpacing);
+                    baselineOffset = line.GetBaselineOffset(this.KezaSheet.LineSpacing);
 
                     var sequenceCount = line.SequenceCount;
                     int sequenceCounter = 0;
@@ -298,11 +298,11 @@ namespace Ixlerio.View
                         else if ((textLength < findOffset) || ((textLength == findOffset) && !mightBeLastTextLine))
                         {
                             findOffset -= textLength;
-                            x += this.IxlerioSheet.MeasureText(sequence, line, -1);
+                            x += this.KezaSheet.MeasureText(sequence, line, -1);
                         }
                         else
                         {
-                            x += this.IxlerioSheet.MeasureText(sequence, line, findOffset);
+                            x += this.KezaSheet.MeasureText(sequence, line, findOffset);
 
                             heightSoFar -= line.PaddingBottom;
                             rowHeight = height;
@@ -410,7 +410,7 @@ namespace Ixlerio.View
                 }
             }
 
-            float x = this.IxlerioSheet.MarginLeft + previousGroupsWidth;
+            float x = this.KezaSheet.MarginLeft + previousGroupsWidth;
 
             if (includeTextLineMarginAndJustfication)
             {
@@ -427,9 +427,9 @@ namespace Ixlerio.View
                     justification = Justification.Right;
                 }
 
-                x += this.IxlerioSheet.TableCellPadding - previousGroupwidth;
+                x += this.KezaSheet.TableCellPadding - previousGroupwidth;
 
-                groupWidth -= this.IxlerioSheet.TableCellPadding * 2;
+                groupWidth -= this.KezaSheet.TableCellPadding * 2;
 
                 var tableInfo = this.ViewInfoCache.GetTableInfo(textLine.StartPosition.LogicalLineNumber);
                 var tableJustification = tableInfo.Justification;
@@ -446,18 +446,18 @@ namespace Ixlerio.View
 
                     if (tableJustification == Justification.Right)
                     {
-                        x += this.IxlerioSheet.AvailableWidth - totalValuesColumns;
+                        x += this.KezaSheet.AvailableWidth - totalValuesColumns;
                     }
                     else if (tableJustification == Justification.Center)
                     {
-                        x += (this.IxlerioSheet.AvailableWidth - totalValuesColumns) / 2f;
+                        x += (this.KezaSheet.AvailableWidth - totalValuesColumns) / 2f;
                     }
                 }
             }
 
             if (justification == Justification.Default)
             {
-                justification = IxlerioPreferences.DefaultJustification;
+                justification = KezaPreferences.DefaultJustification;
             }
 
             if (includeTextLineMarginAndJustfication && justification != Justification.Left)
@@ -471,11 +471,11 @@ namespace Ixlerio.View
                     // and centre-aligned text lines up on its visible characters.
                     if (counter == list.Count - 1 && sequence.Text.EndsWith(" ", StringComparison.OrdinalIgnoreCase))
                     {
-                        measureText += this.IxlerioSheet.MeasureText(sequence, textLine, sequence.Text.Length - 1);
+                        measureText += this.KezaSheet.MeasureText(sequence, textLine, sequence.Text.Length - 1);
                     }
                     else
                     {
-                        measureText += this.IxlerioSheet.MeasureText(sequence, textLine, -1);
+                        measureText += this.KezaSheet.MeasureText(sequence, textLine, -1);
                     }
                 }
 
@@ -505,11 +505,11 @@ namespace Ixlerio.View
         {
             var tableInfo = this.ViewInfoCache.GetTableInfo(logicalLineNumber);
 
-            int widthToUse = this.IxlerioSheet.AvailableWidth;
+            int widthToUse = this.KezaSheet.AvailableWidth;
 
             if (tableInfo != null)
             {
-                widthToUse = tableInfo.GetColumnWidth(groupNum) - (removeSidePadding ? (this.IxlerioSheet.TableCellPadding * 2) : 0);
+                widthToUse = tableInfo.GetColumnWidth(groupNum) - (removeSidePadding ? (this.KezaSheet.TableCellPadding * 2) : 0);
             }
 
             return widthToUse;
@@ -526,7 +526,7 @@ namespace Ixlerio.View
                 return 0;
             }
 
-            int groupCount = this.IxlerioSheet.GetGroupsOnLine(logicalLineNumber);
+            int groupCount = this.KezaSheet.GetGroupsOnLine(logicalLineNumber);
             if (groupCount <= 0)
             {
                 logger.Debug(LogMessage.Create($"groupCount {groupCount} at line {logicalLineNumber}"));
@@ -558,8 +558,8 @@ namespace Ixlerio.View
                 return this.Document.StartOfDocumentPosition;
             }
 
-            point.X -= this.IxlerioSheet.XOffset;
-            point.Y -= this.IxlerioSheet.YOffset;
+            point.X -= this.KezaSheet.XOffset;
+            point.Y -= this.KezaSheet.YOffset;
 
             isDirectlyOverSequence = false;
 
@@ -630,7 +630,7 @@ namespace Ixlerio.View
                 var textSequences = textLine.GetTextSequences();
 
                 // A point left of a table cell's padding maps to the start of the row.
-                if (isTable && (point.X < startX - this.IxlerioSheet.TableCellPadding))
+                if (isTable && (point.X < startX - this.KezaSheet.TableCellPadding))
                 {
                     sequenceClosestToPoint = textSequences.ElementAt(0);
                     isBefore = true;
@@ -646,11 +646,11 @@ namespace Ixlerio.View
                 {
                     bool isLastSequenceOnLine = textSequenceCounter == textLine.SequenceCount - 1;
 
-                    float measureText = this.IxlerioSheet.MeasureText(textSequence, textLine, -1);
+                    float measureText = this.KezaSheet.MeasureText(textSequence, textLine, -1);
                     if ((startXNoJustify + measureText) > point.X)
                     {
                         //We found where they wanted to be.
-                        var characterOffset = this.IxlerioSheet.FindCharacterClosest(textSequence, textLine, point.X - startXNoJustify, out isBefore);
+                        var characterOffset = this.KezaSheet.FindCharacterClosest(textSequence, textLine, point.X - startXNoJustify, out isBefore);
 
                         // A hit past the last character on a line is pulled back one, so the
                         // position stays on this line and does not wrap to the next.
@@ -665,7 +665,7 @@ namespace Ixlerio.View
 
                         if (validatePosition)
                         {
-                            position = this.Document.ValidateTextPosition(position, DirectionPreference.None, this.IxlerioSheet.HideSystemText, false);
+                            position = this.Document.ValidateTextPosition(position, DirectionPreference.None, this.KezaSheet.HideSystemText, false);
                         }
                         isDirectlyOverSequence = startXNoJustify < point.X;
 
@@ -696,9 +696,9 @@ namespace Ixlerio.View
 
         #region Fields
 
-        private IxlerioSheet IxlerioSheet;
+        private KezaSheet KezaSheet;
 
-        private static readonly ILogger logger = LogManager.GetLogger("Ixlerio.View.SheetGeometry");
+        private static readonly ILogger logger = LogManager.GetLogger("Keza.View.SheetGeometry");
 
         #endregion Fields
     }
@@ -707,7 +707,7 @@ namespace Ixlerio.View
     {
         #region Fields
 
-        private static readonly ILogger logger = LogManager.GetLogger("Ixlerio.View.SimpleCache");
+        private static readonly ILogger logger = LogManager.GetLogger("Keza.View.SimpleCache");
 
         #endregion Fields
 
@@ -878,13 +878,13 @@ namespace Ixlerio.View
 
         #region Constructors/Destructors
 
-        public TableInfo(int startLine, int endLine, int columns, Document document, IxlerioSheet ixlerioSheet)
+        public TableInfo(int startLine, int endLine, int columns, Document document, KezaSheet ixlerioSheet)
         {
             this.StartLine = startLine;
             this.EndLine = endLine;
             this.Columns = columns;
             this.Document = document;
-            this.IxlerioSheet = ixlerioSheet;
+            this.KezaSheet = ixlerioSheet;
         }
 
         #endregion Constructors/Destructors
@@ -950,9 +950,9 @@ namespace Ixlerio.View
 
         private void CalculateColumnWidths()
         {
-            if (this.IxlerioSheet == null)
+            if (this.KezaSheet == null)
             {
-                throw new Exception("TableInfo with a null IxlerioSheet cannot be used to get width information.");
+                throw new Exception("TableInfo with a null KezaSheet cannot be used to get width information.");
             }
 
             this.ColumnWidths = new int[this.Columns];
@@ -977,16 +977,16 @@ namespace Ixlerio.View
 
                     // Only the inner value columns get the scaled minimum width. The first and
                     // last columns start at zero, so they can shrink to fit their contents.
-                    float minWidth = this.IxlerioSheet.Scale * IxlerioViewConstants.MinTableCellWidth;
+                    float minWidth = this.KezaSheet.Scale * KezaViewConstants.MinTableCellWidth;
                     if (column == 0 || column == this.Columns - 1)
                     {
                         minWidth = 0;
                     }
 
-                    var ptype = MarkdownParseUtilities.GetParagraphType(logicalLine, "", out var justification, out var tabCount, out _, this.IxlerioSheet.IxlerioWrapperView.IxlerioOrganizer.GetJustification);
+                    var ptype = MarkdownParseUtilities.GetParagraphType(logicalLine, "", out var justification, out var tabCount, out _, this.KezaSheet.KezaWrapperView.KezaOrganizer.GetJustification);
                     MarkdownParseUtilities.GetIndents(ptype, MarkdownParseUtilities.GetTabCount(logicalLine), tabCount, true, out var floatAmount, out var start, out var followingWidth);
 
-                    var textLines = this.IxlerioSheet.GetTextLines(logicalLine, "", "", this.IxlerioSheet.AvailableWidth, this.StartLine, 0, column, Justification.Default, this.IxlerioSheet.DisableWordWrap);
+                    var textLines = this.KezaSheet.GetTextLines(logicalLine, "", "", this.KezaSheet.AvailableWidth, this.StartLine, 0, column, Justification.Default, this.KezaSheet.DisableWordWrap);
 
                     bool firstLine = true;
                     foreach (var textLine in textLines)
@@ -996,19 +996,19 @@ namespace Ixlerio.View
                         if (firstLine)
                         {
                             firstLine = false;
-                            widthToUse += floatAmount * this.IxlerioSheet.NormalTextSize;
+                            widthToUse += floatAmount * this.KezaSheet.NormalTextSize;
                         }
                         else
                         {
-                            widthToUse += start * this.IxlerioSheet.NormalTextSize;
+                            widthToUse += start * this.KezaSheet.NormalTextSize;
                         }
 
-                        widthToUse += followingWidth * this.IxlerioSheet.NormalTextSize;
+                        widthToUse += followingWidth * this.KezaSheet.NormalTextSize;
 
                         // The one extra pixel is added to the measured width, plus the indent for
                         // a first or following wrapped line. The widest wrapped line of the cell
                         // sets the column's minimum.
-                        minWidth = Math.Max(this.IxlerioSheet.MeasureTextForCalculatingColumnWidth(textLine, this.Columns) + widthToUse + 1f, minWidth);
+                        minWidth = Math.Max(this.KezaSheet.MeasureTextForCalculatingColumnWidth(textLine, this.Columns) + widthToUse + 1f, minWidth);
                     }
 
                     // Each column keeps the largest width needed by any row from StartLine to
@@ -1022,13 +1022,13 @@ namespace Ixlerio.View
             // The available width has both side paddings of every column taken off first, and the
             // paddings are added back after any scaling. This keeps the padding from being shrunk
             // along with the text width.
-            int availableWidth = this.IxlerioSheet.AvailableWidth - (this.Columns * 2 * this.IxlerioSheet.TableCellPadding);
+            int availableWidth = this.KezaSheet.AvailableWidth - (this.Columns * 2 * this.KezaSheet.TableCellPadding);
 
             if (totalWidths <= availableWidth)
             {
                 for (int column = 0; column < this.Columns; column++)
                 {
-                    this.ColumnWidths[column] = columnWidths[column] + (2 * this.IxlerioSheet.TableCellPadding);
+                    this.ColumnWidths[column] = columnWidths[column] + (2 * this.KezaSheet.TableCellPadding);
                 }
             }
             else
@@ -1049,7 +1049,7 @@ namespace Ixlerio.View
                 float factor = availableWidth / (float)totalWidths;
                 for (int column = 0; column < this.Columns; column++)
                 {
-                    this.ColumnWidths[column] = (int)((columnWidths[column] * factor) + (2 * this.IxlerioSheet.TableCellPadding));
+                    this.ColumnWidths[column] = (int)((columnWidths[column] * factor) + (2 * this.KezaSheet.TableCellPadding));
                 }
             }
         }
@@ -1059,7 +1059,7 @@ namespace Ixlerio.View
         #region Fields
 
         private Document Document;
-        private IxlerioSheet IxlerioSheet;
+        private KezaSheet KezaSheet;
 
         private int[] ColumnWidths;
         private Justification[] Justifications;
@@ -1126,11 +1126,11 @@ namespace Ixlerio.View
             }
 
             // Widths are compared only if at least one side has already computed them, because
-            // computing them needs a IxlerioSheet and text measuring. Comparing this way can fill
+            // computing them needs a KezaSheet and text measuring. Comparing this way can fill
             // in the cached widths of either operand as a side effect.
             if (obj1.ColumnWidths != null || obj2.ColumnWidths != null)
             {
-                //only calculate these if we need to, as the IxlerioSheet might not be there, or Measure text may not be allowed.
+                //only calculate these if we need to, as the KezaSheet might not be there, or Measure text may not be allowed.
                 if (obj1.ColumnWidths == null)
                 {
                     obj1.CalculateColumnWidths();
@@ -1159,7 +1159,7 @@ namespace Ixlerio.View
             // header line only when one side already holds them.
             if (obj1.Justifications != null || obj2.Justifications != null)
             {
-                //only calculate these if we need to, as the IxlerioSheet might not be there, or Measure text may not be allowed.
+                //only calculate these if we need to, as the KezaSheet might not be there, or Measure text may not be allowed.
                 if (obj1.Justifications == null)
                 {
                     obj1.CalculateJustifications();
