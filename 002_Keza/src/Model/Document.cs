@@ -2197,7 +2197,7 @@ $"  </style>\r\n" +
 					// Only markers strictly inside the selection are removed. removeOffset
 					// accounts for characters already cut, and an opening flag's position follows
 					// its marker, so the marker's length is stepped back over.
-					if (flag.position > offset && flag.position < selectionEnd - 1 && flag.flag == flagType)
+					if (flag.position > offset && flag.position < selectionEnd - (flag.isTurningOn ? 0 : textMarkerLength - 1) && flag.flag == flagType)
 					{
 						int removeOffset = flag.position - removed - offset;
 						// if it may have been adjacent to another one, bop over that
@@ -2755,8 +2755,8 @@ $"  </style>\r\n" +
 					// Column indexes are read again on each pass, because restyling a column
 					// shifts the columns after it.
 					int[] columnIndexArray = MarkdownParseUtilities.GetColumnIndexesFromTableLine(GetLogicalLine(paragraphStartLine));
-					TextPosition columnStart = new TextPosition(paragraphStartLine, columnIndexArray[col]);
-					TextPosition columnEnd = new TextPosition(paragraphStartLine, columnIndexArray[col + 1] - 1);
+					TextPosition columnStart = new TextPosition(paragraphStartLine, columnIndexArray[col - 1]);
+					TextPosition columnEnd = new TextPosition(paragraphStartLine, columnIndexArray[col] - 1);
 					if (columnStart <= cursorState.SelectionEnd && columnEnd >= cursorState.SelectionStart)
 					{
 						// applies to this column
