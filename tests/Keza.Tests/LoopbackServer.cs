@@ -1,0 +1,69 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+
+namespace Keza.Tests
+{
+	/// <summary>
+	/// A test's own HTTP server on 127.0.0.1: serves the given paths, 404 for the rest.
+	/// </summary>
+	public sealed class LoopbackServer : IDisposable
+	{
+		private readonly HttpListener listener = new HttpListener();
+		private readonly Dictionary<string, byte[]> files;
+
+		public string BaseUrl { get; }
+
+		public LoopbackServer(Dictionary<string, byte[]> files)
+		{
+			this.files = files;
+			var socket = new TcpListener(IPAddress.Loopback, 0);
+			socket.Start();
+			int port = ((IPEndPoint)socket.LocalEndpoint).Port;
+			socket.Stop();
+			BaseUrl = $"http://127.0.0.1:{port}/";
+			listener.Prefixes.Add(BaseUrl);
+			listener.Start();
+			Task.Run(Serve);
+		}
+
+		private async Task Serve()
+		{
+			while (listener.IsListening)
+			{
+				try
+				{
+					var context = await listener.GetContextAsync();
+					_ = Task.Run(() => Respond(context));
+				}
+				catch (Exception)
+				{
+					return;
+				}
+			}
+		}
+
+		private void Respond(HttpListenerContext context)
+		{
+			string path = context.Request.Url.AbsolutePath.TrimStart('/');
+			if (files.TryGetValue(path, out byte[] body))
+			{
+				context.Response.ContentType = path.EndsWith(".png") ? "image/png" : "application/octet-stream";
+				context.Response.ContentLength64 = body.Length;
+				context.Response.OutputStream.Write(body);
+			}
+			else
+			{
+				context.Response.StatusCode = 404;
+			}
+			context.Response.Close();
+		}
+
+		public void Dispose()
+		{
+			listener.Close();
+		}
+	}
+}

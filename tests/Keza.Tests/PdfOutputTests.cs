@@ -1,0 +1,171 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Docnet.Core;
+using Docnet.Core.Models;
+using Keza.Model;
+using Keza.Type;
+using Keza.View;
+using SkiaSharp;
+using Xunit;
+
+namespace Keza.Tests
+{
+	/// <summary>
+	/// PDF output as the WPF view's Print does it, read back with a PDF renderer.
+	/// </summary>
+	public class PdfOutputTests : IDisposable
+	{
+		private readonly string folder = Directory.CreateTempSubdirectory("keza-pdf").FullName;
+
+		public void Dispose()
+		{
+			Directory.Delete(folder, true);
+		}
+
+		private string WritePdf(string markdown, Theme theme = null)
+		{
+			string path = Path.Combine(folder, "doc.md");
+			File.WriteAllText(path, markdown);
+			var document = new Document(DocumentType.Markdown);
+			Assert.True(document.LoadFile(path));
+			var organizer = new OffscreenKezaOrganizer(document);
+			if (theme != null)
+			{
+				organizer.SetTheme(theme, false);
+			}
+			string pdf = Path.Combine(folder, "doc.pdf");
+			using (var finished = new ManualResetEventSlim())
+			{
+				organizer.SaveToPdf(pdf, KezaPreferences.PrintPageWidth, KezaPreferences.PrintPageHeight, null, finished.Set);
+				Assert.True(finished.Wait(TimeSpan.FromMinutes(2)), "the PDF was not finished");
+			}
+			return pdf;
+		}
+
+		private static List<(string Text, byte[] Pixels)> ReadPages(string pdf)
+		{
+			var pages = new List<(string, byte[])>();
+			using (var reader = DocLib.Instance.GetDocReader(pdf, new PageDimensions(KezaPreferences.PrintPageWidth, KezaPreferences.PrintPageHeight)))
+			{
+				for (int i = 0; i < reader.GetPageCount(); i++)
+				{
+					using (var page = reader.GetPageReader(i))
+					{
+						pages.Add((page.GetText(), page.GetImage()));
+					}
+				}
+			}
+			return pages;
+		}
+
+		private static int CountPixels(byte[] bgra, Func<byte, byte, byte, bool> match)
+		{
+			int count = 0;
+			for (int i = 0; i + 3 < bgra.Length; i += 4)
+			{
+				if (bgra[i + 3] > 0 && match(bgra[i + 2], bgra[i + 1], bgra[i]))
+				{
+					count++;
+				}
+			}
+			return count;
+		}
+
+		private static bool IsRed(byte r, byte g, byte b) => r > 200 && g < 60 && b < 60;
+
+		private static byte[] RedPng()
+		{
+			using (var bitmap = new SKBitmap(40, 30))
+			{
+				bitmap.Erase(SKColors.Red);
+				return bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray();
+			}
+		}
+
+		[Fact]
+		public void DocumentIsWrittenWithItsHeadingsListTableCodeLinkAndImage()
+		{
+			File.WriteAllBytes(Path.Combine(folder, "red.png"), RedPng());
+			string pdf = WritePdf("# Keza Heading\n\nSome `inline code` and a [link](https://example.com/).\n\n* first item\n* second item\n\n|Name|Value|\n|alpha|one|\n\n![red](red.png)\n");
+
+			var page = Assert.Single(ReadPages(pdf));
+			foreach (string text in new[] { "Keza Heading", "inline code", "link", "first item", "second item", "Name", "alpha", "one" })
+			{
+				Assert.Contains(text, page.Text);
+			}
+			Assert.DoesNotContain("](", page.Text);
+			Assert.True(CountPixels(page.Pixels, IsRed) > 100, "the image is drawn");
+		}
+
+		[Fact]
+		public void LongDocumentTakesSeveralPages()
+		{
+			string pdf = WritePdf(String.Join("\n", Enumerable.Range(1, 150).Select(i => "Line number " + i)));
+
+			var pages = ReadPages(pdf);
+			Assert.True(pages.Count > 1);
+			Assert.Contains("Line number 1\r\n", pages[0].Text + "\r\n");
+			Assert.Contains("Line number 150", pages.Last().Text);
+		}
+
+		[Fact]
+		public void ThemeFromExampleThemesColoursThePages()
+		{
+			Theme dark = new ExampleThemes().GetTheme("Dark");
+			string pdf = WritePdf("Dark page", dark);
+
+			byte[] pixels = ReadPages(pdf)[0].Pixels;
+			var background = dark.BackgroundColor;
+			Assert.Equal(new byte[] { background.Blue, background.Green, background.Red }, pixels.Take(3));
+		}
+
+		[Fact]
+		public void ImagesFromHttpAreDrawnAndFailingOnesShowThePlaceholder()
+		{
+			using (var server = new LoopbackServer(new Dictionary<string, byte[]> { ["red.png"] = RedPng() }))
+			{
+				// As in the app, where the view on screen has loaded the document's images before Print.
+				KezaImage web = KezaImageManager.Instance.GetImageForAddress(server.BaseUrl + "red.png", folder);
+				KezaImage gone = KezaImageManager.Instance.GetImageForAddress(server.BaseUrl + "gone.png", folder);
+				web.LoadAsync(null).Wait();
+				gone.LoadAsync(null).Wait();
+				string pdf = WritePdf($"![web]({server.BaseUrl}red.png)\n\n![gone]({server.BaseUrl}gone.png)\n");
+
+				Assert.True(CountPixels(ReadPages(pdf)[0].Pixels, IsRed) > 100, "the web image is drawn");
+				Assert.True(gone.IsShowingPlaceholder);
+				web.Release();
+				gone.Release();
+			}
+		}
+
+		[Fact]
+		public void FontFamilyThatIsNotBundledIsDownloadedAndLoaded()
+		{
+			var zip = new MemoryStream();
+			using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+			using (var entry = archive.CreateEntry("KezaTestSans-Regular.ttf").Open())
+			using (var font = Assembly.GetAssembly(typeof(Document)).GetManifestResourceStream("KezaCore.Fonts.Roboto-Regular.ttf"))
+			{
+				font.CopyTo(entry);
+			}
+			using (var server = new LoopbackServer(new Dictionary<string, byte[]> { ["Keza_Test_Sans.zip"] = zip.ToArray() }))
+			{
+				KezaPreferences.FontDownloadBase = server.BaseUrl;
+				KezaPreferences.FontFolderPath = Path.Combine(folder, "Fonts");
+				string[] family = { "Keza Test Sans" };
+
+				Assert.Null(TypefaceManager.Instance.FindFirstAvailableFontFamily(family, false));
+				for (int i = 0; i < 100 && TypefaceManager.Instance.FindFirstAvailableFontFamily(family, false) == null; i++)
+				{
+					Thread.Sleep(100);
+				}
+				Assert.Equal("Keza Test Sans", TypefaceManager.Instance.FindFirstAvailableFontFamily(family, false));
+			}
+		}
+	}
+}
