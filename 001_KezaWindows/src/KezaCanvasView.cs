@@ -1,6 +1,4 @@
 using Keza.Core;
-using Keza.Core.Utilities;
-using Keza.Drawing;
 using Keza.View;
 using SkiaSharp;
 using SkiaSharp.Views.Desktop;

@@ -1,4 +1,4 @@
-using KezaCore;
+using Keza.View;
 using SkiaSharp;
 using System;
 using System.Collections.Generic;
@@ -199,8 +199,8 @@ namespace Keza.Windows
 
 			executedRoutedEventHandler = new ExecutedRoutedEventHandler((object o, ExecutedRoutedEventArgs a) =>
 			{
-				KezaOrganizer.MoveCursor(MoveCursorCommand.MoveCursorToStartOfDocument, false, false);
-				KezaOrganizer.MoveCursor(MoveCursorCommand.MoveCursorToEndOfDocument, true, false);
+				KezaOrganizer.MoveCursor(MoveCursorCommand.StartOfDocument, false, false);
+				KezaOrganizer.MoveCursor(MoveCursorCommand.EndOfDocument, true, false);
 			});
 			commandBinding = new CommandBinding(ApplicationCommands.SelectAll, executedRoutedEventHandler);
 			CommandBindings.Add(commandBinding);
@@ -632,21 +632,21 @@ namespace Keza.Windows
 			case Key.Left:
 				if (ctrl)
 				{
-					return MoveCursorCommand.MoveCursorLeftOneWord;
+					return MoveCursorCommand.LeftWord;
 				}
 				else
 				{
-					return MoveCursorCommand.MoveCursorLeftOneCharacter;
+					return MoveCursorCommand.LeftCharacter;
 				}
 
 			case Key.Right:
 				if (ctrl)
 				{
-					return MoveCursorCommand.MoveCursorRightOneWord;
+					return MoveCursorCommand.RightWord;
 				}
 				else
 				{
-					return MoveCursorCommand.MoveCursorRightOneCharacter;
+					return MoveCursorCommand.RightCharacter;
 				}
 
 			case Key.Down:
@@ -655,53 +655,53 @@ namespace Keza.Windows
 					// Ctrl+Up and Ctrl+Down scroll one normal row and also move the cursor one
 					// line.
 					scrollViewer?.ScrollToVerticalOffset(scrollViewer.VerticalOffset + KezaOrganizer.NormalRowHeight);
-					return MoveCursorCommand.MoveCursorDownOneLine;
+					return MoveCursorCommand.DownLine;
 				}
 				else
 				{
-					return MoveCursorCommand.MoveCursorDownOneLine;
+					return MoveCursorCommand.DownLine;
 				}
 
 			case Key.Up:
 				if (ctrl)
 				{
 					scrollViewer?.ScrollToVerticalOffset(scrollViewer.VerticalOffset - KezaOrganizer.NormalRowHeight);
-					return MoveCursorCommand.MoveCursorUpOneLine;
+					return MoveCursorCommand.UpLine;
 				}
 				else
 				{
-					return MoveCursorCommand.MoveCursorUpOneLine;
+					return MoveCursorCommand.UpLine;
 				}
 
 			case Key.Home:
 				if (ctrl)
 				{
-					return MoveCursorCommand.MoveCursorToStartOfDocument;
+					return MoveCursorCommand.StartOfDocument;
 				}
 				else
 				{
-					return MoveCursorCommand.MoveCursorToStartOfLine;
+					return MoveCursorCommand.StartOfLine;
 				}
 
 			case Key.End:
 				if (ctrl)
 				{
-					return MoveCursorCommand.MoveCursorToEndOfDocument;
+					return MoveCursorCommand.EndOfDocument;
 				}
 				else
 				{
-					return MoveCursorCommand.MoveCursorToEndOfLine;
+					return MoveCursorCommand.EndOfLine;
 				}
 
 			case Key.PageUp:
 				// Page keys scroll first and then return the page-move command, so the cursor
 				// lands relative to the new scroll position.
 				KezaOrganizer.ScrollByPage(-1.0f);
-				return MoveCursorCommand.MoveCursorUpOnePage;
+				return MoveCursorCommand.UpPage;
 
 			case Key.PageDown:
 				KezaOrganizer.ScrollByPage(1.0f);
-				return MoveCursorCommand.MoveCursorDownOnePage;
+				return MoveCursorCommand.DownPage;
 
 			default:
 				return MoveCursorCommand.None;
@@ -932,7 +932,7 @@ namespace Keza.Windows
 				return false;
 			}
 
-			System.Diagnostics.Process.Start(link);
+			System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(link) { UseShellExecute = true });
 			return true;
 		}
 
@@ -991,7 +991,7 @@ namespace Keza.Windows
 				Cursor = Cursors.IBeam;
 				break;
 
-			case CursorType.Hand:
+			case CursorType.PointingHand:
 				Cursor = Cursors.Hand;
 				break;
 			}
@@ -1009,7 +1009,7 @@ namespace Keza.Windows
 				Mouse.SetCursor(Cursors.IBeam);
 				break;
 
-			case CursorType.Hand:
+			case CursorType.PointingHand:
 				Mouse.SetCursor(Cursors.Hand);
 				break;
 			}
@@ -1099,13 +1099,13 @@ namespace Keza.Windows
 				miIgnoreAll.Click += (object sender, RoutedEventArgs e) =>
 				{
 					spellChecker.IgnoreWord(word);
-					KezaOrganizer.Document.RefreshLine(textPosition.LogicalLineNumber, Keza.Model.ActionSource.Editor, KezaOrganizer.CursorState);
+					KezaOrganizer.Document.RefreshLine(textPosition.LogicalLineNumber, Keza.ActionSource.User, KezaOrganizer.CursorState);
 				};
 				MenuItem miLearnWord = new MenuItem() { Header = Core.Localization.AddToDictionary };
 				miLearnWord.Click += (object sender, RoutedEventArgs e) =>
 				{
 					spellChecker.LearnWord(word);
-					KezaOrganizer.Document.RefreshLine(textPosition.LogicalLineNumber, Keza.Model.ActionSource.Editor, KezaOrganizer.CursorState);
+					KezaOrganizer.Document.RefreshLine(textPosition.LogicalLineNumber, Keza.ActionSource.User, KezaOrganizer.CursorState);
 				};
 				contextMenu.Items.Add(miIgnoreAll);
 				contextMenu.Items.Add(miLearnWord);
