@@ -26,6 +26,7 @@ namespace Keza.Tests
 				sheet.SetMargins(20, 20, sheet.NormalLineSpacing, 0);
 				sheet.SetWidth(width);
 				sheet.ZoomLevel = organizer.ZoomLevel;
+				sheet.Scale = organizer.Scale;
 				sheet.HideSystemText = true;
 				sheet.PauseCalculationOfHeightWhileMultipleSettingsAreModified = false;
 				while (sheet.IsBackgroundHeightCaching)
@@ -72,6 +73,21 @@ namespace Keza.Tests
 				sheet.GetPointFromTextPosition(new TextPosition(1, 1), out float normal, out _, out float normalSize, out _, out _);
 				// The heading paddings add half a row above and below.
 				Assert.Equal(2 * normal / normalSize, heading / headingSize, 2);
+			});
+		}
+
+		[Fact]
+		public void TableColumnsTakeTheWidthOfTheirWidestCell()
+		{
+			WithSheet("|a|a much wider cell than the others|\n|bb|c|", 600, sheet =>
+			{
+				TableInfo table = sheet.ViewInfoCache.GetTableInfo(1);
+				Assert.Equal(4, table.Columns);
+				// Inner columns are at least the minimum width; the outer label columns may shrink to their padding.
+				float minimum = sheet.Scale * KezaViewConstants.MinTableCellWidth + 2 * sheet.TableCellPadding;
+				Assert.Equal(minimum, table.GetColumnWidth(1), 0);
+				Assert.True(table.GetColumnWidth(2) > 2 * minimum);
+				Assert.True(table.GetColumnWidth(0) < minimum && table.GetColumnWidth(3) < minimum);
 			});
 		}
 
