@@ -1,5 +1,4 @@
 using System.IO;
-using System.Reflection;
 using Keza.Model;
 using Xunit;
 
@@ -24,8 +23,7 @@ namespace Keza.Tests
 		private static void SetTopLevelStyle(Document document, ParagraphType type, int line, CursorState cursorState)
 		{
 			document.StartGroupingActions(cursorState);
-			typeof(Document).GetMethod("SetTopLevelStyle", BindingFlags.Instance | BindingFlags.NonPublic, new[] { typeof(ParagraphType), typeof(int), typeof(CursorState) })
-				.Invoke(document, new object[] { type, line, cursorState });
+			document.SetTopLevelStyle(type, line, cursorState);
 			document.StopGroupingActions(cursorState);
 		}
 
