@@ -20,6 +20,7 @@ namespace Keza.View
 		public override void OnResized(int width, int height)
 		{
 			base.OnResized(width, height);
+			UpdateMargins();
 
 			// Set on every resize, after base.OnResized has run.
 			MasterKezaSheet.HideSheetEdges = true;

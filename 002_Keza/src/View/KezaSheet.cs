@@ -163,6 +163,7 @@ namespace Keza.View
 
         private void OnDocumentChanged(object sender, EventArgs e)
         {
+            UpdateForDocumentWideChange();
             if (IsSearchActive)
             {
                 // A document-wide change leaves stored match offsets stale, so the search is
@@ -1560,7 +1561,7 @@ namespace Keza.View
             BeginPossibleCursorChange();
 
             bool next = direction == SearchDirection.Next;
-            TextPosition pos = this.CursorInfo.SelectionStart;
+            TextPosition pos = next && !this.CursorInfo.SelectionExists ? TextPosition.FromPosition(this.CursorInfo.SelectionStart, -1) : this.CursorInfo.SelectionStart;
             bool found = false;
             int increment = next ? 1 : -1;
             // Wraps once to the document start or end. Terminates only because SearchResultCount
@@ -1603,7 +1604,7 @@ namespace Keza.View
                     // Wrap around.
                     if (next)
                     {
-                        pos = this.Document.StartOfDocumentPosition;
+                        pos = TextPosition.FromPosition(this.Document.StartOfDocumentPosition, -1);
                     }
                     else
                     {
@@ -1633,7 +1634,7 @@ namespace Keza.View
             {
                 // Whole-word search puts the term in group 2 between non-word characters or line
                 // ends; HighlightSearchResults reads group 2 in that mode.
-                SearchRxString = @"(\W|^)(" + Regex.Escape(targetString) + @")(\W|$)";
+                SearchRxString = @"(?<=(\W|^))(" + Regex.Escape(targetString) + @")(?=(\W|$))";
             }
             else
             {

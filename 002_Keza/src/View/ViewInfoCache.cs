@@ -90,6 +90,8 @@ namespace Keza.View
 
             Document.OnUpdateCacheLinesInserted += Document_OnLinesInserted;
             Document.OnUpdateCacheLinesRemoved += Document_OnLinesRemoved;
+            Document.OnUpdateCacheLineModified += Document_OnLineModified;
+            Document.OnUpdateCacheLineRefresh += Document_OnLineModified;
         }
 
         public void Dispose()
@@ -98,6 +100,8 @@ namespace Keza.View
 
             Document.OnUpdateCacheLinesInserted -= Document_OnLinesInserted;
             Document.OnUpdateCacheLinesRemoved -= Document_OnLinesRemoved;
+            Document.OnUpdateCacheLineModified -= Document_OnLineModified;
+            Document.OnUpdateCacheLineRefresh -= Document_OnLineModified;
 
             tableInfoCache.Dispose();
         }
@@ -356,6 +360,11 @@ namespace Keza.View
         internal void ClearTextLineGroupsCache()
         {
             textLineGroupsCache.Clear();
+        }
+
+        internal void Document_OnLineModified(object sender, TextModifiedEventArgs e)
+        {
+            RefreshLine(e.lineModified);
         }
 
         /// <summary>
