@@ -90,8 +90,6 @@ namespace Keza.View
 
             Document.OnUpdateCacheLinesInserted += Document_OnLinesInserted;
             Document.OnUpdateCacheLinesRemoved += Document_OnLinesRemoved;
-            Document.OnUpdateCacheLineModified += Document_OnLineModified;
-            Document.OnUpdateCacheLineRefresh += Document_OnLineModified;
         }
 
         public void Dispose()
@@ -138,6 +136,9 @@ namespace Keza.View
             if (tableInfoCache == null)
             {
                 tableInfoCache = new TableInfoCache(this, Document);
+                // After the table cache, so that a changed table is found anew before the line is measured.
+                Document.OnUpdateCacheLineModified += Document_OnLineModified;
+                Document.OnUpdateCacheLineRefresh += Document_OnLineModified;
             }
         }
 
