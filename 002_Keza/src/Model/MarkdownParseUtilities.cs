@@ -749,7 +749,7 @@ namespace Keza.Model
 				addRun(ToggleFormatFlagType.HorizonalRule, p, text.Length);
 				return;
 			}
-			if (paragraphType >= ParagraphType.Heading1 && paragraphType <= ParagraphType.Heading6)
+			if (GetHeadingLevel(paragraphType) > 0)
 			{
 				int hashStart = p, hashEnd = p;
 				while (hashEnd < text.Length && text[hashEnd] == '#') { hashEnd++; }

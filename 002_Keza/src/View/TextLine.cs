@@ -65,7 +65,7 @@ namespace Keza.View
 		/// </summary>
 		public bool IsSpellchecked { get; private set; }
 
-		private bool IsHeading => this.ParagraphType >= ParagraphType.Heading1 && this.ParagraphType <= ParagraphType.Heading6;
+		private bool IsHeading => MarkdownParseUtilities.GetHeadingLevel(this.ParagraphType) > 0;
 
 		private float MaxTextSize
 		{

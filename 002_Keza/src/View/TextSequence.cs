@@ -35,7 +35,7 @@ namespace Keza.View
 			{
 				flags |= ToggleFormatFlagType.Code;
 			}
-			this.IsHeading = paragraphType >= ParagraphType.Heading1 && paragraphType <= ParagraphType.Heading6;
+			this.IsHeading = MarkdownParseUtilities.GetHeadingLevel(paragraphType) > 0;
 
 			if (Has(ToggleFormatFlagType.Bold))
 			{
