@@ -1161,6 +1161,7 @@ namespace Keza.Windows
 				offscreenKezaOrganizer.SetTheme(theme, true);
 			}
 
+			System.IO.Directory.CreateDirectory(KezaPreferences.TempFolderPath);
 			string filePath = System.IO.Path.Combine(KezaPreferences.TempFolderPath, "temp-printing.pdf");
 
 			offscreenKezaOrganizer.SaveToPdf(filePath, KezaPreferences.PrintPageWidth, KezaPreferences.PrintPageHeight, (int pages, float progress) =>
