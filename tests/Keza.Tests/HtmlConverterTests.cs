@@ -21,5 +21,13 @@ namespace Keza.Tests
 			Assert.Contains("| A | B |", markdown);
 			Assert.Contains("| 1 | 2 |", markdown);
 		}
+
+		[Fact]
+		public void PastedStrikeBecomesTheDialectsStrikeNotSubscript()
+		{
+			string markdown = HtmlConverter.ConvertToMarkdown("<p><s>old</s> and <del>gone</del> and <strike>x</strike></p>", false, false);
+
+			Assert.Equal("-old- and -gone- and -x-", markdown);
+		}
 	}
 }

@@ -57,6 +57,21 @@ namespace Keza.Core {
         }
     }
 
+    /// <summary>
+    /// Strike is "-" in this dialect; "~" marks subscript.
+    /// </summary>
+    internal class StrikeConverter : IConverter {
+        private Converter Converter;
+
+        public StrikeConverter(Converter converter) {
+            Converter = converter;
+        }
+
+        public string Convert(HtmlNode node) {
+            return "-" + Converter.Convert(node.InnerHtml) + "-";
+        }
+    }
+
     internal class SubscriptConverter : SubAndSuperscriptConverter {
         public SubscriptConverter(Converter converter) : base(converter, "~") { }
     }

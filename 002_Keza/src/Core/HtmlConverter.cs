@@ -223,6 +223,9 @@ namespace Keza.Core {
             Converter converter = new Converter(config);
             converter.Register("sub", new SubscriptConverter(converter));
             converter.Register("sup", new SuperscriptConverter(converter));
+            converter.Register("s", new StrikeConverter(converter));
+            converter.Register("del", new StrikeConverter(converter));
+            converter.Register("strike", new StrikeConverter(converter));
             if (applyWelreLioNotesConversions)
             {
                 converter.Register("span", new BrainNotesSpanConverter(converter));
