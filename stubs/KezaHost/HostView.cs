@@ -1,10 +1,13 @@
 // Stand-in for the WPF host view (001_KezaWindows/src/KezaWrapperView.cs and KezaCanvasView.cs), which
 // can't run on Linux. A plain host with no screen: it creates and starts an organizer as KezaWrapperView
 // does; animation handlers run when the caller advances a frame, and then each canvas asked to redraw
-// draws its sheet into an SKBitmap; work sent to the main thread runs on the caller's thread; the visible
-// rect, the document height and the last link opened are kept. Nothing more than the organizers need.
+// draws its sheet into an SKBitmap; work sent to the main thread runs at once on the thread that made the
+// host, and from any other thread is queued and run at the start of the next frame, as the WPF dispatcher
+// runs it between renders; the visible rect, the document height and the last link opened are kept.
+// Nothing more than the organizers need.
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using Keza.Model;
 using Keza.View;
 using SkiaSharp;
@@ -53,6 +56,8 @@ namespace Keza.Host
 	public class HostView : IKezaWrapperView
 	{
 		private readonly List<EventHandler> animationHandlers = new List<EventHandler>();
+		private readonly Queue<Action> mainThreadActions = new Queue<Action>();
+		private readonly Thread mainThread = Thread.CurrentThread;
 		private readonly float viewportWidth;
 		private readonly float viewportHeight;
 		private SKRect visibleRect;
@@ -132,10 +137,21 @@ namespace Keza.Host
 		}
 
 		/// <summary>
-		/// One rendered frame: every animation handler runs once, then each canvas asked to redraw draws.
+		/// One rendered frame: the queued main-thread work runs, every animation handler runs once, then
+		/// each canvas asked to redraw draws.
 		/// </summary>
 		public void AdvanceFrame()
 		{
+			Action[] actions;
+			lock (mainThreadActions)
+			{
+				actions = mainThreadActions.ToArray();
+				mainThreadActions.Clear();
+			}
+			foreach (Action action in actions)
+			{
+				action();
+			}
 			EventHandler[] eventHandlers;
 			lock (animationHandlers)
 			{
@@ -220,6 +236,14 @@ namespace Keza.Host
 
 		public void KezaBeginInvokeOnMainThread(Action action)
 		{
+			if (Thread.CurrentThread != mainThread)
+			{
+				lock (mainThreadActions)
+				{
+					mainThreadActions.Enqueue(action);
+				}
+				return;
+			}
 			action();
 		}
 

@@ -66,17 +66,21 @@ namespace Keza.View
             InitTimers();
 
             // Sample typefaces only need a redraw of visible lines; any other newly loaded
-            // typeface can change theme fonts, so the whole theme is reapplied.
+            // typeface can change theme fonts, so the whole theme is reapplied. A download raises
+            // this on its own thread, so the sheets change on the main thread, between draws.
             TypefaceStorage.Instance.NewTypefaceLoaded += (sender, e) =>
             {
-                if (e.IsSample)
+                KezaWrapperView.KezaBeginInvokeOnMainThread(() =>
                 {
-                    RefreshVisibleLines();
-                }
-                else
-                {
-                    ReapplyTheme();
-                }
+                    if (e.IsSample)
+                    {
+                        RefreshVisibleLines();
+                    }
+                    else
+                    {
+                        ReapplyTheme();
+                    }
+                });
             };
         }
 

@@ -13,7 +13,7 @@ namespace Keza.View
     /// </summary>
     public class ViewInfoCacheManager
     {
-        private static ViewInfoCacheManager instance;
+        private static ViewInfoCacheManager instance = new ViewInfoCacheManager();
         public static ViewInfoCacheManager Instance
         {
             get
