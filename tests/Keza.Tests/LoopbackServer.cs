@@ -7,18 +7,21 @@ using System.Threading.Tasks;
 namespace Keza.Tests
 {
 	/// <summary>
-	/// A test's own HTTP server on 127.0.0.1: serves the given paths, 404 for the rest.
+	/// A test's own HTTP server on 127.0.0.1: serves the given paths, 404 for the rest, each answer
+	/// after the given delay.
 	/// </summary>
 	public sealed class LoopbackServer : IDisposable
 	{
 		private readonly HttpListener listener = new HttpListener();
 		private readonly Dictionary<string, byte[]> files;
+		private readonly TimeSpan delay;
 
 		public string BaseUrl { get; }
 
-		public LoopbackServer(Dictionary<string, byte[]> files)
+		public LoopbackServer(Dictionary<string, byte[]> files, TimeSpan delay = default)
 		{
 			this.files = files;
+			this.delay = delay;
 			var socket = new TcpListener(IPAddress.Loopback, 0);
 			socket.Start();
 			int port = ((IPEndPoint)socket.LocalEndpoint).Port;
@@ -36,7 +39,7 @@ namespace Keza.Tests
 				try
 				{
 					var context = await listener.GetContextAsync();
-					_ = Task.Run(() => Respond(context));
+					_ = Task.Delay(delay).ContinueWith(_ => Respond(context));
 				}
 				catch (Exception)
 				{

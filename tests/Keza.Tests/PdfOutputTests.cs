@@ -91,7 +91,7 @@ namespace Keza.Tests
 		public void DocumentIsWrittenWithItsHeadingsListTableCodeLinkAndImage()
 		{
 			File.WriteAllBytes(Path.Combine(folder, "red.png"), RedPng());
-			string pdf = WritePdf("# Keza Heading\n\nSome `inline code` and a [link](https://example.com/).\n\n* first item\n* second item\n\n|Name|Value|\n|alpha|one|\n\n![red](red.png)\n");
+			string pdf = WritePdf("# Keza Heading\n\nSome `inline code` and a [link](https://example.com/).\n\n* first item\n* second item\n\n|Name|Value|\n|alpha|one|\n\n![red](red.png)\n\n![not yet](not-yet.png)\n");
 
 			var page = Assert.Single(ReadPages(pdf));
 			foreach (string text in new[] { "Keza Heading", "inline code", "link", "first item", "second item", "Name", "alpha", "one" })
@@ -127,18 +127,13 @@ namespace Keza.Tests
 		[Fact]
 		public void ImagesFromHttpAreDrawnAndFailingOnesShowThePlaceholder()
 		{
-			using (var server = new LoopbackServer(new Dictionary<string, byte[]> { ["red.png"] = RedPng() }))
+			using (var server = new LoopbackServer(new Dictionary<string, byte[]> { ["red.png"] = RedPng() }, TimeSpan.FromMilliseconds(500)))
 			{
-				// As in the app, where the view on screen has loaded the document's images before Print.
-				KezaImage web = KezaImageManager.Instance.GetImageForAddress(server.BaseUrl + "red.png", folder);
 				KezaImage gone = KezaImageManager.Instance.GetImageForAddress(server.BaseUrl + "gone.png", folder);
-				web.LoadAsync(null).Wait();
-				gone.LoadAsync(null).Wait();
 				string pdf = WritePdf($"![web]({server.BaseUrl}red.png)\n\n![gone]({server.BaseUrl}gone.png)\n");
 
 				Assert.True(CountPixels(ReadPages(pdf)[0].Pixels, IsRed) > 100, "the web image is drawn");
 				Assert.True(gone.IsShowingPlaceholder);
-				web.Release();
 				gone.Release();
 			}
 		}

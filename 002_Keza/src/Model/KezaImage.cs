@@ -201,8 +201,9 @@ namespace Keza.Model
 		}
 
 		/// <summary>
-		/// Loaded once from the embedded resource and shared by every image; if loading throws, the
-		/// field stays null so the next access retries.
+		/// Loaded once from the embedded resource and shared by every image. The field is set only
+		/// once loaded, so another thread never sees it half-loaded; if loading throws, it stays null
+		/// so the next access retries.
 		/// </summary>
 		static SKSvg placeholderSvg = null;
 		static SKSvg PlaceholderSvg {
@@ -210,13 +211,9 @@ namespace Keza.Model
 				if (placeholderSvg != null)
 					return placeholderSvg;
 				using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream ("KezaCore.Images.missing.svg")) {
-					placeholderSvg = new SKSvg ();
-					try {
-						placeholderSvg.Load (stream);
-					} catch {
-						placeholderSvg = null;
-						throw;
-					}
+					var loadedSvg = new SKSvg ();
+					loadedSvg.Load (stream);
+					placeholderSvg = loadedSvg;
 				}
 				return placeholderSvg;
 			}
@@ -239,10 +236,21 @@ namespace Keza.Model
 		}
 
 		/// <summary>
+		/// The last load started; a caller that must have the image waits on it, whoever started
+		/// the load. A local file that doesn't exist yet ends the task at once.
+		/// </summary>
+		internal Task LoadTask { get; private set; } = Task.CompletedTask;
+
+		internal Task LoadAsync (Action onLoadComplete)
+		{
+			return LoadTask = LoadImageAsync (onLoadComplete);
+		}
+
+		/// <summary>
 		/// Local images finish through AttemptToFinishLoadingLocalImage, which may complete later;
 		/// web images complete here or fall back to the placeholder.
 		/// </summary>
-		internal async Task LoadAsync (Action onLoadComplete)
+		async Task LoadImageAsync (Action onLoadComplete)
 		{
 			isLoading = true;
 			OnLoadComplete = onLoadComplete;

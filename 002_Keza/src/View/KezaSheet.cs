@@ -1407,7 +1407,7 @@ namespace Keza.View
                             // For paging, the page height limits how tall images can be.
                             textLine.ContainingHeight = (int)dirtyRect.Height;
                         }
-                        float lineHeight = textLine.GetHeight(this.Document);
+                        float lineHeight = textLine.GetHeight(this.Document, waitForImagesToLoad);
                         lineBottom += lineHeight;
 
                         bool skipDrawingTextLine = false;

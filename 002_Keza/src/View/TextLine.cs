@@ -101,7 +101,7 @@ namespace Keza.View
 		/// The text row, raised where an image (standing on the baseline) is taller, plus the
 		/// heading paddings above the first and below the last row of a heading.
 		/// </summary>
-		public float GetHeight(Document document)
+		public float GetHeight(Document document, bool waitForImagesToLoad = false)
 		{
 			float rowHeight = this.RowHeight;
 			float belowBaseline = -this.GetBaselineOffset(this.LineSpacing);
@@ -111,7 +111,7 @@ namespace Keza.View
 				if (sequence.IsImage)
 				{
 					// An image that isn't loaded yet starts loading; once loaded, the document
-					// refreshes this line's height.
+					// refreshes this line's height. Waiting covers a load that was already started.
 					KezaImage image = sequence.Image;
 					if (!image.IsLoaded)
 					{
@@ -119,6 +119,10 @@ namespace Keza.View
 						if (image.NeedsToBeLoaded)
 						{
 							_ = image.LoadAsync(() => document.ImageLoaded(image));
+						}
+						if (waitForImagesToLoad)
+						{
+							image.LoadTask.Wait();
 						}
 					}
 					aboveBaseline = Math.Max(aboveBaseline, sequence.Image.GetHeightToFitInside(this.LineWidthExcludingMarginsAndHanging, this.ContainingHeight));
