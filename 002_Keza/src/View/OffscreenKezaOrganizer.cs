@@ -83,8 +83,8 @@ namespace Keza.View
 				do
 				{
 					// This is a polling wait with no timeout, so it blocks the calling thread for
-					// as long as caching runs. It always sleeps at least once, which gives caching
-					// a chance to start after the unpause.
+					// as long as caching runs. The cache marks its pass as running before the pass
+					// starts, so the wait can't end before the pass has begun.
 					Thread.Sleep(20);
 
 					waitCounter++;

@@ -234,6 +234,8 @@ namespace Keza.View
         /// </summary>
         private void StartBackgroundHeightCaching(float startingY, int startingLineNum, float oldHeight)
         {
+            // Set before the task starts, so a caller that waits for the pass can't miss it.
+            IsBackgroundHeightCaching = true;
             Task.Run(() =>
             {
                 var lineCount = Document.LineCountWithPlaceholder;
