@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Docnet.Core;
 using Docnet.Core.Models;
@@ -78,9 +79,9 @@ namespace Keza.Tests
 
 		private static bool IsRed(byte r, byte g, byte b) => r > 200 && g < 60 && b < 60;
 
-		private static byte[] RedPng()
+		private static byte[] RedPng(int width = 40, int height = 30)
 		{
-			using (var bitmap = new SKBitmap(40, 30))
+			using (var bitmap = new SKBitmap(width, height))
 			{
 				bitmap.Erase(SKColors.Red);
 				return bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray();
@@ -103,14 +104,25 @@ namespace Keza.Tests
 		}
 
 		[Fact]
-		public void LongDocumentTakesSeveralPages()
+		public void LongDocumentPrintsEachLineOnceInOrderAndEndsOnAPageWithText()
 		{
-			string pdf = WritePdf(String.Join("\n", Enumerable.Range(1, 150).Select(i => "Line number " + i)));
+			string pdf = WritePdf(String.Join("\n\n", Enumerable.Range(1, 1400).Select(i => $"Line number {i} of the list.")) + "\n");
 
 			var pages = ReadPages(pdf);
-			Assert.True(pages.Count > 1);
-			Assert.Contains("Line number 1\r\n", pages[0].Text + "\r\n");
-			Assert.Contains("Line number 150", pages.Last().Text);
+			var printed = pages.SelectMany(page => Regex.Matches(page.Text, @"Line number (\d+)").Select(match => Int32.Parse(match.Groups[1].Value)));
+			Assert.Equal(Enumerable.Range(1, 1400), printed);
+			Assert.Contains("Line number 1400", pages.Last().Text);
+		}
+
+		[Fact]
+		public void ImageTallerThanThePageIsPrintedAndTheTextAfterItToo()
+		{
+			File.WriteAllBytes(Path.Combine(folder, "phone.png"), RedPng(1080, 2400));
+			string pdf = WritePdf("# Screenshot\n\nHere is the app:\n\n![app](phone.png)\n\nThat was the app.\n");
+
+			var pages = ReadPages(pdf);
+			Assert.Contains(pages, page => CountPixels(page.Pixels, IsRed) > 100000);
+			Assert.Contains("That was the app.", pages.Last().Text);
 		}
 
 		[Fact]

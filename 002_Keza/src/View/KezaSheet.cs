@@ -598,7 +598,7 @@ namespace Keza.View
             float layoutResult = this.LayoutLines(dirtyRect, applyMarginsToRect, waitForImagesToLoad,
                                                             widowAndOrphanProtection, orphanHeaderProtection,
                                                             out int topLogicalLineNumber, out int bottomLogicalLineNumber, out bool bottomLineFits);
-            reachedEndOfDocument = bottomLineFits && bottomLogicalLineNumber >= this.Document.LineCountWithPlaceholder;
+            reachedEndOfDocument = bottomLineFits && bottomLogicalLineNumber >= this.Document.LineCountWithPlaceholder - 1;
 
             // Layers are painted bottom up: page, edges, search hits, marked text, selection,
             // backgrounds, text, cursor, and then the fade cover.
@@ -1296,6 +1296,7 @@ namespace Keza.View
             float targetY = dirtyRect.Bottom + bottom;
             bool isLastLineRequiredToMeetTargetY = false;
             float skippedHeight = 0;
+            bool isFirstRowDrawn = false;
 
             // For page breaking.
             ParagraphType lastNonWhiteSpaceLineParagraphType = ParagraphType.Unknown;
@@ -1311,8 +1312,9 @@ namespace Keza.View
                 {
                     LogicalLineHeightInfo heightInfo = this.ViewInfoCache.GetLogicalLineHeightInfo(logicalLineNumber);
                     int groupCount = heightInfo.TextLineCount;
-                    // Widow/orphan rule for a wrapped line near the page bottom.
-                    if (groupCount > 1)
+                    // Widow/orphan rule for a wrapped line near the page bottom. A line that starts
+                    // an empty page is split wherever the page ends.
+                    if (groupCount > 1 && isFirstRowDrawn)
                     {
                         float cumulative = y;
                         int highestGroupToRender = 0;
@@ -1346,6 +1348,7 @@ namespace Keza.View
                                 else
                                 {
                                     doNotRenderAfterGroup = groupCount - 1;
+                                    isLastLineRequiredToMeetTargetY = true;
                                 }
                             }
                         }
@@ -1413,16 +1416,19 @@ namespace Keza.View
                         bool skipDrawingTextLine = false;
                         if (applyMarginsToRect)
                         {
-                            // If this text line goes outside the target bottom border, don't draw it.
-                            if (lineBottom > targetY)
+                            // If this text line goes outside the target bottom border, don't draw it,
+                            // unless it starts the page (an image as tall as the page never fits) or is
+                            // the document's final empty line, which needs no page of its own.
+                            if (lineBottom > targetY && isFirstRowDrawn && !(logicalLineNumber == this.Document.LineCount - 1 && textLine.IsWhiteSpaceOrEmpty))
                             {
                                 lineBottom -= lineHeight;
                                 isLastLineRequiredToMeetTargetY = true;
                                 break;
                             }
 
-                            // Are we outside the top border.
-                            if (lineBottom - lineHeight < dirtyRect.Top)
+                            // Are we outside the top border. A row is judged by its middle, so float
+                            // error in the line sums can't skip the row that starts a page.
+                            if (lineBottom - lineHeight / 2 < dirtyRect.Top)
                             {
                                 skipDrawingTextLine = true;
                                 skippedHeight += lineHeight;
@@ -1442,11 +1448,11 @@ namespace Keza.View
                                 }
                             }
 
+                            isFirstRowDrawn = true;
                             if (skippedHeight > 0)
                             {
-                                // Once drawing starts, the skipped rows' height and the top offset
-                                // are taken back, so the first drawn row sits at the rect's top.
-                                lineBottom -= skippedHeight + top;
+                                // The first drawn row keeps its own y, so the y returned is the true
+                                // row boundary where the next page starts.
                                 skippedHeight = 0.0f;
                             }
 
@@ -1509,7 +1515,8 @@ namespace Keza.View
             LogicalLineHeightInfo lastLineHeightInfo = this.ViewInfoCache.GetLogicalLineHeightInfo(bottomLogicalLineNumber);
             float lastLineY = y + lastLineHeightInfo.TotalHeight;
 
-            bottomLineFits = targetY >= lastLineY;
+            // Layout running off the end of the document with no row cut short also fits.
+            bottomLineFits = targetY >= lastLineY || (logicalLineNumber == this.Document.LineCountWithPlaceholder && !isLastLineRequiredToMeetTargetY);
 
             // Uses non-short-circuit &, so both sides are always evaluated. A page may not end on
             // a heading.
