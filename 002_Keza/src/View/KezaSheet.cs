@@ -1295,7 +1295,6 @@ namespace Keza.View
 
             float targetY = dirtyRect.Bottom + bottom;
             bool isLastLineRequiredToMeetTargetY = false;
-            float skippedHeight = 0;
             bool isFirstRowDrawn = false;
 
             // For page breaking.
@@ -1431,7 +1430,6 @@ namespace Keza.View
                             if (lineBottom - lineHeight / 2 < dirtyRect.Top)
                             {
                                 skipDrawingTextLine = true;
-                                skippedHeight += lineHeight;
                             }
                         }
 
@@ -1448,13 +1446,9 @@ namespace Keza.View
                                 }
                             }
 
+                            // The first drawn row keeps its own y, so the y returned is the true row
+                            // boundary where the next page starts.
                             isFirstRowDrawn = true;
-                            if (skippedHeight > 0)
-                            {
-                                // The first drawn row keeps its own y, so the y returned is the true
-                                // row boundary where the next page starts.
-                                skippedHeight = 0.0f;
-                            }
 
                             float x = this.GetStartingXForTextLine(textLine, true);
                             float baselineOffset = textLine.GetBaselineOffset(this.KezaOrganizer.LineSpacing);
