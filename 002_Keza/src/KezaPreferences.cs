@@ -20,7 +20,7 @@ namespace Keza
         /// The pdf library requires ttc fonts (not ttf)
         /// To do this compile the Keza.Console available in the Keza.Extensions repo for PdfFontCreator or FontCreator
         /// </summary>
-        public static string FontDownloadBase = "http://fonts.example/GoogleFontZips/";
+        public static string FontDownloadBase = "https://fonts.example/GoogleFontZips/";
 
         /// <summary>
         /// Width of the text column in view units.
