@@ -51,8 +51,8 @@ namespace Keza.Core {
         // More edge-case email info: https://en.wikipedia.org/wiki/Email_address#Examples
         private const string GtLtEmailAddressRxString = @"<\s*[\w!#$%&'*+\/=?^_`{|}~-]+(?:\.[\w!#$%&'*+\/=?^_`{|}~-]+)*@(?:[\w](?:[\w-]*[\w])?\.)+[\w](?:[\w-]*[\w])\s*>?";
         /// <summary>
-        /// The closing bracket is optional, and the replacement drops the first and last character
-        /// of the match, so a match without a closing bracket loses its last address character.
+        /// The closing bracket is optional; the replacement escapes the opening bracket and the
+        /// closing one only when it is there.
         /// </summary>
         private static readonly Regex GtLtEmailAddressRx = new Regex(GtLtEmailAddressRxString, RegexOptions.IgnoreCase | RegexOptions.Compiled);
         
@@ -528,7 +528,7 @@ namespace Keza.Core {
         private static string EscapeGtLtAroundEmails(string html)
         {
             // Escape all <> around emails.
-            return GtLtEmailAddressRx.Replace(html, match => "&lt;" + match.Value.Substring(1, match.Value.Length - 2) + "&gt;");
+            return GtLtEmailAddressRx.Replace(html, match => "&lt;" + match.Value.Substring(1).TrimEnd('>') + (match.Value.EndsWith(">") ? "&gt;" : ""));
         }
 
         private static string RemoveExtraNewlines(string md)
@@ -554,7 +554,7 @@ namespace Keza.Core {
             {
                 string title = match.Groups[2].Value;
                 string vidId = match.Groups[6].Value;
-                return "[![" + title + "](https://img.youtube.com/vi/" + vidId + "/maxresdefault.jpg)](https://youtu.be/" + vidId + ")";
+                return match.Groups[1].Value + "[![" + title + "](https://img.youtube.com/vi/" + vidId + "/maxresdefault.jpg)](https://youtu.be/" + vidId + ")";
             });
         }
 
