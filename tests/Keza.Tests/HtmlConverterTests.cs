@@ -29,5 +29,14 @@ namespace Keza.Tests
 
 			Assert.Equal("-old- and -gone- and -x-", markdown);
 		}
+
+		[Theory]
+		[InlineData("<p>See <a href=\"https://www.youtube.com/watch?v=abc\">clip</a> now</p>", false, "See [![clip](https://img.youtube.com/vi/abc/maxresdefault.jpg)](https://youtu.be/abc) now")]
+		[InlineData("<p><img class=\"width-5\" src=\"https://example.com/a.png\"></p>", false, "![](https://example.com/a.png#$width=5p$)")]
+		[InlineData("<p><span style=\"color:;font-weight:bold\">x</span></p>", true, ":{x:(style=\"font-weight:bold\"):}:")]
+		public void PastedLinksImagesAndStylesConvert(string html, bool notes, string expected)
+		{
+			Assert.Equal(expected, HtmlConverter.ConvertToMarkdown(html, false, notes));
+		}
 	}
 }

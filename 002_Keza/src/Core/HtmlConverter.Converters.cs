@@ -193,6 +193,10 @@ namespace Keza.Core {
                     continue;
                 }
                 var styleEntryParts = styleEntry.Split(new [] {':'}, StringSplitOptions.RemoveEmptyEntries);
+                if (styleEntryParts.Length < 2)
+                {
+                    continue;
+                }
                 var entryKey = styleEntryParts[0].Trim();
                 // Splits on every colon, so a value containing ":" keeps only its first part.
                 var entryValue = styleEntryParts[1].Trim();
@@ -366,9 +370,9 @@ namespace Keza.Core {
                 return "![](" + url + ")";
             }
 
-            // Reads the two characters after "width-"; a shorter class throws. Rounds to the
+            // Reads up to two characters after "width-". Rounds to the
             // nearest 5, e.g. "width-47" gives 45 and "width-48" gives 50.
-            if (Int32.TryParse(markdownClass.Substring(6, 2), out int newWidth)) {
+            if (Int32.TryParse(markdownClass.Substring(6, Math.Min(2, markdownClass.Length - 6)), out int newWidth)) {
                 newWidth = (int)(newWidth / 5f + 0.5);
                 newWidth *= 5; // Multiples of 5 only
                 return $"![]({url}#$width={newWidth}p$)";
