@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.IO;
+using Keza.Core;
 using Keza.Model;
 using Xunit;
 
@@ -121,6 +123,12 @@ namespace Keza.Tests
 		public void ConvertMarkdownToTextStripsTheDialect()
 		{
 			Assert.Equal("Title\none\nsee link and more", KezaUtilities.ConvertMarkdownToText("## Title\n* one\nsee [link](http://x.example/) and more"));
+		}
+
+		[Fact]
+		public void TextOperationsAfterADeleteWithNoInsertTextMove()
+		{
+			Assert.Equal("a b!", TextOp.ExecuteTextOperations("a xx b", new List<TextOp> { new TextOp(2, 3, null), new TextOp(6, 0, "!") }));
 		}
 	}
 }

@@ -28,7 +28,7 @@ namespace Keza.Core
         {
             if(index > textOp.index)
             {
-                index += textOp.insertText.Length - textOp.deleteLength;
+                index += (textOp.insertText?.Length ?? 0) - textOp.deleteLength;
             }
         }
 
