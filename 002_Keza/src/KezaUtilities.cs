@@ -83,14 +83,15 @@ namespace Keza
         public static void ExecuteAfterDelay(int delayMillis, Action action)
         {
             Timer delayTimer = new Timer(delayMillis <= 0 ? 1 : delayMillis);
-            delayTimer.Start();
+            delayTimer.AutoReset = false;
             delayTimer.Elapsed += (sender, e) =>
             {
                 action();
-                // Stopping after the action means the action must return for the timer to stop; a
-                // slow action can overlap the next tick.
+                // The timer fires only once, so a slow action is not run again.
                 delayTimer.Stop();
+                delayTimer.Dispose();
             };
+            delayTimer.Start();
         }
 
         public static string ProcessTabsIntoSpaces(this string text) => text.Replace("\t", KezaViewConstants.SpacesForTabs);
