@@ -55,12 +55,12 @@ namespace Keza
         {
             // Encoding happens before the try, so an encoder failure propagates instead of
             // returning false.
-            SKData data = SKImage.FromBitmap(bitmap).Encode(format, quality);
+            using SKImage image = SKImage.FromBitmap(bitmap);
+            using SKData data = image.Encode(format, quality);
             try
             {
-                // Throws when the path has no directory part; that lands in the catch and returns
-                // false.
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                // A bare file name resolves to the current directory.
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
 
                 using (FileStream stream = File.Create(path))
                 {
