@@ -286,9 +286,11 @@ namespace Keza
                 string extension;
                 if (IsImageData(remoteAddress, out extension))
                 {
-                    // Base64 payload begins after the first comma of the data URI.
+                    // The payload begins after the first comma of the data URI; it is base64 only
+                    // when the header says so, otherwise it is percent-encoded text.
                     var fileBytesStartIndex = remoteAddress.IndexOf(',');
-                    var fileBytes = Convert.FromBase64String(remoteAddress.Substring(fileBytesStartIndex + 1));
+                    var payload = remoteAddress.Substring(fileBytesStartIndex + 1);
+                    var fileBytes = remoteAddress.Substring(0, fileBytesStartIndex).EndsWith(";base64", StringComparison.OrdinalIgnoreCase) ? Convert.FromBase64String(payload) : System.Text.Encoding.UTF8.GetBytes(Uri.UnescapeDataString(payload));
                     File.WriteAllBytes(path, fileBytes);
                 }
                 else
