@@ -236,9 +236,8 @@ namespace Keza
         public static void WriteImageAsPng(string inPath, string outPath)
         {
             var data = SKImage.FromEncodedData(inPath).Encode();
-            // OpenOrCreate does not truncate, so writing a shorter image over a longer file leaves
-            // old bytes at the end.
-            using (var fileStream = new FileStream(outPath, FileMode.OpenOrCreate))
+            // Create truncates, so no old bytes are left after a shorter image.
+            using (var fileStream = new FileStream(outPath, FileMode.Create))
             {
                 var writer = new BinaryWriter(fileStream);
                 writer.Write(data.AsSpan().ToArray());

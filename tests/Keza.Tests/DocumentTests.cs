@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using Keza.Core;
 using Keza.Model;
+using SkiaSharp;
 using Xunit;
 
 namespace Keza.Tests
@@ -129,6 +130,21 @@ namespace Keza.Tests
 		public void TextOperationsAfterADeleteWithNoInsertTextMove()
 		{
 			Assert.Equal("a b!", TextOp.ExecuteTextOperations("a xx b", new List<TextOp> { new TextOp(2, 3, null), new TextOp(6, 0, "!") }));
+		}
+
+		[Fact]
+		public void WriteImageAsPngReplacesALongerFile()
+		{
+			string folder = Directory.CreateTempSubdirectory("keza").FullName;
+			string source = Path.Combine(folder, "in.png"), fresh = Path.Combine(folder, "fresh.png"), old = Path.Combine(folder, "old.png");
+			using (var bitmap = new SKBitmap(4, 4))
+			{
+				Assert.True(KezaUtilities.SaveBitmap(bitmap, source, SKEncodedImageFormat.Png, 100));
+			}
+			File.WriteAllBytes(old, new byte[100000]);
+			KezaUtilities.WriteImageAsPng(source, fresh);
+			KezaUtilities.WriteImageAsPng(source, old);
+			Assert.Equal(File.ReadAllBytes(fresh), File.ReadAllBytes(old));
 		}
 	}
 }
