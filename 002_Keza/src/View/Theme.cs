@@ -289,7 +289,7 @@ namespace Keza.View
 			int r = int.Parse(rr, NumberStyles.HexNumber);
 			int g = int.Parse(gg, NumberStyles.HexNumber);
 			int b = int.Parse(bb, NumberStyles.HexNumber);
-			return string.Format("rgba({0},{1},{2},{3})", r, g, b, alpha);
+			return string.Format(CultureInfo.InvariantCulture, "rgba({0},{1},{2},{3})", r, g, b, alpha);
 		}
 
 		/// <summary>
@@ -378,7 +378,7 @@ namespace Keza.View
 			var css = $@"
 {selector} {{
   padding: 5%;
-  line-height: {1.4};
+  line-height: 1.4;
 }}
 {selector} img {{
   max-width: 90%;
