@@ -312,22 +312,22 @@ namespace Keza.View
 			HashSet<string> fontsToInclude = new HashSet<string>();
 			string defaultFont = null;
 
-			string fixedWidthFont = Type.TypefaceManager.Instance.FixedWidthFontFamily.Replace(" ", "+");
-			fontsToInclude.Add($"{fixedWidthFont}:{KezaViewConstants.NormalLineWeight}");
+			string fixedWidthFont = Type.TypefaceManager.Instance.FixedWidthFontFamily;
+			fontsToInclude.Add($"{fixedWidthFont.Replace(' ', '+')}:{KezaViewConstants.NormalLineWeight}");
 			// An explicit default family wins. Otherwise the typeface manager's variable-width
-			// family is used, with spaces turned into '+' as the font URL expects.
+			// family is used. Spaces are turned into '+' only in the font URL.
 			if (DefaultFontFamilies.Length > 0 && DefaultFontFamilies[0] != null)
 			{
 				defaultFont = DefaultFontFamilies[0];
 			}
 			else
 			{
-				defaultFont = Type.TypefaceManager.Instance.DefaultVariableWidthFontFamily.Replace(" ", "+");
+				defaultFont = Type.TypefaceManager.Instance.DefaultVariableWidthFontFamily;
 			}
 
 			// Each entry asks for the normal weight plus bold, italic and bold italic, giving
 			// "Family:weight,b,i,bi".
-			fontsToInclude.Add($"{defaultFont}:{KezaViewConstants.NormalLineWeight},b,i,bi");
+			fontsToInclude.Add($"{defaultFont.Replace(' ', '+')}:{KezaViewConstants.NormalLineWeight},b,i,bi");
 			foreach (ParagraphType paragraphType in FontFamiliesDict.Keys)
 			{
 				string fontFamily = GetPrimaryFontFamily(paragraphType).Replace(' ', '+');
