@@ -1,7 +1,9 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using Keza.Core;
 using Keza.Model;
+using Keza.View;
 using SkiaSharp;
 using Xunit;
 
@@ -118,6 +120,31 @@ namespace Keza.Tests
 			Assert.Contains("<td>2</td>", html);
 			Assert.Contains("<a href=\"http://x.example/\">link</a>", html);
 			Assert.Contains("<img src=\"p.png\" alt=\"pic\" />", html);
+		}
+
+		[Fact]
+		public void ThemeCssIsValidUnderACommaCultureAndKeepsPerKindSettings()
+		{
+			var theme = new Theme();
+			theme.SetItalic(ParagraphType.Heading2, true);
+			CultureInfo culture = CultureInfo.CurrentCulture;
+			var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+			comma.NumberFormat.NumberDecimalSeparator = ",";
+			CultureInfo.CurrentCulture = comma;
+			string css;
+			try
+			{
+				css = theme.GetCSS("body", out _);
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+			}
+
+			Assert.Contains("line-height: 1.4;", css);
+			Assert.Contains(",0.4);", css);
+			Assert.Contains("body h2 {\n  font-family: 'Roboto';\n  font-weight: 800;\n  font-style: italic;", css.Replace("\r\n", "\n"));
+			Assert.Contains("font-family: Roboto Mono;", css);
 		}
 
 		[Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using Newtonsoft.Json;
 
 namespace Keza.View
@@ -543,9 +544,9 @@ namespace Keza.View
 				css += "\r\n" + selector + " {\r\n  font-family: '" + defaultFont + "';\r\n}\r\n";
 			}
 
-			foreach (ParagraphType t in FontFamiliesDict.Keys)
+			foreach (ParagraphType t in FontFamiliesDict.Keys.Union(FontWeightDict.Keys).Union(FontItalicDict.Keys).Union(JustificationDict.Keys))
 			{
-				string fontFamily = GetPrimaryFontFamily(t);
+				string fontFamily = GetPrimaryFontFamily(t) ?? defaultFont;
 				string headingTag = KezaUtilities.GetHtmlTagFromParagraphType(t);
 				// An empty tag means the paragraph kind has no HTML element, so no rule is written
 				// for it.
