@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -172,6 +173,40 @@ namespace Keza.Tests
 			KezaUtilities.WriteImageAsPng(source, fresh);
 			KezaUtilities.WriteImageAsPng(source, old);
 			Assert.Equal(File.ReadAllBytes(fresh), File.ReadAllBytes(old));
+		}
+	}
+
+	[CollectionDefinition(nameof(JoinedLinesTests), DisableParallelization = true)]
+	[Collection(nameof(JoinedLinesTests))]
+	public class JoinedLinesTests
+	{
+		/// <summary>
+		/// Runs with adjacent lines joined into one paragraph; the preference is shared, so these
+		/// tests run alone.
+		/// </summary>
+		private static void WithJoinedLines(Action test)
+		{
+			KezaPreferences.JoinAdjacentLinesIntoParagraph = true;
+			try
+			{
+				test();
+			}
+			finally
+			{
+				KezaPreferences.JoinAdjacentLinesIntoParagraph = false;
+			}
+		}
+
+		[Fact]
+		public void ParagraphTextAroundALaterLineIsJoinedWithSingleSpaces()
+		{
+			WithJoinedLines(() =>
+			{
+				var document = new Document(DocumentType.Markdown);
+				document.Load("alpha beta\ngamma delta\neps\nzeta");
+				document.GetParagraphFromLogicalLine(2, out string line, out string previous, out string next, false);
+				Assert.Equal(("alpha beta gamma delta ", "eps", " zeta"), (previous, line, next));
+			});
 		}
 	}
 }

@@ -1740,7 +1740,7 @@ $"  </style>\r\n" +
 							lastParagraphBeforeLineIsIndentedCode = false;
 						}
 						startLineNum = i;
-						paragraphBeforeLines.AddFirst(prevLineText + " ");
+						paragraphBeforeLines.AddFirst(prevLineText);
 					}
 
 					if (lastParagraphBeforeLineIsIndentedCode)
