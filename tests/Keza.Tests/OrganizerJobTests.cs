@@ -81,6 +81,12 @@ namespace Keza.Tests
 			o.InsertTextReplacingSelection("\n");
 			o.InsertTextReplacingSelection("two");
 			Assert.Equal("* one\n* two\nbeta gamma ", o.Document.GetText());
+
+			// A deletion across lines ending before the cursor keeps the cursor on its character.
+			o.MoveCursor(P(2, 7), false, false);
+			o.Document.DeleteText(P(1, 3), P(2, 2), o.CursorState);
+			Assert.Equal("* tta gamma ", Line(o, 1));
+			Assert.Equal(P(1, 8), o.CursorState.Left);
 		}
 
 		[Fact]

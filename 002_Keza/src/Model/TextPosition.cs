@@ -129,15 +129,9 @@ namespace Keza.Model
             int newOffset;
             if (LogicalLineNumber == deletedTo.LogicalLineNumber)
             {
-                int reduceAmount;
-
-                // On the end line, the characters left after deletedTo join pos's line. They are
-                // shifted by deletedTo.Offset only. The pos.Offset prefix is not added, so the
-                // result is the offset within the remainder.
-                if (pos.LogicalLineNumber != deletedTo.LogicalLineNumber)
-                    reduceAmount = deletedTo.Offset;
-                else
-                    reduceAmount = deletedTo.Offset - pos.Offset;
+                // On the end line, the characters left after deletedTo join pos's line after its
+                // pos.Offset prefix, so they shift left by deletedTo.Offset - pos.Offset.
+                int reduceAmount = deletedTo.Offset - pos.Offset;
 
                 newOffset = Offset - reduceAmount;
             }
