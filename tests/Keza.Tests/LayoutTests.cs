@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using Keza.Model;
@@ -74,6 +75,26 @@ namespace Keza.Tests
 				// The heading paddings add half a row above and below.
 				Assert.Equal(2 * normal / normalSize, heading / headingSize, 2);
 			});
+		}
+
+		[Theory]
+		[InlineData("1.5em", 1.5f)]
+		[InlineData("12.5%", 0.125f)]
+		public void FractionalFontSizeIsReadTheSameInEveryCulture(string size, float em)
+		{
+			CultureInfo culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				WithSheet("a :{big:(style=\"font-size:" + size + "\"):}: b", 600, sheet =>
+				{
+					Assert.Equal(em, sheet.GetTextEmSizeAtPosition(new TextPosition(0, 5)));
+				});
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+			}
 		}
 
 		[Fact]

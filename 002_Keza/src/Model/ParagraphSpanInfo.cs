@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Keza.View;
 using SkiaSharp;
 
@@ -162,9 +163,10 @@ namespace Keza.Model
                             float em;
                             // An "em" size multiplies the current TextSize, so nested spans
                             // compound: 2em inside 1.5em gives 3 times the base size. Unparsable
-                            // values are ignored. TryParse here uses the current culture.
+                            // values are ignored. The number is read with a '.' decimal point,
+                            // whatever the current culture.
                             if (styleInfo.fontSize.EndsWith("em") && Single.TryParse(styleInfo.fontSize.Substring(0, styleInfo.fontSize.Length - 2),
-                                out em))
+                                NumberStyles.Float, CultureInfo.InvariantCulture, out em))
                             {
                                 sequence.TextSize *= em;
                                 sequence.EmSize = em;
@@ -173,7 +175,7 @@ namespace Keza.Model
                             // A percentage is turned into a factor, so "150%" multiplies by 1.5.
                             // EmSize records only this span's factor, not the running product.
                             if (styleInfo.fontSize.EndsWith("%") && Single.TryParse(styleInfo.fontSize.Substring(0, styleInfo.fontSize.Length - 1),
-                                out percentage))
+                                NumberStyles.Float, CultureInfo.InvariantCulture, out percentage))
                             {
                                 sequence.TextSize *= percentage / 100.0f;
                                 sequence.EmSize = percentage / 100.0f;
