@@ -33,6 +33,7 @@ namespace Keza
         private static readonly ILogger logger = LogManager.GetLogger("Keza.SpellChecker");
 
         private static List<Action> spellcheckActions = new List<Action>();
+        private static readonly object spellcheckActionsLock = new object();
         private static bool isActionsLoopRunning = false;
 
         protected SpellChecker()
@@ -52,37 +53,57 @@ namespace Keza
         public abstract void IgnoreWord(string word);
 
         /// <summary>
-        /// Actions are kept in a plain list modified from the caller's thread while the loop
-        /// enumerates it on a pool thread.
+        /// Actions are kept in a list changed from the caller's thread under a lock, while the
+        /// loop runs a copy of it on a pool thread.
         /// </summary>
         public static void AddSpellcheckAction(Action action)
         {
-            spellcheckActions.Add(action);
+            lock (spellcheckActionsLock)
+            {
+                spellcheckActions.Add(action);
+            }
             StartActionsLoop();
         }
 
         public static void RemoveSpellcheckAction(Action action)
         {
-            spellcheckActions.Remove(action);
+            lock (spellcheckActionsLock)
+            {
+                spellcheckActions.Remove(action);
+            }
         }
 
         private static void StartActionsLoop()
         {
-            if (isActionsLoopRunning)
+            lock (spellcheckActionsLock)
             {
-                return;
-            }
+                if (isActionsLoopRunning)
+                {
+                    return;
+                }
 
-            isActionsLoopRunning = true;
+                isActionsLoopRunning = true;
+            }
             // Repeats all registered actions about every 100 ms until the list is empty, then
-            // stops; a later Add restarts it.
+            // stops; a later Add restarts it. The loop finds the list empty and clears its running
+            // flag under the lock an Add takes, so an action added meanwhile is never left unrun.
             Task.Run(() =>
             {
-                while (spellcheckActions.Count > 0)
+                while (true)
                 {
+                    Action[] actions;
+                    lock (spellcheckActionsLock)
+                    {
+                        if (spellcheckActions.Count == 0)
+                        {
+                            isActionsLoopRunning = false;
+                            return;
+                        }
+                        actions = spellcheckActions.ToArray();
+                    }
                     try
                     {
-                        foreach (Action action in spellcheckActions)
+                        foreach (Action action in actions)
                         {
                             action.Invoke();
                         }
@@ -97,8 +118,6 @@ namespace Keza
                         logger.Error(LogMessage.Create($"Unexpected exception during spellcheck: {e}"));
                     }
                 }
-
-                isActionsLoopRunning = false;
             });
         }
 
