@@ -72,10 +72,10 @@ namespace Keza.Model
             MatchCollection matches = PropertiesRx.Matches(propertiesString);
             foreach (Match m in matches)
             {
-                string propertyName = m.Groups[1].Value;
+                string propertyName = m.Groups[1].Value.Trim();
                 string value = m.Groups[2].Value;
                 // Values cannot hold ';' or '"', and names cannot hold ':'; the regex splits at
-                // the first colon.
+                // the first colon. Spaces around a name, as after "; ", are dropped.
                 ret[propertyName] = value;
             }
             return ret;
