@@ -32,17 +32,17 @@ namespace Keza.Model
 				try {
 					while (true) {
 						lock (cacheLock) {
-							var toRemove = new List<KezaImage> ();
+							var toRemove = new List<string> ();
 							foreach (var kv in imageCache) {
 								if (!kv.Value.IsInUse) {
 									kv.Value.Dispose ();
-									toRemove.Add (kv.Value);
+									toRemove.Add (kv.Key);
 								}
 							}
 							// Removal happens in a second pass because the dictionary cannot be
 							// modified while it is being enumerated.
-							foreach (var kv in toRemove) {
-								imageCache.Remove (kv.ImageAddress);
+							foreach (var key in toRemove) {
+								imageCache.Remove (key);
 							}
 						}
 
@@ -109,8 +109,8 @@ namespace Keza.Model
 					}
 				}
 			}
-			// The cache key passed to the manager keeps the fragment, while ImageAddress does not,
-			// so removal by ImageAddress only matches addresses without a fragment.
+			// The cache key passed to the manager keeps the prefix and fragment, while
+			// ImageAddress does not.
 			ImageAddress = imageAddress;
 		}
 
