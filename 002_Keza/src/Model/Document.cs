@@ -2711,6 +2711,10 @@ $"  </style>\r\n" +
 								// todo and done means they may have just hit the toggle - default back to not done if they toggle twice
 								returnType = ParagraphType.BulletTodo;
 							}
+							else
+							{
+								returnType = ParagraphType.Unknown;
+							}
 						}
 					}
 					else
