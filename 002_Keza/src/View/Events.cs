@@ -9,15 +9,15 @@ namespace Keza.View
 	/// </summary>
 	public class CursorStateChangedEventArgs : EventArgs
 	{
-		private readonly CursorState newCursorState;
-		private readonly CursorState oldCursorState;
-		private readonly bool wasTextModifiedDuringCursorStateChange;
+		public readonly CursorState NewCursorState;
+		public readonly CursorState OldCursorState;
+		public readonly bool WasTextModifiedDuringCursorStateChange;
 
 		public CursorStateChangedEventArgs(CursorState newCursorState, CursorState oldCursorState, bool wasTextModifiedDuringCursorStateChange)
 		{
-			this.newCursorState = newCursorState;
-			this.oldCursorState = oldCursorState;
-			this.wasTextModifiedDuringCursorStateChange = wasTextModifiedDuringCursorStateChange;
+			NewCursorState = newCursorState;
+			OldCursorState = oldCursorState;
+			WasTextModifiedDuringCursorStateChange = wasTextModifiedDuringCursorStateChange;
 		}
 	}
 
