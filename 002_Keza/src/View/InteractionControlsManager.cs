@@ -9,8 +9,7 @@ namespace Keza.View
 {
 	/// <summary>
 	/// Keeps the draggable handles for image resizing and selection ends, and answers which one is
-	/// under a pointer. Access to the list is guarded by controlsLock, except in
-	/// CreateSelectionHandle.
+	/// under a pointer. Access to the list is guarded by controlsLock.
 	/// </summary>
 	public class InteractionControlsManager
 	{
@@ -65,8 +64,10 @@ namespace Keza.View
 			rectVisual = new SKRect(x - halfInteractSize, y - halfInteractSize, x + halfInteractSize, y + halfInteractSize);
 			rectInteract = new SKRect(x - halfTouchSize, y - halfTouchSize, x + halfTouchSize, y + halfTouchSize);
 
-			// Added without taking controlsLock, unlike every other change to the list.
-			interactionControls.Add(new SelectionHandle(this, null, rectVisual, rectInteract, SKRect.Empty, selectionEnd, style));
+			lock (controlsLock)
+			{
+				interactionControls.Add(new SelectionHandle(this, null, rectVisual, rectInteract, SKRect.Empty, selectionEnd, style));
+			}
 		}
 
 		public void CreateInteractionControls(TextSequence textSequence, SKRect sequenceOuterBounds, CursorState cursorState)
