@@ -521,7 +521,13 @@ namespace Keza.View
 							int colToRemove = colNum;
 							// Copy the index so the closure removes the column seen in this loop
 							// pass.
-							KezaWrapperView.KezaInvokeOnMainThreadAndWait(() => RemoveKezaSheet(colToRemove));
+							// Not waited on while the lock is held, as the main thread takes it to
+							// change the columns; the column is checked again there.
+							KezaWrapperView.KezaBeginInvokeOnMainThread(() =>
+							{
+								if (kezaSheets[colToRemove] != null && kezaSheets[colToRemove].IsFadedOut)
+									RemoveKezaSheet(colToRemove);
+							});
 						}
 					}
 				}
