@@ -16,11 +16,11 @@ namespace Keza.Tests
 	/// </summary>
 	public class OrganizerJobTests
 	{
-		private static HostView Start(string markdown, KezaOrganizerType type = KezaOrganizerType.Simple, int height = 600)
+		private static HostView Start(string markdown, KezaOrganizerType type = KezaOrganizerType.Simple, int height = 600, int width = 800)
 		{
 			string path = Path.Combine(Directory.CreateTempSubdirectory("keza").FullName, "doc.md");
 			File.WriteAllText(path, markdown);
-			HostView host = new HostView(type, 800, height);
+			HostView host = new HostView(type, width, height);
 			host.Init();
 			Assert.True(host.KezaOrganizer.LoadFile(path));
 			Settle(host, 100);
@@ -297,6 +297,22 @@ namespace Keza.Tests
 			}
 			string image = Directory.GetFiles(Path.Combine(o.Document.PathToParentFolder, "pics")).Single();
 			Assert.EndsWith($"![](pics/{Path.GetFileName(image)})", Line(o, 1));
+		}
+
+		[Fact]
+		public void TextPositionAtPointInEachColumn()
+		{
+			HostView host = Start(string.Join("\n", Enumerable.Range(0, 60).Select(i => $"line {i} alpha beta")), KezaOrganizerType.MultiColumn, 200, 1400);
+			IKezaOrganizer o = host.KezaOrganizer;
+			Assert.Equal(2, ((MultiColumnKezaOrganizer)o).numLiveColumns);
+
+			// The position at a window point is where a click there puts the cursor, in either column.
+			foreach (SKPoint point in new[] { new SKPoint(200, 50), new SKPoint(800, 50) })
+			{
+				o.OnPointerDown(point.X, point.Y, 1, 0, false, false, false, false, false, out _);
+				o.OnPointerUp(point.X, point.Y);
+				Assert.Equal(o.CursorState.Left, o.GetTextPositionAtPoint(point));
+			}
 		}
 
 		[Theory]

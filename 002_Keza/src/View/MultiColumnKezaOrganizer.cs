@@ -437,7 +437,7 @@ namespace Keza.View
 		public override TextPosition GetTextPositionAtPoint(SKPoint point)
 		{
 			activeColumn = GetColumnAt(point.X);
-			return base.GetTextPositionAtPoint(point);
+			return base.GetTextPositionAtPoint(new SKPoint(AdjustX(point.X, activeColumn), AdjustY(point.Y, activeColumn)));
 		}
 
 		private float AdjustX(float x, int columnNum)
