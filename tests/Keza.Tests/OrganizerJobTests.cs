@@ -315,6 +315,13 @@ namespace Keza.Tests
 			}
 		}
 
+		[Fact]
+		public void SingleLineKeepsALongLineOnOneRow()
+		{
+			IKezaOrganizer o = Start(string.Join(" ", Enumerable.Repeat("word", 300)), KezaOrganizerType.SingleLine).KezaOrganizer;
+			Assert.Equal(o.GetCursorRectFromTextPosition(P(0, 0)).MidY, o.GetCursorRectFromTextPosition(P(0, 1499)).MidY);
+		}
+
 		[Theory]
 		[InlineData(KezaOrganizerType.Simple, 40)]
 		[InlineData(KezaOrganizerType.Borderless, 5)]

@@ -28,6 +28,6 @@ namespace Keza.View
 		}
 
 		// single line organizer default
-		public override bool DisableWordWrap { get; set; }
+		public override bool DisableWordWrap { get; set; } = true;
 	}
 }
