@@ -98,6 +98,27 @@ namespace Keza.Tests
 		}
 
 		[Fact]
+		public void LinesEditedWhileHeightsArePausedAreMeasuredAfterwards()
+		{
+			WithSheet("one\ntwo\nthree", 600, sheet =>
+			{
+				// A document-wide change while paused leaves the heights unmeasured until the pause ends.
+				sheet.PauseCalculationOfHeightWhileMultipleSettingsAreModified = true;
+				sheet.UpdateForDocumentWideChange();
+				sheet.Document.InsertText(new TextPosition(0, 3), "\nmore", sheet.CursorState);
+				sheet.Document.DeleteText(new TextPosition(2, 3), new TextPosition(3, 0), sheet.CursorState);
+				sheet.PauseCalculationOfHeightWhileMultipleSettingsAreModified = false;
+				while (sheet.IsBackgroundHeightCaching)
+				{
+					Thread.Sleep(10);
+				}
+				Assert.Equal("one\nmore\ntwothree", sheet.Document.GetText());
+				float[] ys = Enumerable.Range(0, 3).Select(i => sheet.GetPointFromTextPosition(new TextPosition(i, 1), out _, out _, out _, out _, out _).Y).ToArray();
+				Assert.True(ys[0] < ys[1] && ys[1] < ys[2], string.Join(",", ys));
+			});
+		}
+
+		[Fact]
 		public void TableColumnsTakeTheWidthOfTheirWidestCell()
 		{
 			WithSheet("|a|a much wider cell than the others|\n|bb|c|", 600, sheet =>

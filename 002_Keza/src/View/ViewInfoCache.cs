@@ -380,6 +380,13 @@ namespace Keza.View
 
             lock (lineYInfoCacheLock)
             {
+                // Nothing is measured yet (after Reset or before the first height pass), so no Ys
+                // move; that pass measures every line.
+                if (lineYInfoCache.Count == 0)
+                {
+                    return;
+                }
+
                 float startY;
 
                 if (e.lineModified < lineYInfoCache.Count)
@@ -412,6 +419,11 @@ namespace Keza.View
 
             lock (lineYInfoCacheLock)
             {
+                if (lineYInfoCache.Count == 0)
+                {
+                    return;
+                }
+
                 float accumLost = 0;
                 for (int i = 0; i < e.count; i++)
                 {
