@@ -35,14 +35,18 @@ namespace Keza.View
         /// </summary>
         public void Release(KezaSheet kezaSheet, ViewInfoCache viewInfoCache)
         {
-            var key = GetKey(viewInfoCache);
-            if (!viCaches.ContainsKey(key)) throw new Exception("No cache exists");
-
-            viCaches[key].Release(kezaSheet);
-            if(!viCaches[key].IsInUse)
+            // Under Init's lock, so a cache can't be disposed just after Init handed it to a sheet.
+            lock (initLock)
             {
-                viCaches[key].Dispose();
-                viCaches.TryRemove(key, out _);
+                var key = GetKey(viewInfoCache);
+                if (!viCaches.ContainsKey(key)) throw new Exception("No cache exists");
+
+                viCaches[key].Release(kezaSheet);
+                if(!viCaches[key].IsInUse)
+                {
+                    viCaches[key].Dispose();
+                    viCaches.TryRemove(key, out _);
+                }
             }
         }
 
