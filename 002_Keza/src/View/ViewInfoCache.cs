@@ -34,7 +34,7 @@ namespace Keza.View
 
         private DateTime HeightChangedDueToResizeDateTime = DateTime.MinValue;
 
-        internal KezaSheet FirstKezaSheet { get { return kezaSheets.Count > 0 ? kezaSheets[0] : null; } }
+        internal KezaSheet FirstKezaSheet { get { lock (kezaSheetsLock) { return kezaSheets.Count > 0 ? kezaSheets[0] : null; } } }
 
         private SimpleCache<int, List<AutoDisposingList<TextLine>>> textLineGroupsCache =
             new SimpleCache<int, List<AutoDisposingList<TextLine>>>(1000, 5);
@@ -261,10 +261,12 @@ namespace Keza.View
                         }
 
                         // FirstKezaSheet is null once no sheet uses this cache, so the pass stops.
-                        // The totals below are then not applied.
-                        if (!IsInUse) break;
+                        // The totals below are then not applied. It is read once, as a sheet may
+                        // be released at any moment.
+                        KezaSheet firstKezaSheet = FirstKezaSheet;
+                        if (firstKezaSheet == null) break;
 
-                        LogicalLineHeightInfo heightInfo = FirstKezaSheet.GetLogicalLineHeightInfo(lineNum);
+                        LogicalLineHeightInfo heightInfo = firstKezaSheet.GetLogicalLineHeightInfo(lineNum);
 
                         // Below the start a line's Y is set before its height is added. Above the
                         // start the height is subtracted first. Either way each line's bottom
@@ -283,11 +285,12 @@ namespace Keza.View
                         }
                     }
 
-                    if (IsInUse)
-                    {
-                        IsBackgroundHeightCaching = false;
+                    IsBackgroundHeightCaching = false;
 
-                        TotalHeight = accumBackgroundCacheBelow + accumBackgroundCacheAbove - FirstKezaSheet.NormalLineSpacing;
+                    KezaSheet lastKezaSheet = FirstKezaSheet;
+                    if (lastKezaSheet != null)
+                    {
+                        TotalHeight = accumBackgroundCacheBelow + accumBackgroundCacheAbove - lastKezaSheet.NormalLineSpacing;
                         HeightChangedDueToResizeDateTime = DateTime.UtcNow;
 
                         if (lineCount > 0)
@@ -297,7 +300,7 @@ namespace Keza.View
                             {
                                 t.Y += offset;
                             }
-                            FirstKezaSheet.SetOffsetNeededAfterHeightSet(offset);
+                            lastKezaSheet.SetOffsetNeededAfterHeightSet(offset);
                         }
                     }
                 }
