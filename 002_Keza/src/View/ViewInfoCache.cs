@@ -574,7 +574,7 @@ namespace Keza.View
             }
             else
             {
-                yOffset = -(yPosition - lineYInfoCache[lineYInfoCache.Count - 1].Y);
+                yOffset = -(yPosition - lineYInfoCache[res].Y);
                 return res;
             }
         }
