@@ -235,7 +235,8 @@ namespace Keza
 
         public static void WriteImageAsPng(string inPath, string outPath)
         {
-            var data = SKImage.FromEncodedData(inPath).Encode();
+            using var image = SKImage.FromEncodedData(inPath);
+            using var data = image.Encode();
             // Create truncates, so no old bytes are left after a shorter image.
             using (var fileStream = new FileStream(outPath, FileMode.Create))
             {
