@@ -297,6 +297,13 @@ namespace Keza.Tests
 			}
 			string image = Directory.GetFiles(Path.Combine(o.Document.PathToParentFolder, "pics")).Single();
 			Assert.EndsWith($"![](pics/{Path.GetFileName(image)})", Line(o, 1));
+
+			// An embedded image is saved under its own type, in a folder made for it.
+			o.SavePastedImagesTo = "embedded";
+			o.Paste("DATA:image/png;base64," + Convert.ToBase64String(File.ReadAllBytes(image)), false);
+			string embedded = Directory.GetFiles(Path.Combine(o.Document.PathToParentFolder, "embedded")).Single();
+			Assert.Matches(@"^[0-9a-f-]{36}\.png$", Path.GetFileName(embedded));
+			Assert.EndsWith($"![]({embedded})", Line(o, 1));
 		}
 
 		[Fact]

@@ -4702,7 +4702,7 @@ namespace Keza.View
                     if (KezaUtilities.IsEmbeddedImage(text, out string extension, out byte[] data))
                     {
                         wasEmbeddedImage = true;
-                        text = this.DoImageRetrievalAndInsertion(data, insertPosition, imageExt);
+                        text = this.DoImageRetrievalAndInsertion(data, insertPosition, extension);
                     }
                 }
             }
@@ -4801,9 +4801,11 @@ namespace Keza.View
         private string DoImageRetrievalAndInsertion(byte[] data, TextPosition insertPosition, string ext)
         {
             Guid guid = Guid.NewGuid();
-            string extension = $"{guid}.{ext}";
+            // ext holds its own dot.
+            string extension = $"{guid}{ext}";
             // This returns an absolute path, unlike the other image paths, which are relative.
             string fullname = Path.Combine(this.Document.PathToParentFolder, this.KezaOrganizer.SavePastedImagesTo, extension);
+            Directory.CreateDirectory(Path.GetDirectoryName(fullname));
             File.WriteAllBytes(fullname, data);
             return $"![]({fullname})";
         }
