@@ -236,6 +236,8 @@ namespace Keza.Tests
 			Assert.Equal(3, o.SearchResultCount);
 			o.SearchWithRegEx("c[a-z]+t", false, true);
 			Assert.Equal(3, o.SearchResultCount);
+			o.SearchWithRegEx("a*", false, true);
+			Assert.Equal(4, o.SearchResultCount);
 			o.Search("cat", false, false, true);
 			Assert.Equal(4, o.SearchResultCount);
 

@@ -1918,6 +1918,11 @@ namespace Keza.View
                         // not part of the hit.
                         int indexToUse = SearchWholeWordsOnly ? match.Groups[2].Index : match.Index;
                         int lengthToUse = SearchWholeWordsOnly ? match.Groups[2].Length : match.Length;
+                        if (lengthToUse == 0)
+                        {
+                            // An empty match covers no text to select or highlight.
+                            continue;
+                        }
 
                         // In plain-text mode positions in the joined visible text map back to
                         // offsets in the line through plainTextIndex.
