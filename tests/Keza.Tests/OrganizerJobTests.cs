@@ -228,8 +228,13 @@ namespace Keza.Tests
 		[Fact]
 		public void SearchAndReplace()
 		{
-			IKezaOrganizer o = Start("Cat cat concat\nthe cat. CAT").KezaOrganizer;
+			HostView host = Start("Cat cat concat\nthe cat. CAT");
+			IKezaOrganizer o = host.KezaOrganizer;
 
+			// A hit on the last line is highlighted.
+			o.Search("CAT", false, true, false);
+			Settle(host, 100);
+			Assert.Contains(host.Canvases.SelectMany(c => c.Bitmap.Pixels), p => p.Red > 200 && p.Green > 200 && p.Blue < 200);
 			o.Search("cat", false, false, false);
 			Assert.Equal(5, o.SearchResultCount);
 			o.Search("cat", false, true, false);

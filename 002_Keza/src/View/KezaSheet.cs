@@ -609,8 +609,10 @@ namespace Keza.View
                 this.DrawSheetEdges(canvas, dirtyRect);
             }
 
-            // Draw search results.
-            for (int i = topLogicalLineNumber; i < bottomLogicalLineNumber; ++i)
+            // Draw search results. The bottom line is included, as layout steps it back to the
+            // last drawn line at the end of the document; otherwise it is the line after the laid
+            // out area, below the rect on screen, so its hits draw nothing.
+            for (int i = topLogicalLineNumber; i <= bottomLogicalLineNumber; ++i)
             {
                 if (this.searchResults.ContainsKey(i))
                 {
