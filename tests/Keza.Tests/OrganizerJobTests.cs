@@ -188,6 +188,15 @@ namespace Keza.Tests
 			Assert.Equal("> ## second line", Line(o, 1));
 			o.ChangeIndent(-1);
 			Assert.Equal("## second line", Line(o, 1));
+
+			// Where the first line's theme already centres it, the lines after are still centred.
+			Theme theme = new Theme();
+			theme.SetJustification(ParagraphType.Normal, Justification.Center);
+			o.SetTheme(theme, false);
+			o.SetSelection(P(0, 0), P(1, 3), false);
+			o.SetSelectionJustification(Justification.Center);
+			Assert.StartsWith("alpha", Line(o, 0));
+			Assert.Equal("<->## second line", Line(o, 1));
 		}
 
 		[Fact]

@@ -4104,17 +4104,17 @@ namespace Keza.View
                 ParagraphType paragraphType = isCode ? ParagraphType.Code : MarkdownParseUtilities.GetParagraphType(text, previousText, out defaultJustification, out paragraphIndent, out paragraphStartTextLength, this.KezaOrganizer.GetJustification);
                 if (paragraphType != ParagraphType.Code && text.Length != 0)
                 {
-                    // Matching the theme or global default drops the explicit mark; this also
-                    // changes newJustification for the lines after.
+                    Justification verifiedNewJustification = newJustification;
+                    // Matching the theme or global default drops the explicit mark for this line
+                    // only.
                     if (this.KezaOrganizer.CurrentTheme.GetJustification(paragraphType) == newJustification || newJustification == KezaPreferences.DefaultJustification)
                     {
                         // We've gone back to the default for this paragraph type (or user gave up and went to theme default). Don't include an explicit justification.
-                        newJustification = Justification.Default;
+                        verifiedNewJustification = Justification.Default;
                     }
-                    Justification verifiedNewJustification = newJustification;
                     // Images default to another justification, so an image line keeps an explicit
                     // default mark.
-                    if (MarkdownParseUtilities.ContainsImage(text) && newJustification == Justification.Default && KezaPreferences.DefaultJustification != KezaPreferences.DefaultImageJustification)
+                    if (MarkdownParseUtilities.ContainsImage(text) && verifiedNewJustification == Justification.Default && KezaPreferences.DefaultJustification != KezaPreferences.DefaultImageJustification)
                     {
                         verifiedNewJustification = KezaPreferences.DefaultJustification;
                     }
