@@ -82,6 +82,12 @@ namespace Keza.Tests
 			o.InsertTextReplacingSelection("two");
 			Assert.Equal("* one\n* two\nbeta gamma ", o.Document.GetText());
 
+			// Shift-tab on a line that holds only its quote mark leaves it.
+			o.MoveCursor(MoveCursorCommand.EndOfDocument, false, false);
+			o.InsertTextReplacingSelection("\n> ");
+			o.TabKeyPressed(true);
+			Assert.Equal("> ", Line(o, 3));
+
 			// A deletion across lines ending before the cursor keeps the cursor on its character.
 			o.MoveCursor(P(2, 7), false, false);
 			o.Document.DeleteText(P(1, 3), P(2, 2), o.CursorState);

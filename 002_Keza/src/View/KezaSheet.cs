@@ -3991,7 +3991,7 @@ namespace Keza.View
                     if (leftward)
                     {
                         // Outdent only removes a tab right after the paragraph prefix.
-                        if (text.Length > 0 && text[textPosition.Offset] == '\t')
+                        if (textPosition.Offset < text.Length && text[textPosition.Offset] == '\t')
                         {
                             this.Document.DeleteText(textPosition, 1, this.CursorState);
                         }
