@@ -4741,8 +4741,9 @@ namespace Keza.View
                                 finalText = "[![" + title + "](" + imageUrl + ")](" + text + ")";
                             }
                             // Replaces only if the URL is still at the pasted spot, so later edits
-                            // are not overwritten.
-                            ReplaceTextIfUnmovedAndAdjustCursor(insertPosition.LogicalLineNumber, insertPosition.Offset, text, finalText);
+                            // are not overwritten. The edit is made on the main thread, between the
+                            // user's own edits.
+                            this.KezaWrapperView.KezaInvokeOnMainThreadAndWait(() => ReplaceTextIfUnmovedAndAdjustCursor(insertPosition.LogicalLineNumber, insertPosition.Offset, text, finalText));
                         }
                     }
                     catch (Exception e)
