@@ -1121,6 +1121,7 @@ namespace Keza.View
                     {
                         rect.Right = aniCursorRect.Right;
                     }
+                    rects[0] = rect;
                 }
             }
             else if (rects.Count > 1)
@@ -1139,6 +1140,8 @@ namespace Keza.View
                     {
                         last.Right = aniCursorRect.Right;
                     }
+                    rects[0] = first;
+                    rects[rects.Count - 1] = last;
                 }
             }
             foreach (SKRect rect in rects)
