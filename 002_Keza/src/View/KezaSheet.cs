@@ -4838,10 +4838,10 @@ namespace Keza.View
                     ImageSavedLocally?.Invoke(absolutePath);
                 });
                 imageName = "";
-                if (imageName.Contains(ext))
+                if (address.EndsWith(ext, StringComparison.OrdinalIgnoreCase))
                 {
                     imageName = address.Substring(address.LastIndexOf('/') + 1);
-                    imageName = imageName.Substring(0, imageName.Length - (ext.Length + 1));
+                    imageName = imageName.Substring(0, imageName.Length - ext.Length);
                 }
             }
             else
