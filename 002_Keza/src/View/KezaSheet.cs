@@ -520,9 +520,8 @@ namespace Keza.View
             {
                 // Symbols are never fixed-width.
                 int count = sequence.Text.Length;
-                // Divides by NormalTextSize times the symbol count, not by one symbol's width, so
-                // for symbols with count > 1 the result is usually 0 or 1.
-                return Math.Min(count, (int)(availableWidthForThisLine / (this.NormalTextSize * count)));
+                // Each symbol is as wide as MeasureText makes it.
+                return Math.Min(count, (int)(availableWidthForThisLine / (this.NormalTextSize * KezaViewConstants.SymbolSize)));
             }
 
             measurePaint.Typeface = TypefaceManager.Instance.GetTypeface(sequence, this.UseFixedWidthFont, out _, out bool fakeIsBold, out bool fakeIsItalic);
