@@ -249,7 +249,7 @@ namespace Keza.Tests
 			// A hit on the last line is highlighted.
 			o.Search("CAT", false, true, false);
 			Settle(host, 100);
-			Assert.Contains(host.Canvases.SelectMany(c => c.Bitmap.Pixels), p => p.Red > 200 && p.Green > 200 && p.Blue < 200);
+			Assert.Contains(host.Canvases.Where(c => c.Bitmap != null).SelectMany(c => c.Bitmap.Pixels), p => p.Red > 200 && p.Green > 200 && p.Blue < 200);
 			o.Search("cat", false, false, false);
 			Assert.Equal(5, o.SearchResultCount);
 			o.Search("cat", false, true, false);
