@@ -1024,6 +1024,7 @@ namespace Keza.Windows
 			if (scrollViewer != null)
 			{
 				scrollViewer.ScrollChanged -= ScrollViewer_ScrollChanged;
+				scrollViewer.MouseLeftButtonDown -= ScrollViewer_MouseLeftButtonDown;
 			}
 			SizeChanged -= KezaWrapperView_SizeChanged;
 			DocumentHeightChanged = null;
