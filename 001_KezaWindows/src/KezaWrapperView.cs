@@ -607,6 +607,10 @@ namespace Keza.Windows
 										WindowsClipboardHelper.SetClipboardTextAndImage(text, bitmap);
 									}
 								}
+								else
+								{
+									WindowsClipboardHelper.SetClipboardText(text);
+								}
 								kezaImage.Release();
 							});
 						}
