@@ -1021,7 +1021,8 @@ namespace Keza.Windows
 
 		/// <summary>
 		/// Handlers are detached so that the scroll viewer, which outlives this view, does not keep
-		/// it alive.
+		/// it alive; the organizer likewise detaches its handlers from the typeface storage and the
+		/// render loop.
 		/// </summary>
 		public void Shutdown()
 		{
@@ -1031,6 +1032,7 @@ namespace Keza.Windows
 				scrollViewer.MouseLeftButtonDown -= ScrollViewer_MouseLeftButtonDown;
 			}
 			SizeChanged -= KezaWrapperView_SizeChanged;
+			(KezaOrganizer as Keza.View.SimpleKezaOrganizer)?.Shutdown();
 			DocumentHeightChanged = null;
 			PointerDowned = null;
 			KeyPressed = null;

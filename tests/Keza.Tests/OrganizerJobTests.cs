@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Keza.Host;
 using Keza.Model;
 using Keza.View;
@@ -349,6 +350,24 @@ namespace Keza.Tests
 		{
 			IKezaOrganizer o = Start(string.Join(" ", Enumerable.Repeat("word", 300)), KezaOrganizerType.SingleLine).KezaOrganizer;
 			Assert.Equal(o.GetCursorRectFromTextPosition(P(0, 0)).MidY, o.GetCursorRectFromTextPosition(P(0, 1499)).MidY);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static WeakReference ShutDownOrganizer()
+		{
+			SimpleKezaOrganizer organizer = (SimpleKezaOrganizer)new HostView(KezaOrganizerType.Simple, 800, 600).KezaOrganizer;
+			organizer.Shutdown();
+			return new WeakReference(organizer);
+		}
+
+		[Fact]
+		public void ShutDownOrganizerIsReleased()
+		{
+			WeakReference organizer = ShutDownOrganizer();
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+			GC.Collect();
+			Assert.False(organizer.IsAlive);
 		}
 
 		[Theory]

@@ -53,6 +53,7 @@ namespace Keza.View
         protected int Width;
         protected int Height;
         private float scale = 1.0f;
+        private EventHandler<TypefaceLoadedEventArgs> newTypefaceLoadedHandler;
 
         public string SavePastedImagesTo { get; set; } = KezaPreferences.DefaultImageFolderName;
 
@@ -68,7 +69,7 @@ namespace Keza.View
             // Sample typefaces only need a redraw of visible lines; any other newly loaded
             // typeface can change theme fonts, so the whole theme is reapplied. A download raises
             // this on its own thread, so the sheets change on the main thread, between draws.
-            TypefaceStorage.Instance.NewTypefaceLoaded += (sender, e) =>
+            newTypefaceLoadedHandler = (sender, e) =>
             {
                 KezaWrapperView.KezaBeginInvokeOnMainThread(() =>
                 {
@@ -82,6 +83,7 @@ namespace Keza.View
                     }
                 });
             };
+            TypefaceStorage.Instance.NewTypefaceLoaded += newTypefaceLoadedHandler;
         }
 
         void InitTimers()
@@ -96,6 +98,17 @@ namespace Keza.View
         /// </summary>
         ~SimpleKezaOrganizer()
         {
+            KezaWrapperView.RemoveAnimationHandler(OnSlowTimer);
+            KezaWrapperView.RemoveAnimationHandler(OnFastTimer);
+        }
+
+        /// <summary>
+        /// Detaches the typeface handler and both timer handlers, whose owners outlive this
+        /// instance and would otherwise keep it alive; the host view calls this when it shuts down.
+        /// </summary>
+        public void Shutdown()
+        {
+            TypefaceStorage.Instance.NewTypefaceLoaded -= newTypefaceLoadedHandler;
             KezaWrapperView.RemoveAnimationHandler(OnSlowTimer);
             KezaWrapperView.RemoveAnimationHandler(OnFastTimer);
         }
