@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Keza.Host;
 using Keza.Model;
+using Keza.Type;
 using Keza.View;
 using SkiaSharp;
 using Xunit;
@@ -350,6 +351,16 @@ namespace Keza.Tests
 		{
 			IKezaOrganizer o = Start(string.Join(" ", Enumerable.Repeat("word", 300)), KezaOrganizerType.SingleLine).KezaOrganizer;
 			Assert.Equal(o.GetCursorRectFromTextPosition(P(0, 0)).MidY, o.GetCursorRectFromTextPosition(P(0, 1499)).MidY);
+		}
+
+		[Fact]
+		public void TypefaceLoadedBeforeTheFirstResizeIsTakenUpOnceShown()
+		{
+			HostView host = new HostView(KezaOrganizerType.Simple, 800, 600);
+			TypefaceStorage.Instance.NewTypefaceLoaded(TypefaceStorage.Instance, new TypefaceLoadedEventArgs(true));
+			TypefaceStorage.Instance.NewTypefaceLoaded(TypefaceStorage.Instance, new TypefaceLoadedEventArgs(false));
+			host.Init();
+			Assert.True(host.KezaOrganizer.NormalRowHeight > 0);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]

@@ -809,7 +809,7 @@ namespace Keza.View
 
         public virtual void RefreshVisibleLines()
         {
-            MasterKezaSheet.RefreshVisibleLines();
+            MasterKezaSheet?.RefreshVisibleLines();
         }
 
         protected virtual void OnDocumentHeightChanged(bool isHeightChangedIsDueToResize)
