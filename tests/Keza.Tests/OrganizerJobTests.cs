@@ -354,6 +354,21 @@ namespace Keza.Tests
 		}
 
 		[Fact]
+		public void ThemeFontWeightIsKeptWhenTheDefaultFontFamilyIsSet()
+		{
+			IKezaOrganizer o = Start("alpha beta gamma").KezaOrganizer;
+			float normalEnd = o.GetCursorRectFromTextPosition(P(0, 16)).Left;
+			Theme theme = new Theme();
+			theme.SetFontWeight(ParagraphType.Normal, 700);
+			o.SetTheme(theme, false);
+			float boldEnd = o.GetCursorRectFromTextPosition(P(0, 16)).Left;
+			Assert.NotEqual(normalEnd, boldEnd);
+
+			o.DefaultFontFamily = "Roboto";
+			Assert.Equal(boldEnd, o.GetCursorRectFromTextPosition(P(0, 16)).Left);
+		}
+
+		[Fact]
 		public void TypefaceLoadedBeforeTheFirstResizeIsTakenUpOnceShown()
 		{
 			HostView host = new HostView(KezaOrganizerType.Simple, 800, 600);

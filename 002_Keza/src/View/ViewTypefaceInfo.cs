@@ -36,6 +36,7 @@ namespace Keza.View
         public ViewTypefaceInfo(ViewTypefaceInfo source)
         {
             DefaultFontFamily = source.DefaultFontFamily;
+            DefaultFontWeight = source.DefaultFontWeight;
             DefaultWeight = source.DefaultWeight;
 
             FontFamilyDict = new Dictionary<ParagraphType, string>(source.FontFamilyDict);
