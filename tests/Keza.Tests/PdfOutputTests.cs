@@ -172,6 +172,10 @@ namespace Keza.Tests
 					Thread.Sleep(100);
 				}
 				Assert.Equal("Keza Test Sans", TypefaceManager.Instance.FindFirstAvailableFontFamily(family, false));
+				// The download is a copy of bundled Roboto, registered under its folder's name; that
+				// name must find the copy, not the bundled face.
+				Assert.NotSame(TypefaceStorage.GetSKTypeface("Roboto", 400, 5, SKFontStyleSlant.Upright, false),
+					TypefaceStorage.GetSKTypeface("Keza Test Sans", 400, 5, SKFontStyleSlant.Upright, false));
 			}
 		}
 	}

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Reflection;
 using System.Diagnostics;
@@ -51,6 +52,9 @@ namespace Keza.Type
         List<SKTypeface> loadedTypefaces = new List<SKTypeface>();
         // The family names for above - used for caching.
         HashSet<string> loadedTypefaceFamilyNames = new HashSet<string>();
+        // The family name each loaded typeface is registered under, which can differ from its own
+        // FamilyName (condensed Roboto, or a download named by its folder).
+        ConcurrentDictionary<SKTypeface, string> registeredFamilyNames = new ConcurrentDictionary<SKTypeface, string>();
 
         // All typefaces listed here have been loaded from local files with Sample=True.
         // This is because a sample is being used, and it's smaller than the full typeface.
@@ -96,6 +100,7 @@ namespace Keza.Type
                             name = "Roboto Condensed";
                         }
                         loadedTypefaceFamilyNames.Add(name);
+                        registeredFamilyNames[tf] = name;
                         logger.Info(LogMessage.Create($"Loaded {resourceName} - \"{name}\" Weight:{tf.FontWeight} Slant:{tf.FontSlant} Width:{tf.FontWidth}"));
                     }
                 }
@@ -142,6 +147,7 @@ namespace Keza.Type
                             // file, so it must round-trip through the safe-name conversion.
                             string name = GetRealFontFamilyNameFromSafeName(safeName);
                             SKTypeface tf = SKTypeface.FromStream(File.Open(filename, FileMode.Open, FileAccess.Read), 0);
+                            registeredFamilyNames[tf] = name;
                             loadedTypefaces.Add(tf);
                             loadedTypefaceFamilyNames.Add(name);
                             logger.Info(LogMessage.Create($"Loaded {Path.GetFullPath(filename)} - \"{name}\" Weight:{tf.FontWeight} Slant:{tf.FontSlant} Width:{tf.FontWidth}"));
@@ -384,7 +390,7 @@ namespace Keza.Type
                 // The highest priority is family name. In a tie with family name, the weight is second
                 // widthDelta will be 0-1, where 0 is exact match, 1 is furthest we'll ever see.
                 // width is on a 0-8 scale (special undocumented). Normal=5
-                float fFamilyDelta = (typeface.FamilyName == fontFamily) ? 0 : 1; // Family name match
+                float fFamilyDelta = (registeredFamilyNames[typeface] == fontFamily) ? 0 : 1; // Family name match
                 // Weights are on a 100–900 scale, so dividing by 800 maps the largest gap to 1.
                 // Requesting 300: a 500 face gives 0.25, a 100 face also 0.25, and the heavier one
                 // is reduced by 0.001.
