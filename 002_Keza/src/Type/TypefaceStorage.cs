@@ -393,13 +393,13 @@ namespace Keza.Type
                 float fFamilyDelta = (registeredFamilyNames[typeface] == fontFamily) ? 0 : 1; // Family name match
                 // Weights are on a 100–900 scale, so dividing by 800 maps the largest gap to 1.
                 // Requesting 300: a 500 face gives 0.25, a 100 face also 0.25, and the heavier one
-                // is reduced by 0.001.
+                // is raised by 0.001.
                 float fWeightDelta = Math.Abs(typeface.FontWeight - weight) / 800.0f;
                 if (typeface.FontWeight > weight)
                 {
                     // If the weight is a tie, we prefer a font of weight no heavier than spec'd weight, i.e.
                     // if the spec is 300, we'd prefer 300 > 100 > 500 > 900.
-                    fWeightDelta -= 0.001f;
+                    fWeightDelta += 0.001f;
                 }
                 float fWidthDelta = Math.Abs(typeface.FontWidth - width) / 8.0f;
                 float fSlantDelta = 0.0f;
