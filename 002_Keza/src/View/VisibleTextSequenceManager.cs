@@ -628,7 +628,7 @@ namespace Keza.View
 								canvas.DrawLine(lineLeft, offsetY, lineRight, offsetY, this.vtsm.paint);
 							}
 						}
-						else if (IsFirstSequenceInLogicalLine)
+						if (IsFirstSequenceInLogicalLine)
 						{
                             if (headingLinesType == HeadingLinesType.Both || headingLinesType == HeadingLinesType.Top)
                             {
