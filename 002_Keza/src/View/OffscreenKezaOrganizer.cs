@@ -127,7 +127,7 @@ namespace Keza.View
 						{
 							var pointY = 0f;
 							int pageCount = 0;
-							SKPaint backgroundPaint = new SKPaint() {Color = this.CurrentTheme.BackgroundColor};
+							using SKPaint backgroundPaint = new SKPaint() {Color = this.CurrentTheme.BackgroundColor};
 							// The page cap bounds the output even when height keeps growing. A
 							// TotalHeight of zero produces no pages, but FinishedCallback still
 							// runs.
