@@ -183,6 +183,15 @@ namespace Keza.View
 				var lineLeft = kezaSheet.GetStartingXForTextLine(TextLine, false);
 				var lineRight = lineLeft + TextLine.ContainingWidth;
 
+				// The blockquote indent narrows the horizontal rule span and the heading rules
+				// below, also when the sequence's own drawing is skipped.
+				if (TextLine.BlockquoteLevel > 0)
+				{
+					float indent = kezaSheet.NormalTextSize * TextLine.BlockquoteLevel * KezaViewConstants.BlockquoteIndentSize;
+					lineLeft += indent;
+					lineRight -= indent;
+				}
+
 			    // PDF output is recognised by canvas metadata. It changes image resolution, emoji
 			    // drawing and whether selection outlines appear.
 			    bool isPdfOutput = canvas.GetMetadata(KezaViewConstants.IsPdfOutputMetadata) != null;
@@ -317,15 +326,6 @@ namespace Keza.View
 						var distancee = (int)((TextSequence.TextSize * KezaViewConstants.StrikeDistance) + 0.5f);
 						paint.StrokeWidth = TextSequence.TextSize * KezaViewConstants.StrikeWidth;
 						canvas.DrawLine (bounds.Left, bounds.Bottom + distancee, bounds.Right, bounds.Bottom + distancee, paint);
-					}
-
-					// The blockquote indent narrows only the horizontal rule span; the heading
-					// rules below use the already narrowed line too.
-					if (TextLine.BlockquoteLevel > 0)
-					{
-						float indent = kezaSheet.NormalTextSize * TextLine.BlockquoteLevel * KezaViewConstants.BlockquoteIndentSize;
-						lineLeft += indent;
-						lineRight -= indent;
 					}
 
 					if (TextSequence.IsHorizonalRule)
