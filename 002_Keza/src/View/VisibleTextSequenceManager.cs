@@ -402,7 +402,7 @@ namespace Keza.View
 						{
 							// Even-odd fill leaves the triangle as a hole cut in the filled
 							// circle.
-							var videoOverlayPath = new SKPath() { FillType = SKPathFillType.EvenOdd };
+							using var videoOverlayPath = new SKPath() { FillType = SKPathFillType.EvenOdd };
 							canvas.Save ();
 							canvas.Translate (OuterBounds.MidX, OuterBounds.MidY);
 							// The overlay is laid out in a 200-unit-tall space centred on the
@@ -435,7 +435,7 @@ namespace Keza.View
 						// sequence. "*" is a bullet dot, "-" an empty box and "+" a filled box
 						// with a check in the page colour.
 						canvas.Scale (bounds.Width / 60f);
-						var shapePath = new SKPath () { FillType = SKPathFillType.EvenOdd };
+						using var shapePath = new SKPath () { FillType = SKPathFillType.EvenOdd };
 						if (text == "*")
 						{
 							shapePath.AddCircle (0, 0, 12, SKPathDirection.Clockwise);
@@ -491,7 +491,7 @@ namespace Keza.View
 						var translateY = bounds.Top + bounds.Height * KezaViewConstants.SymbolVerticalPlacement;
 						canvas.Translate(bounds.MidX, translateY);
 						canvas.Scale(bounds.Width / 80f);
-						var shapePath = new SKPath() { FillType = SKPathFillType.EvenOdd };
+						using var shapePath = new SKPath() { FillType = SKPathFillType.EvenOdd };
 						shapePath.MoveTo(7, -20);
 						shapePath.LineTo (-13, 0);
 						shapePath.LineTo(7, 20);
@@ -551,7 +551,8 @@ namespace Keza.View
 							var thickness = TextSequence.TextSize * KezaViewConstants.MisspellingWidth;
 							paint.StrokeWidth = thickness;
 							var oldpathEffect = paint.PathEffect;
-							paint.PathEffect = SKPathEffect.CreateDash(new float[] { thickness * 1.5f, thickness }, 0);
+							using var dashEffect = SKPathEffect.CreateDash(new float[] { thickness * 1.5f, thickness }, 0);
+							paint.PathEffect = dashEffect;
 							// Offsets come in start/end pairs, each pair being one misspelt span.
 							// An odd count would read past the end.
 							for (var i = 0; i < TextSequence.MisspellingToggleOffsets.Count; i += 2)
