@@ -424,6 +424,7 @@ namespace Keza.Tests
 
 			AssertDrawn();
 			Assert.Equal(marginLeft, o.GetCursorRectFromTextPosition(P(0, 0)).MidX);
+			o.MaybeScrollBasedOnCursorLocation();
 			float height = host.DocumentHeight;
 			Assert.True(height > 0);
 			o.ZoomLevel = 150;

@@ -501,7 +501,7 @@ namespace Keza.View
 
         public void MaybeScrollBasedOnCursorLocation()
         {
-            kezaSheet.MaybeScrollBasedOnCursorLocation();
+            ActiveKezaSheet.MaybeScrollBasedOnCursorLocation();
         }
 
         public void TransposeAdjacentCharacters()
