@@ -3074,13 +3074,13 @@ namespace Keza.View
                 }
 
                 // If the range is already surrounded by span tags, don't insert another span.
-                bool isSurroundingSmolStart = (MarkdownParseUtilities.ContainsAt(adjLogicalLine, MarkdownParseUtilities.SpanStartTag, start.Offset) ||
+                bool isSurroundingSpanStart = (MarkdownParseUtilities.ContainsAt(adjLogicalLine, MarkdownParseUtilities.SpanStartTag, start.Offset) ||
                                                 MarkdownParseUtilities.ContainsAt(adjLogicalLine, MarkdownParseUtilities.SpanStartTag, start.Offset - 1) ||
                                                 MarkdownParseUtilities.ContainsAt(adjLogicalLine, MarkdownParseUtilities.SpanStartTag, start.Offset - 2));
-                bool isSurroundingSmolEnd = (MarkdownParseUtilities.ContainsAt(adjLogicalLine, MarkdownParseUtilities.SpanEndTag, end.Offset) ||
+                bool isSurroundingSpanEnd = (MarkdownParseUtilities.ContainsAt(adjLogicalLine, MarkdownParseUtilities.SpanEndTag, end.Offset) ||
                                                 MarkdownParseUtilities.ContainsAt(adjLogicalLine, MarkdownParseUtilities.SpanEndTag, end.Offset - 1) ||
                                                 MarkdownParseUtilities.ContainsAt(adjLogicalLine, MarkdownParseUtilities.SpanEndTag, end.Offset - 2));
-                if (isSurroundingSmolStart && isSurroundingSmolEnd)
+                if (isSurroundingSpanStart && isSurroundingSpanEnd)
                 {
                     insertSpan = false;
                 }
@@ -4024,7 +4024,7 @@ namespace Keza.View
             int selectionStartLine = this.CursorInfo.SelectionStart.LogicalLineNumber;
             int selectionEndLine = this.CursorInfo.SelectionEnd.LogicalLineNumber;
 
-            // Find the default justfication.
+            // Find the default justification.
             Justification defaultJustification = Justification.Default;
             // The last non-code line's check decides the result, but each pass reads the
             // selection's first line.
@@ -4647,7 +4647,7 @@ namespace Keza.View
             this.Paste(text, false);
         }
 
-        private string RemoveRendudantMarkdownLink(string text)
+        private string RemoveRedundantMarkdownLink(string text)
         {
             // [aa](bb)[aa](bb)
             //  ^^ ^^ ^^ ^^^^
@@ -4677,7 +4677,7 @@ namespace Keza.View
         {
             // Line endings are unified first so later splits and checks see only \n.
             text = text.Replace("\r\n", "\n");
-            text = this.RemoveRendudantMarkdownLink(text);
+            text = this.RemoveRedundantMarkdownLink(text);
             text = this.ProcessTextForAutomaticTables(text);
             TextPosition insertPosition = this.CursorInfo.SelectionStart;
             bool isNonMarkdownText = (!this.Document.IsMarkdown || this.Document.IsCode(insertPosition.LogicalLineNumber)) || plainTextOnly;
@@ -4776,8 +4776,8 @@ namespace Keza.View
             bool changedAnything = false;
             for (int i = 0; i < lines.Length; ++i)
             {
-                bool hitFirstNonHat = false;
-                bool hit2ndHat = false;
+                bool hitNonTab = false;
+                bool hitTabAfterText = false;
 
                 string curLine = lines[i];
                 for (int j = 0; j < curLine.Length; ++j)
@@ -4785,16 +4785,16 @@ namespace Keza.View
                     // Leading tabs are indentation; only a tab after text starts a table row.
                     if (curLine[j] != '\t')
                     {
-                        hitFirstNonHat = true;
+                        hitNonTab = true;
                     }
-                    else if (hitFirstNonHat)
+                    else if (hitNonTab)
                     {
-                        hit2ndHat = true;
+                        hitTabAfterText = true;
                         break;
                     }
                 }
 
-                if (hit2ndHat)
+                if (hitTabAfterText)
                 {
                     lines[i] = "|" + lines[i].Replace('\t', '|') + "|";
                     changedAnything = true;
@@ -4956,7 +4956,7 @@ namespace Keza.View
                 Justification defaultJustification = Justification.Default;
                 if (isTable)
                 {
-                    defaultJustification = tableInfo.GetColumnJustfication(i);
+                    defaultJustification = tableInfo.GetColumnJustification(i);
                 }
                 AutoDisposingList<TextLine> newLineGroup = this.GetTextLines(group, previousPhysicalLinesInCurrentParagraph, nextPhysicalLineInCurrentParagraph, availableWidth, logicalLineNumber, totalLengthBeforeThisGroup, i, defaultJustification, disableWordWrap);
                 lines.Add(newLineGroup);
@@ -5501,9 +5501,9 @@ namespace Keza.View
             this.UpdatePaintColors();
         }
 
-        internal float GetStartingXForTextLine(TextLine textLine, bool includeTextLineMarginAndJustfication)
+        internal float GetStartingXForTextLine(TextLine textLine, bool includeTextLineMarginAndJustification)
         {
-            return this.sheetGeometry.GetStartingXForTextLine(textLine, includeTextLineMarginAndJustfication);
+            return this.sheetGeometry.GetStartingXForTextLine(textLine, includeTextLineMarginAndJustification);
         }
 
         private void UpdatePaintColors()

@@ -11,9 +11,9 @@ namespace Keza.View
     {
         #region Constructors/Destructors
 
-        public SheetGeometry(KezaSheet ixlerioSheet)
+        public SheetGeometry(KezaSheet kezaSheet)
         {
-            this.KezaSheet = ixlerioSheet;
+            this.KezaSheet = kezaSheet;
         }
 
         #endregion Constructors/Destructors
@@ -387,7 +387,7 @@ namespace Keza.View
         /// </summary>
         /// <param name="textLine">textLine</param>
         /// <returns>startX</returns>
-        public float GetStartingXForTextLine(TextLine textLine, bool includeTextLineMarginAndJustfication)
+        public float GetStartingXForTextLine(TextLine textLine, bool includeTextLineMarginAndJustification)
         {
             var groupWidth = this.GetGroupWidth(textLine.StartPosition.LogicalLineNumber, textLine.GroupNumber, false);
             int previousGroupwidth = 0;
@@ -412,7 +412,7 @@ namespace Keza.View
 
             float x = this.KezaSheet.MarginLeft + previousGroupsWidth;
 
-            if (includeTextLineMarginAndJustfication)
+            if (includeTextLineMarginAndJustification)
             {
                 x += textLine.LeftMargin;
             }
@@ -460,7 +460,7 @@ namespace Keza.View
                 justification = KezaPreferences.DefaultJustification;
             }
 
-            if (includeTextLineMarginAndJustfication && justification != Justification.Left)
+            if (includeTextLineMarginAndJustification && justification != Justification.Left)
             {
                 float measureText = 0f;
                 var list = textLine.GetTextSequences().ToList();
@@ -878,13 +878,13 @@ namespace Keza.View
 
         #region Constructors/Destructors
 
-        public TableInfo(int startLine, int endLine, int columns, Document document, KezaSheet ixlerioSheet)
+        public TableInfo(int startLine, int endLine, int columns, Document document, KezaSheet kezaSheet)
         {
             this.StartLine = startLine;
             this.EndLine = endLine;
             this.Columns = columns;
             this.Document = document;
-            this.KezaSheet = ixlerioSheet;
+            this.KezaSheet = kezaSheet;
         }
 
         #endregion Constructors/Destructors
@@ -901,7 +901,7 @@ namespace Keza.View
             return this.ColumnWidths[groupNum];
         }
 
-        internal Justification GetColumnJustfication(int groupNum)
+        internal Justification GetColumnJustification(int groupNum)
         {
             if (this.Justifications == null)
             {
@@ -920,7 +920,7 @@ namespace Keza.View
         /// </summary>
         public Justification Justification
         {
-            get { return this.GetColumnJustfication(0); }
+            get { return this.GetColumnJustification(0); }
         }
 
         #endregion Public Properties

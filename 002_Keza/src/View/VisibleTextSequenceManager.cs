@@ -46,7 +46,7 @@ namespace Keza.View
 					}
 					// An empty or hidden predecessor draws nothing, so the check passes through it
 					// to the one before. This keeps a run from being split by invisible pieces.
-					if (PrevVisibleInLine.ShoudSkipMainDrawing)
+					if (PrevVisibleInLine.ShouldSkipMainDrawing)
 					{
 						return PrevVisibleInLine.PrevVisibleHandledBackgroundDrawing;
 					}
@@ -172,7 +172,7 @@ namespace Keza.View
 			/// Empty text, and system text while it is hidden, draw nothing except possibly the
 			/// heading rules below.
 			/// </summary>
-			private bool ShoudSkipMainDrawing => (TextSequence.IsSystem && vtsm.kezaSheet.HideSystemText) || TextSequence.Text.Length == 0;
+			private bool ShouldSkipMainDrawing => (TextSequence.IsSystem && vtsm.kezaSheet.HideSystemText) || TextSequence.Text.Length == 0;
 
             public void Draw(SKCanvas canvas, Keza.Model.CursorState cursorState, ResizingState resizingState, bool isPlaceholderText)
 			{
@@ -196,7 +196,7 @@ namespace Keza.View
 			    // drawing and whether selection outlines appear.
 			    bool isPdfOutput = canvas.GetMetadata(KezaViewConstants.IsPdfOutputMetadata) != null;
 
-				if (!ShoudSkipMainDrawing)
+				if (!ShouldSkipMainDrawing)
 				{				
 					// Tabs are converted before any measuring or drawing that uses the local text.
 					text = KezaUtilities.ProcessTabsIntoSpaces(text);
@@ -317,15 +317,15 @@ namespace Keza.View
 					{
 						// Rounded to a whole pixel offset so the line sits on a consistent pixel
 						// row across sequences.
-						var distancee = (int)((TextSequence.TextSize * KezaViewConstants.UnderlineDistance) + 0.5f);
+						var distance = (int)((TextSequence.TextSize * KezaViewConstants.UnderlineDistance) + 0.5f);
 						paint.StrokeWidth = TextSequence.TextSize * KezaViewConstants.UnderlineWidth;
-						canvas.DrawLine (bounds.Left, bounds.Bottom + distancee, bounds.Right, bounds.Bottom + distancee, paint);
+						canvas.DrawLine (bounds.Left, bounds.Bottom + distance, bounds.Right, bounds.Bottom + distance, paint);
 					}
 					if (TextSequence.LineDecoration == TextSequence.TextLineDecoration.Strike || TextSequence.LineDecoration == TextSequence.TextLineDecoration.UnderlineAndStrike)
 					{
-						var distancee = (int)((TextSequence.TextSize * KezaViewConstants.StrikeDistance) + 0.5f);
+						var distance = (int)((TextSequence.TextSize * KezaViewConstants.StrikeDistance) + 0.5f);
 						paint.StrokeWidth = TextSequence.TextSize * KezaViewConstants.StrikeWidth;
-						canvas.DrawLine (bounds.Left, bounds.Bottom + distancee, bounds.Right, bounds.Bottom + distancee, paint);
+						canvas.DrawLine (bounds.Left, bounds.Bottom + distance, bounds.Right, bounds.Bottom + distance, paint);
 					}
 
 					if (TextSequence.IsHorizonalRule)
