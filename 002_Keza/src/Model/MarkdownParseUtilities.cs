@@ -149,33 +149,33 @@ namespace Keza.Model
 		}
 
 		/// <summary>
-		/// In NormalTextSize units: hangingAmount is the first row's left margin, paragraphSpacing the
-		/// wrapped rows' left margin and containingHeight the right margin.
+		/// In NormalTextSize units: the first row's left margin, the wrapped rows' left margin and the
+		/// right margin.
 		/// </summary>
-		public static void GetIndents(ParagraphType paragraphType, int tabCount, int blockquoteLevel, bool isTable, out float hangingAmount, out float paragraphSpacing, out float containingHeight)
+		public static void GetIndents(ParagraphType paragraphType, int tabCount, int blockquoteLevel, bool isTable, out float firstLineIndent, out float otherLineIndent, out float rightIndent)
 		{
 			if (isTable)
 			{
-				hangingAmount = paragraphSpacing = containingHeight = 0;
+				firstLineIndent = otherLineIndent = rightIndent = 0;
 				return;
 			}
 			float quote = blockquoteLevel * KezaViewConstants.BlockquoteIndentSize;
 			float tabs = tabCount * KezaViewConstants.TabSize;
-			hangingAmount = paragraphSpacing = containingHeight = quote;
+			firstLineIndent = otherLineIndent = rightIndent = quote;
 			switch (paragraphType)
 			{
 				case ParagraphType.BulletUnordered:
 				case ParagraphType.BulletTodo:
 				case ParagraphType.BulletDone:
-					hangingAmount += KezaViewConstants.BulletFirstLineIndentSize;
-					paragraphSpacing += KezaViewConstants.BulletOtherLineIndentSize + tabs;
+					firstLineIndent += KezaViewConstants.BulletFirstLineIndentSize;
+					otherLineIndent += KezaViewConstants.BulletOtherLineIndentSize + tabs;
 					break;
 				case ParagraphType.BulletOrdered:
-					hangingAmount += KezaViewConstants.BulletOrderedFirstLineIndentSize;
-					paragraphSpacing += KezaViewConstants.BulletOrderedOtherLineIndentSize + tabs;
+					firstLineIndent += KezaViewConstants.BulletOrderedFirstLineIndentSize;
+					otherLineIndent += KezaViewConstants.BulletOrderedOtherLineIndentSize + tabs;
 					break;
 				case ParagraphType.Normal:
-					paragraphSpacing += tabs;
+					otherLineIndent += tabs;
 					break;
 			}
 		}

@@ -332,7 +332,7 @@ namespace Keza.View
             }
             else
             {
-                string processedText = sequence.Text;
+                string text = sequence.Text;
 
                 measurePaint.Typeface = TypefaceManager.Instance.GetTypeface(sequence, this.UseFixedWidthFont, out isFixedWidth, out bool fakeIsBold, out bool fakeIsItalic);
                 measurePaint.FakeBoldText = fakeIsBold;
@@ -341,13 +341,13 @@ namespace Keza.View
                 // Padding goes on both sides of a full sequence; a truncated prefix only gets the
                 // left padding.
                 float sidePadding = sequence.SidePadding * 2;
-                if (truncateAt >= 0 && truncateAt < processedText.Length)
+                if (truncateAt >= 0 && truncateAt < text.Length)
                 {
                     // This is because we want the text size of the segment minus the right side padding.
                     sidePadding = sidePadding / 2;
                 }
                 // Tabs are expanded to spaces before measuring so that width matches drawn text.
-                measureResult = measurePaint.MeasureText(truncateAt == -1 ? KezaUtilities.ProcessTabsIntoSpaces(processedText) : KezaUtilities.ProcessTabsIntoSpaces(processedText.Substring(0, truncateAt))) + sidePadding;
+                measureResult = measurePaint.MeasureText(truncateAt == -1 ? KezaUtilities.ProcessTabsIntoSpaces(text) : KezaUtilities.ProcessTabsIntoSpaces(text.Substring(0, truncateAt))) + sidePadding;
             }
 
             if (sequence.IsEmoji)
@@ -562,8 +562,6 @@ namespace Keza.View
 
         public void InvalidateCursorRect()
         {
-            Stopwatch sw = new Stopwatch();
-            sw.Start();
             if (this.CursorInfo.SelectionExists)
             {
                 // A selection repaints full width from the start line's top to the end line's
@@ -1822,7 +1820,7 @@ namespace Keza.View
                 }
 
                 this.StartGroupingActions();
-                this.InsertTextReplacingRange(text + tagsToKeep?.ToString(), start, end);
+                this.InsertTextReplacingRange(text + tagsToKeep.ToString(), start, end);
                 if (tagsToKeep.Length > 0)
                 {
                     // Only the lines the new text covers are cleaned of formatting tags made
@@ -1947,19 +1945,16 @@ namespace Keza.View
         private string GetTextForSearch(bool includeTags, List<TextLine> textLines, out List<int> plainTextIndex)
         {
             var text = new StringBuilder();
-            string result;
-
-
             plainTextIndex = null;
             if (!includeTags)
             {
                 plainTextIndex = new List<int>();
-                int previousPlainTextOffset = 0;
+                int sequenceOffset = 0;
                 foreach (TextLine textLine in textLines)
                 {
                     foreach (TextSequence sequence in textLine.GetTextSequences().ToList())
                     {
-                        previousPlainTextOffset = sequence.Position.Offset;
+                        sequenceOffset = sequence.Position.Offset;
                         // System text, images and link icons are left out so hits match only
                         // visible words.
                         if (!sequence.IsSystem && !sequence.IsImage && !sequence.IsLink && !sequence.IsBrainLink)
@@ -1967,13 +1962,11 @@ namespace Keza.View
                             text.Append(sequence.Text);
                             for (int i = 0; i < sequence.Text.Length; ++i)
                             {
-                                plainTextIndex.Add(previousPlainTextOffset + i);
+                                plainTextIndex.Add(sequenceOffset + i);
                             }
                         }
                     }
                 }
-
-                result = text.ToString();
             }
             else
             {
@@ -1984,11 +1977,9 @@ namespace Keza.View
                         text.Append(sequence.Text);
                     }
                 }
-
-                result = text.ToString();
             }
 
-            return result;
+            return text.ToString();
         }
 
         private void EndParagraphType(ParagraphType paragraphType, int blockquoteLevel, float top, float bottom)
@@ -2231,10 +2222,10 @@ namespace Keza.View
                 }
                 // Rounds to the nearest 5%: ratio 0.63 gives (int)(12.6 + 0.5) × 5 = 65. Capped at
                 // 100.
-                int widthN = (int)(Math.Min(1.0f, sequence.Image.MaxSizeRelativeToWidth * resizingState.SizeRatio) * 20 + 0.5f) * 5;
+                int widthPercent = (int)(Math.Min(1.0f, sequence.Image.MaxSizeRelativeToWidth * resizingState.SizeRatio) * 20 + 0.5f) * 5;
                 // Drops the closing parenthesis so the width suffix can be added before a new one.
                 newText = newText.Substring(0, newText.Length - 1);
-                newText += string.Format("#$width={0}p$)", widthN);
+                newText += string.Format("#$width={0}p$)", widthPercent);
                 InsertTextReplacingRange(newText, sequence.Position, sequence.PositionEnd);
 
                 resizingState.Clear();
@@ -2959,10 +2950,10 @@ namespace Keza.View
             this.StartGroupingActions();
             // For multiline heading changes, blank lines are skipped so the headings go only on
             // text.
-            bool onlySetIfLineDoesNotStartWithHeading = !(CursorInfo.SelectionStart.LogicalLineNumber == CursorInfo.SelectionEnd.LogicalLineNumber) && paragraphType >= ParagraphType.Heading1 && paragraphType <= ParagraphType.Heading6;
+            bool skipEmptyLines = CursorInfo.SelectionStart.LogicalLineNumber != CursorInfo.SelectionEnd.LogicalLineNumber && paragraphType >= ParagraphType.Heading1 && paragraphType <= ParagraphType.Heading6;
             for (int i = this.CursorInfo.SelectionStart.LogicalLineNumber; i <= this.CursorInfo.SelectionEnd.LogicalLineNumber; ++i)
             {
-                if (!onlySetIfLineDoesNotStartWithHeading || this.Document.GetLogicalLine(i, false).Length != 0)
+                if (!skipEmptyLines || this.Document.GetLogicalLine(i, false).Length != 0)
                 {
                     this.Document.SetTopLevelStyle(paragraphType, i, this.CursorState);
                 }
@@ -3148,12 +3139,12 @@ namespace Keza.View
             {
                 this.Document.ApplyFormatting(flagType, this.CursorInfo.SelectionStart, this.CursorInfo.SelectionEnd, out TextPosition newSelectionStart, out TextPosition newSelectionEnd, ActionSource.User, this.CursorState);
                 // Restore the "mark" to the expanded selection.
-                bool areTextPositionsSame = this.CursorInfo.Left != CursorInfo.Right;
+                bool areTextPositionsDifferent = this.CursorInfo.Left != CursorInfo.Right;
                 if (this.CursorInfo.SelectionStart == this.CursorInfo.Left)
                 {
                     this.CursorInfo.Left = newSelectionStart;
                     this.CursorInfo.Select = newSelectionEnd;
-                    if (areTextPositionsSame)
+                    if (areTextPositionsDifferent)
                     {
                         this.CursorInfo.Right = newSelectionEnd;
                     }
@@ -3166,7 +3157,7 @@ namespace Keza.View
                 {
                     this.CursorInfo.Select = newSelectionStart;
                     this.CursorInfo.Right = newSelectionEnd;
-                    if (areTextPositionsSame) { 
+                    if (areTextPositionsDifferent) { 
                         this.CursorInfo.Left = newSelectionStart;
                     }
                     else
@@ -3266,7 +3257,6 @@ namespace Keza.View
             bool isLeftward = leftwardMoveCursorCommands.Contains(command);
             bool isRightward = rightwardMoveCursorCommands.Contains(command);
             bool isUpward = upwardMoveCursorCommands.Contains(command);
-            bool isDownward = downwardMoveCursorCommands.Contains(command);
 
             SKRect cursorRect = this.sheetGeometry.GetCursorRectFromTextPosition(startPosition);
             SKPoint cursorPoint = new SKPoint(cursorRect.MidX, cursorRect.MidY);
@@ -3440,7 +3430,6 @@ namespace Keza.View
             bool isLeftward = leftwardMoveCursorCommands.Contains(command);
             bool isRightward = rightwardMoveCursorCommands.Contains(command);
             bool isUpward = upwardMoveCursorCommands.Contains(command);
-            bool isDownward = downwardMoveCursorCommands.Contains(command);
 
             // Calculate text position.
             TextPosition newPosition = GetTextPositionAfterMoveCursorCommand(command, (isLeftward || isUpward) ? this.CursorInfo.Left : this.CursorInfo.Right);
@@ -3456,7 +3445,7 @@ namespace Keza.View
                 if (this.CursorInfo.Left != this.CursorInfo.Right)
                 {
                     // Extending keeps the far end of the existing selection as the anchor.
-                    if (isLeftward | isUpward)
+                    if (isLeftward || isUpward)
                     {
                         this.CursorInfo.Select = this.CursorInfo.Select > this.CursorInfo.Right ? this.CursorInfo.Select : this.CursorInfo.Right;
                     }
@@ -3651,12 +3640,12 @@ namespace Keza.View
 
         private void AnimateCursorTo(CursorState destState, bool skipAnimation, bool isInsert)
         {
-            bool shouldImmediateDraw = false;
+            bool isAnimationStarted = false;
             // Animation needs a previous rect; the first placement snaps.
             if (!aniCursorRect.IsEmpty && !skipAnimation && KezaPreferences.AnimateCursorMovement)
             {
                 // If we were already animate the cursor, then we don't want to reset the "src" animation rect.
-                bool resetSrcAniCursorRect = destAniCursorRect != aniCursorRect;
+                bool wasAlreadyAnimating = destAniCursorRect != aniCursorRect;
                 srcAniCursorRect = destAniCursorRect; // We might not actually move anywhere.
                 destAniCursorRect = GetAniRect(destState);
                 if (srcAniCursorRect != destAniCursorRect)
@@ -3682,7 +3671,7 @@ namespace Keza.View
                         this.startAniCursorTime = DateTime.UtcNow;
                         this.endAniCursorTime = this.startAniCursorTime + duration;
                         // The trail only shows for long moves that start from rest.
-                        this.showCursorTrail = KezaPreferences.ShowCursorTrail && distance > KezaViewConstants.MinCursorDistanceToShowTrail && !resetSrcAniCursorRect;
+                        this.showCursorTrail = KezaPreferences.ShowCursorTrail && distance > KezaViewConstants.MinCursorDistanceToShowTrail && !wasAlreadyAnimating;
                         // Block-out is used only when typing moves the cursor right on the same
                         // line.
                         this.blockOutAppearingCharacter = isInsert && srcAniCursorRect.Right < destAniCursorRect.Right && srcAniCursorRect.MidY > destAniCursorRect.Top && srcAniCursorRect.MidY < destAniCursorRect.Bottom;
@@ -3699,7 +3688,7 @@ namespace Keza.View
                             // If we're "horizontal" then we should expand the cursor vertically along the way.
                             inflateCursorTrailHeight = Math.Abs(srcAniCursorRect.Top - destAniCursorRect.Top) / 30.0f;
                         }
-                        shouldImmediateDraw = true;
+                        isAnimationStarted = true;
                     }
                     else
                     {
@@ -3707,7 +3696,7 @@ namespace Keza.View
                     }
                 }
             }
-            if (!shouldImmediateDraw)
+            if (!isAnimationStarted)
             {
                 // Without animation all three rects and the times snap to the target.
                 this.srcAniCursorRect = this.destAniCursorRect = this.aniCursorRect = GetAniRect(destState);
@@ -3741,18 +3730,17 @@ namespace Keza.View
         float inflateCursorTrailHeight = 0;
         SKRect GetAniRect(CursorState state)
         {
-            SKRect ret = this.GetCursorRectFromTextPosition(state.Left);
+            SKRect leftRect = this.GetCursorRectFromTextPosition(state.Left);
             // A collapsed cursor animates as its own rect.
             if (state.Left == state.Right)
             {
-                return ret;
+                return leftRect;
             }
 
-            SKRect leftRect = ret;
             SKRect rightRect = this.GetCursorRectFromTextPosition(state.Right);
             // A selection on one row animates as the average of both ends; across rows it is a box
             // centred on the view from top to bottom.
-            if (ret.MidY > rightRect.Top && ret.MidY < rightRect.Bottom)
+            if (leftRect.MidY > rightRect.Top && leftRect.MidY < rightRect.Bottom)
             {
                 // Same line.
                 return MathHelper.AverageRect(leftRect, rightRect);
@@ -3760,7 +3748,7 @@ namespace Keza.View
             else
             {
                 // Not on the same line.
-                return new SKRect(viewWidth / 2 - (ret.Width / 2), ret.Top, viewWidth / 2 + (ret.Width / 2), rightRect.Bottom);
+                return new SKRect(viewWidth / 2 - (leftRect.Width / 2), leftRect.Top, viewWidth / 2 + (leftRect.Width / 2), rightRect.Bottom);
             }
         }
 
@@ -3862,8 +3850,7 @@ namespace Keza.View
             }
             this.aniCursorTrailRects = newAniCursorTrailRects;
 
-            TimeSpan delta = (DateTime.UtcNow - actualLastCursorMoveTime);
-            double totalMillisecondsSinceCursorMove = delta.TotalMilliseconds;
+            double totalMillisecondsSinceCursorMove = (DateTime.UtcNow - actualLastCursorMoveTime).TotalMilliseconds;
             if (totalMillisecondsSinceCursorMove > KezaViewConstants.WaitBeforeBlinkingCursor && KezaPreferences.BlinkCursor)
             {
                 bool newIsCursorHidden = false;
@@ -4100,10 +4087,10 @@ namespace Keza.View
                 }
                 this.Document.GetParagraphFromLogicalLine(i, out string text, out string previousText, out _, false);
                 bool isCode = this.Document.IsCode(i);
-                Justification defaultJustification = Justification.Default;
+                Justification currentJustification = Justification.Default;
                 int paragraphIndent = 0;
                 int paragraphStartTextLength = 0;
-                ParagraphType paragraphType = isCode ? ParagraphType.Code : MarkdownParseUtilities.GetParagraphType(text, previousText, out defaultJustification, out paragraphIndent, out paragraphStartTextLength, this.KezaOrganizer.GetJustification);
+                ParagraphType paragraphType = isCode ? ParagraphType.Code : MarkdownParseUtilities.GetParagraphType(text, previousText, out currentJustification, out paragraphIndent, out paragraphStartTextLength, this.KezaOrganizer.GetJustification);
                 if (paragraphType != ParagraphType.Code && text.Length != 0)
                 {
                     Justification verifiedNewJustification = newJustification;
@@ -4120,7 +4107,7 @@ namespace Keza.View
                     {
                         verifiedNewJustification = KezaPreferences.DefaultJustification;
                     }
-                    if (defaultJustification == verifiedNewJustification)
+                    if (currentJustification == verifiedNewJustification)
                     {
                         // Nothing to do.
                         if (tableInfo != null)
@@ -4129,13 +4116,13 @@ namespace Keza.View
                         }
                         continue;
                     }
-                    string oldTag = MarkdownParseUtilities.GetJustificationTag(defaultJustification);
+                    string oldTag = MarkdownParseUtilities.GetJustificationTag(currentJustification);
                     int oldTagLength = oldTag.Length;
-                    int tempOffset = paragraphStartTextLength - oldTagLength;
+                    int oldTagOffset = paragraphStartTextLength - oldTagLength;
                     TextPosition textPosition = new TextPosition(i, paragraphStartTextLength);
                     // An existing mark right before the text is removed, and the new one goes
                     // where it was.
-                    if (tempOffset >= 0 && oldTagLength > 0 && (text.Substring(tempOffset, oldTagLength) == oldTag))
+                    if (oldTagOffset >= 0 && oldTagLength > 0 && (text.Substring(oldTagOffset, oldTagLength) == oldTag))
                     {
                         // Remove the existing justification marker and insert the new one in its place.
                         var oldJustificationPosition = new TextPosition(i, paragraphStartTextLength - oldTagLength);
@@ -4231,8 +4218,8 @@ namespace Keza.View
                             {
                                 if (!this.Document.IsTable(nextCursorLogicalLineNumber + 1))
                                 {
-                                    string nextLogicalLineNext = this.Document.GetLogicalLine(nextCursorLogicalLineNumber + 1, false);
-                                    if (nextLogicalLineNext.Length > 0)
+                                    string followingLogicalLine = this.Document.GetLogicalLine(nextCursorLogicalLineNumber + 1, false);
+                                    if (followingLogicalLine.Length > 0)
                                     {
                                         // End of a non-empty table. Do nothing.
                                         return;
@@ -4247,13 +4234,13 @@ namespace Keza.View
                     }
                     else
                     {
-                        int[] tabIndexes = MarkdownParseUtilities.GetColumnIndexesFromTableLine(nextLogicalLine);
+                        int[] colStartIndexes = MarkdownParseUtilities.GetColumnIndexesFromTableLine(nextLogicalLine);
                         // A separator at offset 0 gives 0, which reads as not found; offset 0 is
                         // handled in the earlier branch.
-                        bool nextText = tabIndexes.SingleOrDefault(i => i == nextCursorPosition.Offset) != 0;
-                        bool nextNextText = tabIndexes.SingleOrDefault(i => i == nextCursorPosition.Offset + 1) != 0;
-                        int column = this.GetColumnNumber(tabIndexes, nextCursorPosition.Offset);
-                        if (nextText)
+                        bool isAtCellStart = colStartIndexes.SingleOrDefault(i => i == nextCursorPosition.Offset) != 0;
+                        bool isAtCellEnd = colStartIndexes.SingleOrDefault(i => i == nextCursorPosition.Offset + 1) != 0;
+                        int column = this.GetColumnNumber(colStartIndexes, nextCursorPosition.Offset);
+                        if (isAtCellStart)
                         {
                             if (leftward && column == 0)
                             {
@@ -4269,9 +4256,9 @@ namespace Keza.View
                                 }
                             }
                         }
-                        if (nextNextText)
+                        if (isAtCellEnd)
                         {
-                            if (!leftward && column == tabIndexes.Length - 2)
+                            if (!leftward && column == colStartIndexes.Length - 2)
                             {
                                 if (this.Document.IsTable(nextCursorLogicalLineNumber + 1))
                                 {
@@ -4387,7 +4374,7 @@ namespace Keza.View
             // Modify the rect so that the visible rect lands where we want it to land.
             SKRect newVisibleRect = selectionRect;
             float mid = (newVisibleRect.Top + newVisibleRect.Bottom) / 2;
-            float halfHeight = (float)(height * 0.5f);
+            float halfHeight = height * 0.5f;
             newVisibleRect.Top = mid - halfHeight;
             newVisibleRect.Bottom = mid + halfHeight;
 
@@ -4576,12 +4563,12 @@ namespace Keza.View
             string ext = KezaPreferences.PastedImageSaveFormatExtension;
 
             // Saved under a new GUID name beside the document; the Markdown keeps a relative path.
-            string basePath = $"{this.KezaOrganizer.SavePastedImagesTo}/{guid}.{ext}";
-            string path = Path.Combine(this.Document.PathToParentFolder, basePath);
+            string relativePath = $"{this.KezaOrganizer.SavePastedImagesTo}/{guid}.{ext}";
+            string path = Path.Combine(this.Document.PathToParentFolder, relativePath);
 
             KezaUtilities.SaveBitmap(bitmap, path, KezaPreferences.PastedImageSaveFormat, KezaPreferences.PastedImageSaveQuality);
             this.AddedLocalImageAsset(path);
-            string text = $"![]({basePath})";
+            string text = $"![]({relativePath})";
 
             // Don't do inline images at start of headings.
             if (this.Document.IsHeading(position.LogicalLineNumber))
@@ -4812,15 +4799,15 @@ namespace Keza.View
         {
             Guid guid = Guid.NewGuid();
             // ext holds its own dot.
-            string extension = $"{guid}{ext}";
+            string fileName = $"{guid}{ext}";
             // This returns an absolute path, unlike the other image paths, which are relative.
-            string fullname = Path.Combine(this.Document.PathToParentFolder, this.KezaOrganizer.SavePastedImagesTo, extension);
+            string fullname = Path.Combine(this.Document.PathToParentFolder, this.KezaOrganizer.SavePastedImagesTo, fileName);
             Directory.CreateDirectory(Path.GetDirectoryName(fullname));
             File.WriteAllBytes(fullname, data);
             return $"![]({fullname})";
         }
 
-        private string SetupImageRetrievalAndInsertion(string address, bool isRemoteImage, string ext, out string imageName, Action<string> ImageSavedLocally)
+        private string SetupImageRetrievalAndInsertion(string address, bool isRemoteImage, string ext, out string imageName, Action<string> imageSavedLocally)
         {
             Guid guid = Guid.NewGuid();
             string basePath = this.Document.PathToParentFolder;
@@ -4834,7 +4821,7 @@ namespace Keza.View
                 // notified.
                 KezaUtilities.DownloadFileAsync(address, absolutePath, () => {
                     KezaImageManager.Instance.GetImageForAddress(relativePath, basePath)?.AttemptToFinishLoadingLocalImage(0);
-                    ImageSavedLocally?.Invoke(absolutePath);
+                    imageSavedLocally?.Invoke(absolutePath);
                 });
                 imageName = "";
                 if (address.EndsWith(ext, StringComparison.OrdinalIgnoreCase))
@@ -4847,7 +4834,7 @@ namespace Keza.View
             {
                 KezaUtilities.CopyFileAsync(address, absolutePath, () => {
                     KezaImageManager.Instance.GetImageForAddress(relativePath, basePath)?.AttemptToFinishLoadingLocalImage(0);
-                    ImageSavedLocally?.Invoke(absolutePath);
+                    imageSavedLocally?.Invoke(absolutePath);
                 });
                 imageName = Path.GetFileNameWithoutExtension(address);
             }
@@ -4920,18 +4907,15 @@ namespace Keza.View
 
         internal List<AutoDisposingList<TextLine>> GetTextLineGroups(int logicalLineNumber, bool usePlaceholderWhenEmpty, bool disableWordWrap)
         {
-            string text, previousPhysicalLinesInCurrentParagraph, nextPhysicalLineInCurrentParagraph;
-            this.Document.GetParagraphFromLogicalLine(logicalLineNumber, out text, out previousPhysicalLinesInCurrentParagraph, out nextPhysicalLineInCurrentParagraph, usePlaceholderWhenEmpty);
+            this.Document.GetParagraphFromLogicalLine(logicalLineNumber, out string text, out string previousPhysicalLinesInCurrentParagraph, out string nextPhysicalLineInCurrentParagraph, usePlaceholderWhenEmpty);
             bool isTable = this.Document.IsTable(logicalLineNumber);
             string[] groups;
             TableInfo tableInfo = null;
-            int totalColumnWidth;
             if (isTable)
             {
                 // Cells are split from the row; paragraph context does not apply inside a table.
                 tableInfo = this.ViewInfoCache.GetTableInfo(logicalLineNumber);
-                int tableStartLine = tableInfo.StartLine;
-                groups = MarkdownParseUtilities.GetColumnsFromTableLine(text, out totalColumnWidth);
+                groups = MarkdownParseUtilities.GetColumnsFromTableLine(text, out _);
                 previousPhysicalLinesInCurrentParagraph = "";
                 nextPhysicalLineInCurrentParagraph = "";
             }
@@ -5020,18 +5004,18 @@ namespace Keza.View
 
             // Leading Markdown characters are skipped so wrapped rows line up with text.
             int actualStartOfText = ((isCode || !isMarkdown) || isTable ? 0 : MarkdownParseUtilities.GetLeadingMarginCharacters(text.Substring(paragraphStartTextLength)) + paragraphStartTextLength);
-            float hangingAmount = 0;
-            float paragraphSpacing = 0;
-            float containingHeight = 0;
+            float firstLineIndent = 0;
+            float otherLineIndent = 0;
+            float rightIndent = 0;
 
             if (isMarkdown)
             {
-                MarkdownParseUtilities.GetIndents(paragraphType, MarkdownParseUtilities.GetTabCount(text), paragraphIndent, isTable, out hangingAmount, out paragraphSpacing, out containingHeight);
+                MarkdownParseUtilities.GetIndents(paragraphType, MarkdownParseUtilities.GetTabCount(text), paragraphIndent, isTable, out firstLineIndent, out otherLineIndent, out rightIndent);
             }
 
             var textLines = new AutoDisposingList<TextLine>();
-            int currentLengthInCurrentSequence = 0;
-            int currentLengthInText = 0;
+            int currentOffsetInText = 0;
+            int textLineIndex = 0;
             TextSequence prevSequence = null;
             TextSequence lastSequenceInLogicalLine = null;
             do
@@ -5057,25 +5041,25 @@ namespace Keza.View
                     }
 
                     // Create the sequence if either we should, or there's no sequence yet.
-                    if (endIndex != currentLengthInCurrentSequence || curSequence == null)
+                    if (endIndex != currentOffsetInText || curSequence == null)
                     {
-                        var curSequenceString = text.Substring(currentLengthInCurrentSequence, endIndex - currentLengthInCurrentSequence);
-                        curSequence = new TextSequence(curSequenceString, status, paragraphType, new TextPosition(logicalLineNumber, startOffset + currentLengthInCurrentSequence), currentLinkFlag.linkText, currentLinkFlag.resourceText, this.ZoomLevel, prevSequence, currentLengthInText, this.KezaColors, this.ViewTypefaceInfo, this.Document, KezaOrganizer.LineSpacing);
+                        var curSequenceString = text.Substring(currentOffsetInText, endIndex - currentOffsetInText);
+                        curSequence = new TextSequence(curSequenceString, status, paragraphType, new TextPosition(logicalLineNumber, startOffset + currentOffsetInText), currentLinkFlag.linkText, currentLinkFlag.resourceText, this.ZoomLevel, prevSequence, textLineIndex, this.KezaColors, this.ViewTypefaceInfo, this.Document, KezaOrganizer.LineSpacing);
                         spanInfo.Apply(curSequence);
                         if (!isFirstSequenceInTextLine)
                         {
                             isFirstSequenceInTextLine = true;
-                            if (currentLengthInCurrentSequence == 0)
+                            if (currentOffsetInText == 0)
                             {
-                                // Only the first row gets the hanging indent; wrapped rows use
-                                // paragraph spacing.
-                                textLine.LeftMargin += hangingAmount * this.NormalTextSize;
+                                // Only the first row gets the first-line indent; wrapped rows use
+                                // the other-line indent.
+                                textLine.LeftMargin += firstLineIndent * this.NormalTextSize;
                             }
                             else
                             {
-                                textLine.LeftMargin += paragraphSpacing * this.NormalTextSize;
+                                textLine.LeftMargin += otherLineIndent * this.NormalTextSize;
                             }
-                            textLine.RightMargin = containingHeight * this.NormalTextSize;
+                            textLine.RightMargin = rightIndent * this.NormalTextSize;
                             remainingAvailableWidth -= textLine.LeftMargin + textLine.RightMargin;
                             // Special case two character lists.
                             if (remainingAvailableWidth < KezaViewConstants.MinimumWidthForWordWrapping)
@@ -5124,12 +5108,12 @@ namespace Keza.View
                                 if (curSequenceString.StartsWith(" ", StringComparison.OrdinalIgnoreCase))
                                 {
                                     // Our text starts with a space. Leave it at the end of the prior sequence.
-                                    var space = new TextSequence(" ", status, paragraphType, curSequenceInTextLine.PositionEnd, null, null, this.ZoomLevel, curSequenceInTextLine, currentLengthInText, this.KezaColors, this.ViewTypefaceInfo, this.Document, KezaOrganizer.LineSpacing);
+                                    var space = new TextSequence(" ", status, paragraphType, curSequenceInTextLine.PositionEnd, null, null, this.ZoomLevel, curSequenceInTextLine, textLineIndex, this.KezaColors, this.ViewTypefaceInfo, this.Document, KezaOrganizer.LineSpacing);
                                     spanInfo.Apply(space);
                                     textLine.AddSequence(space);
 
                                     prevSequence = space;
-                                    currentLengthInCurrentSequence++;
+                                    currentOffsetInText++;
                                     break;
                                 }
                                 else
@@ -5144,20 +5128,20 @@ namespace Keza.View
                             curSequence.Dispose();
                             if (lines.Count > 0)
                             {
-                                curSequence = new TextSequence(lines[0], status, paragraphType, new TextPosition(logicalLineNumber, startOffset + currentLengthInCurrentSequence), currentLinkFlag.linkText, currentLinkFlag.resourceText, this.ZoomLevel, prevSequence, currentLengthInText, this.KezaColors, this.ViewTypefaceInfo, this.Document, KezaOrganizer.LineSpacing);
+                                curSequence = new TextSequence(lines[0], status, paragraphType, new TextPosition(logicalLineNumber, startOffset + currentOffsetInText), currentLinkFlag.linkText, currentLinkFlag.resourceText, this.ZoomLevel, prevSequence, textLineIndex, this.KezaColors, this.ViewTypefaceInfo, this.Document, KezaOrganizer.LineSpacing);
                                 spanInfo.Apply(curSequence);
                                 textLine.AddSequence(curSequence);
                                 prevSequence = curSequence;
                                 curSequenceInTextLine = curSequence;
                                 lastSequenceInLogicalLine = curSequence;
-                                currentLengthInCurrentSequence += lines[0].Length;
+                                currentOffsetInText += lines[0].Length;
                             }
                             break;
                         }
-                        currentLengthInCurrentSequence = endIndex;
+                        currentOffsetInText = endIndex;
                     }
 
-                    if (currentLengthInCurrentSequence >= text.Length)
+                    if (currentOffsetInText >= text.Length)
                     {
                         // We're done with this logical line.
                         break;
@@ -5177,7 +5161,7 @@ namespace Keza.View
 
                 // If we were able to add all the sequences for the logical line, exit our loop. Otherwise, we only
                 // filled up the width of the text line.
-                if (currentLengthInCurrentSequence >= text.Length)
+                if (currentOffsetInText >= text.Length)
                 {
                     // All done. Make some final cleanup to the last sequence in the logical line.
                     curSequence.IsLastInLogicalLine = true;
@@ -5185,13 +5169,13 @@ namespace Keza.View
                 }
 
                 // Counts rows, passed on to new sequences.
-                currentLengthInText++;
+                textLineIndex++;
             } while (true /* we use explicit breaks in the above logic */);
 
             // Cursory color support for tables.
-            TableInfo tableInfo2 = this.ViewInfoCache.GetTableInfo(logicalLineNumber);
+            TableInfo tableInfo = this.ViewInfoCache.GetTableInfo(logicalLineNumber);
             // The first table row is the header; its text gets header color.
-            if (tableInfo2 != null && tableInfo2.StartLine == logicalLineNumber)
+            if (tableInfo != null && tableInfo.StartLine == logicalLineNumber)
             {
                 // Line is first line of table. Set colors.
                 for (TextSequence cur = lastSequenceInLogicalLine; cur != null; cur = cur.PrevSequence)
@@ -5267,11 +5251,11 @@ namespace Keza.View
         {
             foreach (var visualLines in GetTextLineGroups(position.LogicalLineNumber, false, /* doesn't matter */ this.DisableWordWrap))
             {
-                foreach (var visualline in visualLines)
+                foreach (var visualLine in visualLines)
                 {
-                    if (visualline.EndPosition >= position)
+                    if (visualLine.EndPosition >= position)
                     {
-                        return visualline;
+                        return visualLine;
                     }
                 }
             }
@@ -5974,10 +5958,10 @@ namespace Keza.View
             get { return KezaOrganizer.LineSpacing; }
         }
 
-        private List<string> LineBreakForPlainText(int textLine, string text, float availableWidth, bool firstLineOnly, bool failOnLongWord)
+        private List<string> LineBreakForPlainText(int logicalLineNumber, string text, float availableWidth, bool firstLineOnly, bool failOnLongWord)
         {
             using (TextSequence textSequence = new TextSequence(text,
-                new TextPosition(textLine, 0),
+                new TextPosition(logicalLineNumber, 0),
                 this.NormalTextSize,
                 KezaViewConstants.NormalLineWeight,
                 TextSequence.TextStyle.Normal,

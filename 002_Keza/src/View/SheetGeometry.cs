@@ -984,7 +984,7 @@ namespace Keza.View
                     }
 
                     var ptype = MarkdownParseUtilities.GetParagraphType(logicalLine, "", out var justification, out var tabCount, out _, this.KezaSheet.KezaWrapperView.KezaOrganizer.GetJustification);
-                    MarkdownParseUtilities.GetIndents(ptype, MarkdownParseUtilities.GetTabCount(logicalLine), tabCount, true, out var floatAmount, out var start, out var followingWidth);
+                    MarkdownParseUtilities.GetIndents(ptype, MarkdownParseUtilities.GetTabCount(logicalLine), tabCount, true, out var firstLineIndent, out var otherLineIndent, out var rightIndent);
 
                     var textLines = this.KezaSheet.GetTextLines(logicalLine, "", "", this.KezaSheet.AvailableWidth, this.StartLine, 0, column, Justification.Default, this.KezaSheet.DisableWordWrap);
 
@@ -996,14 +996,14 @@ namespace Keza.View
                         if (firstLine)
                         {
                             firstLine = false;
-                            widthToUse += floatAmount * this.KezaSheet.NormalTextSize;
+                            widthToUse += firstLineIndent * this.KezaSheet.NormalTextSize;
                         }
                         else
                         {
-                            widthToUse += start * this.KezaSheet.NormalTextSize;
+                            widthToUse += otherLineIndent * this.KezaSheet.NormalTextSize;
                         }
 
-                        widthToUse += followingWidth * this.KezaSheet.NormalTextSize;
+                        widthToUse += rightIndent * this.KezaSheet.NormalTextSize;
 
                         // The one extra pixel is added to the measured width, plus the indent for
                         // a first or following wrapped line. The widest wrapped line of the cell
