@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 using WelreLio.Sys.Logging;
 using Keza.Core;
 using Keza.View;
-using System.Diagnostics;
 using Markdig;
 using WelreLio.SkiaCommon;
 
@@ -185,8 +184,8 @@ namespace Keza.Model
 			// modify region borders, if needed
 			bool wasOrderedList = IsOrderedList(lineNum);
 			int startLineNum;
-			List<string> lines = GetParagraphLinesFromLogicalLine(lineNum, out startLineNum, false);
-			for (int i = startLineNum; i < startLineNum + lines.Count; i++)
+			List<string> paragraphLines = GetParagraphLinesFromLogicalLine(lineNum, out startLineNum, false);
+			for (int i = startLineNum; i < startLineNum + paragraphLines.Count; i++)
 			{
 				regionBordersNeedStatusSet |= RemoveRegionBorderForLine(i);
 			}
@@ -196,7 +195,7 @@ namespace Keza.Model
 			bool isOrderedList = false;
 			// A whole paragraph carries one border, always on its first line, and it is found
 			// again from that first line after the edit.
-			RegionBorder newRegionBorder = GetRegionBorderFromLine(lines[0], lineNum);
+			RegionBorder newRegionBorder = GetRegionBorderFromLine(paragraphLines[0], lineNum);
 			if (newRegionBorder != null)
 			{
 				regionBorders.Add(newRegionBorder);
@@ -265,11 +264,11 @@ namespace Keza.Model
 					break;
 				}
 
-				string blockquoteText;
-				MarkdownParseUtilities.GetBlockquoteLevel(lineText, out blockquoteText);
-				int lengthBeforeOrderedListNumber = lineText.Length - blockquoteText.Length;
+				string textAfterBlockquote;
+				MarkdownParseUtilities.GetBlockquoteLevel(lineText, out textAfterBlockquote);
+				int lengthBeforeOrderedListNumber = lineText.Length - textAfterBlockquote.Length;
 
-				int checkAgainstNumber = MarkdownParseUtilities.GetOrderedListNumber(blockquoteText);
+				int checkAgainstNumber = MarkdownParseUtilities.GetOrderedListNumber(textAfterBlockquote);
 				if (lineToStart == lineNumOfOrderedList)
 				{
 					// The first item keeps its number, so a list that starts at 5 stays at 5.
@@ -649,8 +648,6 @@ namespace Keza.Model
 
 		private void CountWordsAndCharacters()
 		{
-			Stopwatch stopWatch = new Stopwatch();
-			stopWatch.Start();
 			foreach (string line in lines)
 			{
 				// Each line counts one extra character for its newline, so the count is one higher
@@ -730,14 +727,14 @@ namespace Keza.Model
 
 		private string GetHtmlHeader(string title, Theme theme, string htmlBody)
 		{
-			string bodyClassSuffix;
-			string css = theme.GetCSS("body", out bodyClassSuffix);
+			string cssLinkFontFamilies;
+			string css = theme.GetCSS("body", out cssLinkFontFamilies);
 			string inlineFonts = GetInlineFontFamilies(htmlBody);
-			bodyClassSuffix += inlineFonts;
+			cssLinkFontFamilies += inlineFonts;
 			return "\r\n" +
 "<head>\r\n" +
 "  <title>" + title + "</title>\r\n" +
-$"  <link rel='stylesheet' href='{bodyClassSuffix}'>\r\n" +
+$"  <link rel='stylesheet' href='{cssLinkFontFamilies}'>\r\n" +
 $"  <style>\r\n" +
 $"{css}\r\n" +
 $"  </style>\r\n" +
@@ -1303,7 +1300,7 @@ $"  </style>\r\n" +
 			using (TableInfoCache cache = new TableInfoCache(null, this))
 			{
 				StringBuilder builder = new StringBuilder();
-				string crLfOrlf = KezaPreferences.SaveWithCRLFLineEndings ? "\r\n" : "\n";
+				string lineEnding = KezaPreferences.SaveWithCRLFLineEndings ? "\r\n" : "\n";
 
 				for (int i = startLineNum; i <= endLineNum; i++)
 				{
@@ -1312,7 +1309,7 @@ $"  </style>\r\n" +
 
 					if (startsTable)
 					{
-						builder.Append(crLfOrlf);
+						builder.Append(lineEnding);
 					}
 
 					string lineText = GetLogicalLine(i);
@@ -1320,12 +1317,12 @@ $"  </style>\r\n" +
 					Justification justification = Justification.Default;
 					BulletType bulletType = BulletType.None;
 
-					bool hasEmbeddedStyle = lineText.StartsWith("```", StringComparison.OrdinalIgnoreCase);
+					bool isCodeFence = lineText.StartsWith("```", StringComparison.OrdinalIgnoreCase);
 					// A blank line is added before an opening fence that is not already inside
 					// code, so it starts a new block.
-					if (hasEmbeddedStyle && !IsCode(i - 1))
+					if (isCodeFence && !IsCode(i - 1))
 					{
-						builder.Append(crLfOrlf);
+						builder.Append(lineEnding);
 					}
 
 					if (!IsCode(i))
@@ -1334,7 +1331,7 @@ $"  </style>\r\n" +
 						MarkdownParseUtilities.GetBlockquoteLevel(lineText, out parseText);
 
 						// remove whitespace - it will be added in again later
-						string whitespaceQuote = lineText.Substring(0, lineText.Length - parseText.Length);
+						string blockquotePrefix = lineText.Substring(0, lineText.Length - parseText.Length);
 
 						justification = MarkdownParseUtilities.GetJustification(parseText, out parseText);
 
@@ -1347,10 +1344,10 @@ $"  </style>\r\n" +
 						{
 							// A justified line is wrapped in a span with blank lines on both
 							// sides, so the Markdown inside is still parsed.
-							builder.Append(crLfOrlf + "<span style='" + MarkdownParseUtilities.GetStyleForJustification(justification) + "'>" + crLfOrlf + crLfOrlf);
+							builder.Append(lineEnding + "<span style='" + MarkdownParseUtilities.GetStyleForJustification(justification) + "'>" + lineEnding + lineEnding);
 						}
 
-						builder.Append(whitespaceQuote);
+						builder.Append(blockquotePrefix);
 
 						for (int j = 0; j < tabCount; j++)
 						{
@@ -1370,11 +1367,11 @@ $"  </style>\r\n" +
 
 					builder.Append(parseText);
 
-					if (!IsCode(i) && !IsTable(i) && !hasEmbeddedStyle)
+					if (!IsCode(i) && !IsTable(i) && !isCodeFence)
 					{
 						if (justification != Justification.Default)
 						{
-							builder.Append(crLfOrlf + crLfOrlf + "</span>" + crLfOrlf);
+							builder.Append(lineEnding + lineEnding + "</span>" + lineEnding);
 						}
 						// add <br> before empty lines, to ensure we get a blank line on web, like we have on desktop
 						if (originalText.Length > 0 && !NextLineIsEmpty(i) && !IsHeading(i) && bulletType == BulletType.None)
@@ -1392,16 +1389,15 @@ $"  </style>\r\n" +
 					if (startsTable)
 					{
 						// pad out endings
-						int tableCols, j;
-						j = MarkdownParseUtilities.GetColumnsFromTableLine(originalText, out tableCols).Length;
+						int rowColumns = MarkdownParseUtilities.GetColumnsFromTableLine(originalText, out _).Length;
 						// A short header row is padded with pipes up to the table's column count,
 						// and a "---|" separator row is added after it.
-						if (j < tableInfo.Columns)
+						if (rowColumns < tableInfo.Columns)
 						{
-							int numToAdd = tableInfo.Columns - j;
+							int numToAdd = tableInfo.Columns - rowColumns;
 							builder.Append(new string('|', numToAdd));
 						}
-						builder.Append(crLfOrlf);
+						builder.Append(lineEnding);
 
 						builder.Append("|");
 						for (int c = 0; c < tableInfo.Columns; c++)
@@ -1410,16 +1406,16 @@ $"  </style>\r\n" +
 						}
 					}
 
-					builder.Append(crLfOrlf);
+					builder.Append(lineEnding);
 
 					if (tableInfo != null && (tableInfo.EndLine == i))
 					{
-						builder.Append(crLfOrlf);
+						builder.Append(lineEnding);
 					}
 
-					if (hasEmbeddedStyle && !IsCode(i + 1))
+					if (isCodeFence && !IsCode(i + 1))
 					{
-						builder.Append(crLfOrlf);
+						builder.Append(lineEnding);
 					}
 				}
 				return (builder.ToString());
@@ -1438,14 +1434,14 @@ $"  </style>\r\n" +
 			int i = 0;
 			int offset = 0;
 			int startAt = offset;
-			string input2 = input;
+			string maskedInput = input;
 			while (i < formats.Length)
 			{
 
 				FormatTagInfo info = formats[i];
 				string textMarker = info.textMarker;
 				string textMarkerEnd = info.textMarkerEnd;
-				if (MarkdownParseUtilities.FindMatchedSet(input2, textMarker, textMarkerEnd, startAt, info.ignoreInMidText,
+				if (MarkdownParseUtilities.FindMatchedSet(maskedInput, textMarker, textMarkerEnd, startAt, info.ignoreInMidText,
 					info.endingIsOptional, out int selStart, out int selEnd, out bool hasEnd))
 				{
 					if (!hasEnd)
@@ -1475,7 +1471,7 @@ $"  </style>\r\n" +
 					else if (info == MarkdownParseUtilities.spanFormatTagInfo)
 					{
 						// more complex, but we support subsets
-						string attributeString = MarkdownParseUtilities.GetAttributesString(input2.Substring(selStart, selEnd - selStart), out int startIndex, out int length);
+						string attributeString = MarkdownParseUtilities.GetAttributesString(maskedInput.Substring(selStart, selEnd - selStart), out int startIndex, out int length);
 						if (attributeString != null)
 						{
 							// The two characters at each end of the attribute block are cut off,
@@ -1501,7 +1497,7 @@ $"  </style>\r\n" +
 
 					// there is no way to specify SUB or SUPERSCRIPT, so we have to remove them from other scans if they are contained
 					StringBuilder sb = new StringBuilder();
-					sb.Append(input2.Substring(0, selStart));
+					sb.Append(maskedInput.Substring(0, selStart));
 					for (int k = 0; k < textMarker.Length; k++)
 					{
 						sb.Append(MarkdownParseUtilities.FillerCharacter);
@@ -1517,14 +1513,14 @@ $"  </style>\r\n" +
 					}
 					else
 					{
-						sb.Append(input2.Substring(selStart + textMarker.Length, midTextLength));
+						sb.Append(maskedInput.Substring(selStart + textMarker.Length, midTextLength));
 					}
 					for (int k = 0; k < textMarkerEnd.Length; k++)
 					{
 						sb.Append(MarkdownParseUtilities.FillerCharacter);
 					}
-					sb.Append(input2.Substring(selEnd + textMarkerEnd.Length));
-					input2 = sb.ToString();
+					sb.Append(maskedInput.Substring(selEnd + textMarkerEnd.Length));
+					maskedInput = sb.ToString();
 				}
 				else
 				{
@@ -1534,14 +1530,14 @@ $"  </style>\r\n" +
 			}
 
 			string tempOutput = TextOp.ExecuteTextOperations(input, ops);
-			string temp = tempOutput;
+			string maskedOutput = tempOutput;
 			ops.Clear();
 
 			string newSpanMergeTag = null;
 			while (true)
 			{
 				// look for our span flag
-				string attributeTag = MarkdownParseUtilities.GetAttributesString(temp, out int startIndex, out int length);
+				string attributeTag = MarkdownParseUtilities.GetAttributesString(maskedOutput, out int startIndex, out int length);
 				if (attributeTag == null)
 				{
 					break; // while
@@ -1555,7 +1551,7 @@ $"  </style>\r\n" +
 
 				ops.Add(new TextOp(startIndex, length, ""));
 				// we need to match the length we remove
-				temp = temp.Substring(0, startIndex) + new string(MarkdownParseUtilities.FillerCharacter[0], length) + temp.Substring(startIndex + length);
+				maskedOutput = maskedOutput.Substring(0, startIndex) + new string(MarkdownParseUtilities.FillerCharacter[0], length) + maskedOutput.Substring(startIndex + length);
 			}
 
 			// Attribute blocks are all removed, and one span using the first block's attributes
@@ -1604,20 +1600,16 @@ $"  </style>\r\n" +
 				return (GetLogicalLine(startPosition.LogicalLineNumber).Substring(startPosition.Offset, endPosition.Offset - startPosition.Offset));
 			}
 
-			string text;
-			text = GetLogicalLine(startPosition.LogicalLineNumber);
-			text = text.Substring(startPosition.Offset);
-			string text2;
-			text2 = GetLogicalLine(endPosition.LogicalLineNumber);
-			text2 = text2.Substring(0, endPosition.Offset);
+			string firstLineText = GetLogicalLine(startPosition.LogicalLineNumber).Substring(startPosition.Offset);
+			string lastLineText = GetLogicalLine(endPosition.LogicalLineNumber).Substring(0, endPosition.Offset);
 
 			StringBuilder builder = new StringBuilder();
-			builder.Append(text + "\n");
+			builder.Append(firstLineText + "\n");
 			for (int i = startPosition.LogicalLineNumber + 1; i < endPosition.LogicalLineNumber; i++)
 			{
 				builder.Append(GetLogicalLine(i) + "\n");
 			}
-			builder.Append(text2);
+			builder.Append(lastLineText);
 
 			return (builder.ToString());
 		}
@@ -1942,8 +1934,7 @@ $"  </style>\r\n" +
 				}
 			}
 
-			List<string> paragraphLines;
-			paragraphLines = GetParagraphLinesFromLogicalLine(start.LogicalLineNumber, out int paragraphStartLogicalLineNumber, false);
+			List<string> paragraphLines = GetParagraphLinesFromLogicalLine(start.LogicalLineNumber, out int paragraphStartLogicalLineNumber, false);
 			TextPosition paragraphEnd = new TextPosition(paragraphStartLogicalLineNumber + paragraphLines.Count - 1, paragraphLines[paragraphLines.Count - 1].Length);
 			bool extendsPastParagraph = (end.CompareTo(paragraphEnd)) > 0;
 			TextPosition limitedEnd = end;
@@ -2052,7 +2043,7 @@ $"  </style>\r\n" +
 			while (selectedText.Length > 0 && WordBreaker.Instance.IsWhitespace(selectedText[selectedText.Length - 1])) { selectedText = selectedText.Substring(0, selectedText.Length - 1); --selectionEnd; moveOffsetBy += 1; }
 
 			// Now first look for runs of any combination and just remove them
-			bool boldFlag = false;
+			bool formatFlag = false;
 			bool codeFlag = false;
 			bool systemFlag = false;
 
@@ -2068,12 +2059,12 @@ $"  </style>\r\n" +
 				}
 				if (toggleFormatFlagList[toggleFlagIndex].flag == flagType)
 				{
-					boldFlag = !boldFlag;
+					formatFlag = !formatFlag;
 					// With an empty selection, a flag exactly at the cursor counts as on, so the
 					// cursor right after an opening marker reports the format as active.
 					if (start == end && toggleFormatFlagList[toggleFlagIndex].position == offset)
 					{
-						boldFlag = true;
+						formatFlag = true;
 					}
 				}
 
@@ -2088,7 +2079,7 @@ $"  </style>\r\n" +
 				}
 			}
 
-			bool boldStartFlag = boldFlag;
+			bool formatStartFlag = formatFlag;
 			bool codeStartFlag = codeFlag;
 
 			// march through the selected text
@@ -2103,7 +2094,7 @@ $"  </style>\r\n" +
 				}
 				if (toggleFormatFlagList[toggleFlagIndex].flag == flagType)
 				{
-					boldFlag = !boldFlag;
+					formatFlag = !formatFlag;
 					sawTagInText = true;
 				}
 				if (toggleFormatFlagList[toggleFlagIndex].flag == ToggleFormatFlagType.Code)
@@ -2115,7 +2106,7 @@ $"  </style>\r\n" +
 					systemFlag = !systemFlag;
 				}
 			}
-			bool boldEndFlag = boldFlag;
+			bool formatEndFlag = formatFlag;
 			bool codeEndFlag = codeFlag;
 
 			bool formatAllowed = true;
@@ -2127,7 +2118,7 @@ $"  </style>\r\n" +
 				formatAllowed = false;
 			}
 			// if already marked on, the default behavior is to cancel the mode, unless the caller asked us not to
-			if (((boldStartFlag && boldEndFlag && !sawTagInText)) && doNotApplyIfOnEverywhere)
+			if ((formatStartFlag && formatEndFlag && !sawTagInText) && doNotApplyIfOnEverywhere)
 			{
 				formatAllowed = false;
 			}
@@ -2135,11 +2126,11 @@ $"  </style>\r\n" +
 			FormattingState formattingState;
 			// On means the format is active at both ends with no marker in between. Off means it
 			// is active at neither end with no marker in between. Anything else is Mixed.
-			if (boldStartFlag && boldEndFlag && !sawTagInText)
+			if (formatStartFlag && formatEndFlag && !sawTagInText)
 			{
 				formattingState = FormattingState.On;
 			}
-			else if (!boldStartFlag && !boldEndFlag && !sawTagInText)
+			else if (!formatStartFlag && !formatEndFlag && !sawTagInText)
 			{
 				formattingState = FormattingState.Off;
 			}
@@ -2176,7 +2167,7 @@ $"  </style>\r\n" +
 
 			if (formattingAction == FormattingAction.Undecided)
 			{
-				if (!(boldStartFlag && boldEndFlag) || sawTagInText)
+				if (!(formatStartFlag && formatEndFlag) || sawTagInText)
 				{
 					formattingAction = FormattingAction.TurnOn;
 				}
@@ -2188,7 +2179,7 @@ $"  </style>\r\n" +
 
 			// In the mixed or off case, inner markers are removed and a marker is added at each
 			// end where the state differs, so the whole selection ends up inside a single run.
-			if (!(boldStartFlag && boldEndFlag) || sawTagInText)
+			if (!(formatStartFlag && formatEndFlag) || sawTagInText)
 			{
 				// the marker is already in the selected text, so simply remove it
 				int removed = 0;
@@ -2209,17 +2200,17 @@ $"  </style>\r\n" +
 						removed += textMarkerLength;
 					}
 				}
-				if (!boldStartFlag && boldEndFlag)
+				if (!formatStartFlag && formatEndFlag)
 				{
 					selectedText = prefix + selectedText;
 					forcePrefix = true;
 				}
-				else if (boldStartFlag && !boldEndFlag)
+				else if (formatStartFlag && !formatEndFlag)
 				{
 					selectedText = selectedText + suffix;
 					forceSuffix = true;
 				}
-				else if (!boldStartFlag && !boldEndFlag)
+				else if (!formatStartFlag && !formatEndFlag)
 				{
 					selectedText = prefix + selectedText + suffix;
 					forcePrefix = true;
@@ -2287,9 +2278,9 @@ $"  </style>\r\n" +
 				// and the new length as an undo delete.
 				if (localParagraphLines[i] != paragraphLines[i])
 				{
-					TextPosition start2 = new TextPosition(paragraphStartLogicalLineNumber + i, 0);
-					undoManager.StoreAction(UndoAction.Insert(start2, paragraphLines[i], cursorState), ActionSource.User);
-					undoManager.StoreAction(UndoAction.Delete(start2, localParagraphLines[i].Length, cursorState), ActionSource.User);
+					TextPosition lineStart = new TextPosition(paragraphStartLogicalLineNumber + i, 0);
+					undoManager.StoreAction(UndoAction.Insert(lineStart, paragraphLines[i], cursorState), ActionSource.User);
+					undoManager.StoreAction(UndoAction.Delete(lineStart, localParagraphLines[i].Length, cursorState), ActionSource.User);
 					SetLogicalLine(paragraphStartLogicalLineNumber + i, localParagraphLines[i]);
 					// LineModified is deferred until every changed line is written, so region
 					// handlers see the final paragraph text.
@@ -2392,16 +2383,16 @@ $"  </style>\r\n" +
 			if (removedRanges.Count > 0)
 			{
 				StringBuilder builder = new StringBuilder();
-				int index0 = 0;
+				int keptStart = 0;
 				// removedRanges holds (start, length) pairs in ascending order. The text between
 				// them is kept.
 				foreach (Tuple<int, int> range in removedRanges)
 				{
-					string text = paragraphText.Substring(index0, range.Item1 - index0);
-					index0 = range.Item1 + range.Item2;
+					string text = paragraphText.Substring(keptStart, range.Item1 - keptStart);
+					keptStart = range.Item1 + range.Item2;
 					builder.Append(text);
 				}
-				builder.Append(paragraphText.Substring(index0));
+				builder.Append(paragraphText.Substring(keptStart));
 				paragraphText = builder.ToString();
 			}
 			return (removedRanges);
@@ -2493,17 +2484,17 @@ $"  </style>\r\n" +
 
 			if (isSystemTextHidden && IsMarkdown)
 			{
-				int lengthBeforeOrderedListNumber = MarkdownParseUtilities.GetParagraphPrefixLength(lineText);
+				int paragraphPrefixLength = MarkdownParseUtilities.GetParagraphPrefixLength(lineText);
 				// When system text is hidden, the cursor cannot enter the paragraph prefix. Moving
 				// left goes to the previous line and is checked again.
-				if (proposed.Offset <= lengthBeforeOrderedListNumber)
+				if (proposed.Offset <= paragraphPrefixLength)
 				{
 					if (direction == DirectionPreference.Left && proposed.LogicalLineNumber > 0)
 					{
 						proposed = new TextPosition(proposed.LogicalLineNumber - 1, GetLogicalLine(proposed.LogicalLineNumber - 1).Length);
 						return ValidateTextPosition(proposed, DirectionPreference.Left, isSystemTextHidden, false);
 					}
-					proposed = new TextPosition(proposed.LogicalLineNumber, lengthBeforeOrderedListNumber);
+					proposed = new TextPosition(proposed.LogicalLineNumber, paragraphPrefixLength);
 				}
 				else
 				{
@@ -2683,8 +2674,8 @@ $"  </style>\r\n" +
 					lineNum++;
 					continue;
 				}
-				List<string> lines = GetParagraphLinesFromLogicalLine(lineNum, out int startLineNumber, false);
-				string lineText = lines[0];
+				List<string> paragraphLines = GetParagraphLinesFromLogicalLine(lineNum, out int startLineNumber, false);
+				string lineText = paragraphLines[0];
 				lineNum = startLineNumber;
 
 				if (lineText.Length > 0)
@@ -2724,7 +2715,7 @@ $"  </style>\r\n" +
 					haveLine = true;
 					haveJustification = true;
 				}
-				lineNum += lines.Count;
+				lineNum += paragraphLines.Count;
 			}
 			if (!haveJustification)
 			{
