@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Keza;
 
 namespace Keza
 {
@@ -218,7 +217,7 @@ namespace Keza
                     for (j = i; j < text.Length; j++)
                     {
                         char tc = text[j];
-                        if (IsBreakingOrPunctuation(tc) && !Instance.IsJoining(tc))
+                        if (IsBreakingOrPunctuation(tc) && !IsJoining(tc))
                         {
                             break;
                         }

@@ -101,12 +101,12 @@ namespace Keza.Core {
             var sb = new StringBuilder();
 
             // add tags at start and end of non-whitespace, without putting any whitespace between tags
-            bool endOpen = true;
+            bool atRunStart = true;
             bool suffix = false;
             foreach (var c in md) {
                 // whitespace, so next character will be a new run
                 if (WordBreaker.Instance.IsWhitespace(c)) {
-                    endOpen = true;
+                    atRunStart = true;
 
                     // close run if it's open
                     if (suffix) {
@@ -115,9 +115,9 @@ namespace Keza.Core {
                     }
                 } else {
                     // open run, if it wasn't
-                    if (endOpen) {
+                    if (atRunStart) {
                         sb.Append(tag);
-                        endOpen = false;
+                        atRunStart = false;
                         suffix = false;
                     }
 
@@ -230,7 +230,7 @@ namespace Keza.Core {
                         }
                         spanStyles.Add(entryKey + ":" + entryValue);
                         break;
-                };
+                }
             }
 
             string style = "";
@@ -326,7 +326,7 @@ namespace Keza.Core {
                             spanStyles.Add(entryKey + ":" + entryValue);
                         }
                         break;
-                };
+                }
             }
 
             string style = "";

@@ -408,16 +408,16 @@ namespace Keza.Core {
                 sb.Remove(sb.Length - trailingNewlines, trailingNewlines);
             }
 
-            string md2 = sb.ToString();
-            md2 = md2.Replace("\n\n\n---\n", "\n\n---\n");
+            string markdown = sb.ToString();
+            markdown = markdown.Replace("\n\n\n---\n", "\n\n---\n");
             if (isWordDocument && KezaPreferences.RemoveDoubleNewlinesWhenPastingFromWord)
             {
                 // Applied after trimming, so every blank line in a Word paste collapses, including
                 // the ones around lists and tables.
-                md2 = md2.Replace("\n\n", "\n");   // Word docs generally have a newline between every line, do a final ratio check by removing all double newlines.
+                markdown = markdown.Replace("\n\n", "\n");   // Word docs generally have a newline between every line, do a final ratio check by removing all double newlines.
             }
 
-            return md2;
+            return markdown;
         }
 
         /// <summary>
@@ -584,7 +584,7 @@ namespace Keza.Core {
                 }
                 // The quote markers are appended after the opening tag, so they land at the start
                 // of its content.
-                return match.Value + result?.ToString();
+                return match.Value + result.ToString();
             });
         }
 

@@ -15,7 +15,7 @@ namespace Keza.Model
     {
         List<SpanInfo> spanInfos = new List<SpanInfo>();
 
-        public ParagraphSpanInfo(List<ToggleFormatFlag> toggleFormatFlags, int prefixTextlength, int textLength)
+        public ParagraphSpanInfo(List<ToggleFormatFlag> toggleFormatFlags, int prefixTextLength, int textLength)
         {
             int depth = 0;
             // Span 0 covers the whole paragraph at depth 0, so an Attributes flag outside any
@@ -35,7 +35,7 @@ namespace Keza.Model
                     // The end stays -1 until the matching end tag is seen. A span that is never
                     // closed keeps End = -1, so no offset falls inside it and its styles never
                     // apply.
-                    spanInfo = new SpanInfo(toggleFormatFlag.position - prefixTextlength, -1, depth);
+                    spanInfo = new SpanInfo(toggleFormatFlag.position - prefixTextLength, -1, depth);
                     spanInfos.Add(spanInfo);
                     spanInfoStack.Push(spanInfo);
                 }
@@ -45,7 +45,7 @@ namespace Keza.Model
                     // An end tag with no open span makes Pop throw InvalidOperationException, so
                     // end tags must not outnumber start tags.
                     spanInfo = spanInfoStack.Pop();
-                    spanInfo.End = toggleFormatFlag.position - prefixTextlength;
+                    spanInfo.End = toggleFormatFlag.position - prefixTextLength;
                 }
             }
 
@@ -68,8 +68,8 @@ namespace Keza.Model
                         spanInfo = spanInfos[i];
                         // Start is inclusive and End is exclusive, so a flag at offset 10 does not
                         // belong to a span ending at 10.
-                        if (spanInfo.Start <= toggleFormatFlag.position - prefixTextlength &&
-                            spanInfo.End > toggleFormatFlag.position - prefixTextlength)
+                        if (spanInfo.Start <= toggleFormatFlag.position - prefixTextLength &&
+                            spanInfo.End > toggleFormatFlag.position - prefixTextLength)
                         {
                             // This is a containing span. 
                             MarkdownParseUtilities.ApplyResourceTextToStyleInfo(spanInfo.StyleInfo, toggleFormatFlag.resourceText);

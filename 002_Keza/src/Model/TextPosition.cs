@@ -152,9 +152,9 @@ namespace Keza.Model
             // The document must still contain the inserted text, because its exact characters are
             // read back to count any newlines.
             var toPos = document.CalculateTextPositionAtDistance(pos, insertedTextLength);
-            var theString = document.GetTextRange(pos, toPos);
+            var insertedText = document.GetTextRange(pos, toPos);
 
-            return AdjustForInsertion(pos, theString);
+            return AdjustForInsertion(pos, insertedText);
         }
 
         internal TextPosition AdjustForInsertion(TextPosition pos, string insertedText)
@@ -195,9 +195,9 @@ namespace Keza.Model
                 {
                     // Text after the final newline becomes the start of the line. Example:
                     // inserting "ab\ncd" at 3:2 moves 3:5 to 4:5 (2 + 3).
-                    var newOffsetA = insertedText.Length - lastOffset - 1;
+                    var lengthAfterLastNewline = insertedText.Length - lastOffset - 1;
                     var deltaOffsetOnExistingLine = Offset - pos.Offset;
-                    return new TextPosition(LogicalLineNumber + insertedLines, newOffsetA + deltaOffsetOnExistingLine);
+                    return new TextPosition(LogicalLineNumber + insertedLines, lengthAfterLastNewline + deltaOffsetOnExistingLine);
                 }
             }
         }

@@ -233,12 +233,12 @@ namespace Keza.Type
                     // the typeface doesn't exist, so let's start a download.
                     TypefaceStorage.RequestPrimaryFontFamily(info.fontFamily);
                 }
-                CachedTypeface x = new CachedTypeface();
-                x.isSubstituteFont = isSubstituteFont;
-                x.needsFakeBold = needsFakeBold;
-                x.needsFakeItalic = needsFakeItalic;
-                x.typeface = typeface;
-                typefaceCache[info] = x;
+                CachedTypeface cachedTypeface = new CachedTypeface();
+                cachedTypeface.isSubstituteFont = isSubstituteFont;
+                cachedTypeface.needsFakeBold = needsFakeBold;
+                cachedTypeface.needsFakeItalic = needsFakeItalic;
+                cachedTypeface.typeface = typeface;
+                typefaceCache[info] = cachedTypeface;
                 return typeface;
             }
         }

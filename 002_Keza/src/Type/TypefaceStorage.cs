@@ -81,8 +81,8 @@ namespace Keza.Type
 
         private void LoadResourceFonts()
         {
-            Assembly a = Assembly.GetExecutingAssembly();
-            string[] resourceNames = a.GetManifestResourceNames();
+            Assembly assembly = Assembly.GetExecutingAssembly();
+            string[] resourceNames = assembly.GetManifestResourceNames();
             lock (loadingFontsLock)
             {
                 foreach (string resourceName in resourceNames)
@@ -90,7 +90,7 @@ namespace Keza.Type
                     if (resourceName.EndsWith(".ttf", StringComparison.InvariantCultureIgnoreCase) ||
                         resourceName.EndsWith(".otf", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        SKTypeface tf = SKTypeface.FromStream(a.GetManifestResourceStream(resourceName));
+                        SKTypeface tf = SKTypeface.FromStream(assembly.GetManifestResourceStream(resourceName));
                         loadedTypefaces.Add(tf);
                         string name = tf.FamilyName;
                         // Roboto's condensed faces report the family "Roboto", so a width of 3 is

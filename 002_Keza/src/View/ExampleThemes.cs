@@ -21,9 +21,9 @@ namespace Keza.View
 
             // The resource name must match the assembly's embedded name exactly, or the stream is
             // null and construction fails.
-            string path = "KezaCore.Keza.View.ExampleThemes.json";
+            string resourceName = "KezaCore.Keza.View.ExampleThemes.json";
             string json;
-            using (Stream stream = assembly.GetManifestResourceStream(path))
+            using (Stream stream = assembly.GetManifestResourceStream(resourceName))
             using (StreamReader reader = new StreamReader(stream, Encoding.UTF8))
             {
                 json = reader.ReadToEnd();

@@ -27,8 +27,7 @@ namespace Keza.View
 		{
 			get
 			{
-				int c = TextColor.ToRGBAInt();
-				return c.ToString("X8");;
+				return TextColor.ToRGBAInt().ToString("X8");
 			}
 			// With HexNumber an eight-digit value above 7FFFFFFF parses to a negative int, which
 			// keeps the full 32-bit pattern. A null or non-hex string throws.
@@ -43,8 +42,7 @@ namespace Keza.View
 		{
 			get
 			{
-				int c = BackgroundColor.ToRGBAInt();
-				return c.ToString("X8");
+				return BackgroundColor.ToRGBAInt().ToString("X8");
 			}
 
 			set => BackgroundColor = SKColorExtensions.FromRGBAInt(int.Parse(value, NumberStyles.HexNumber));
@@ -58,8 +56,7 @@ namespace Keza.View
 		{
 			get
 			{
-				int c = LinkColor.ToRGBAInt();
-				return c.ToString("X8");
+				return LinkColor.ToRGBAInt().ToString("X8");
 			}
 
 			set => LinkColor = SKColorExtensions.FromRGBAInt(int.Parse(value, NumberStyles.HexNumber));
@@ -73,8 +70,7 @@ namespace Keza.View
 		{
 			get
 			{
-				int c = DesktopColor.ToRGBAInt();
-				return c.ToString("X8");
+				return DesktopColor.ToRGBAInt().ToString("X8");
 			}
 
 			set => DesktopColor = SKColorExtensions.FromRGBAInt(int.Parse(value, NumberStyles.HexNumber));
@@ -88,8 +84,7 @@ namespace Keza.View
 		{
 			get
 			{
-				int c = PaperEdgeColor.ToRGBAInt();
-				return c.ToString("X8");
+				return PaperEdgeColor.ToRGBAInt().ToString("X8");
 			}
 
 			set => PaperEdgeColor = SKColorExtensions.FromRGBAInt(int.Parse(value, NumberStyles.HexNumber));
@@ -126,8 +121,7 @@ namespace Keza.View
 		{
 			// Only public fields and JsonProperty members are written, so each colour goes out as
 			// its eight-digit hex string and the SKColor fields themselves are skipped.
-			string json = JsonConvert.SerializeObject(this);
-			return json;
+			return JsonConvert.SerializeObject(this);
 		}
 
 		public static Theme FromJson( string json)
@@ -362,13 +356,13 @@ namespace Keza.View
 
 			// Entries are joined with "|", so the link reads baseURL + "A:w,b,i,bi|B:w".
 			cssLinkFontFamilies = $"{baseURL}{String.Join("|", fontsToInclude)}";
-			var apos = "\"";
-			var fImageStringFocus = "<svg version='1.1' xmlns='http://www.w3.org/2000/svg' xmlns:xlink='http://www.w3.org/1999/xlink' x='0px' y='0px' " +
+			var quote = "\"";
+			var backLinkImageString = "<svg version='1.1' xmlns='http://www.w3.org/2000/svg' xmlns:xlink='http://www.w3.org/1999/xlink' x='0px' y='0px' " +
 			 "width='0.8em' height='0.8em' " + "viewBox='0 0 300 300' xml:space='preserve'>\r\n<path transform='scale(3)' d='M 0 30 C 0 10, 10 0, 30 0 L 70 0 C 90 0, 100 10, 100 30 L 100 70 C 100 90, 90 100, 70 100 L 30 100 C 10 100, 0 90, 0 70 L 0 30' style='fill: " + hintColor + "' />" +
 			 "\r\n<path d='M 180,60 L 180,240 L 90,150 z' style='fill: " + color + ";'/></svg>";
 			// Icon placed after links whose href contains "brain:". Its arrow is filled with the
 			// background colour over a hint-coloured rounded square.
-			var bImageStringBackLink = "data:image/svg+xml;base64," + Cleaned(fImageStringFocus);
+			var backLinkImageString64 = "data:image/svg+xml;base64," + Cleaned(backLinkImageString);
 			var webImageString = "<svg version='1.1' xmlns='http://www.w3.org/2000/svg' xmlns:xlink='http://www.w3.org/1999/xlink' x='0px' y='0px' " +
 			 "width='0.75em' height='0.75em' " + "viewBox='0 0 300 300' xml:space='preserve'>\r\n" +
 			 "<path transform='scale(3)' d='M 0 30 C 0 10, 10 0, 30 0 L 70 0 C 90 0, 100 10, 100 30 L 100 70 C 100 90, 90 100, 70 100 L 30 100 C 10 100, 0 90, 0 70 L 0 30' style='fill: " + hintColor + "' />" +
@@ -453,12 +447,12 @@ namespace Keza.View
   color: {linkColorF};
 }}
 
-{selector} a[href*={apos}brain:{apos}]::after {{
-  content: url({apos}{bImageStringBackLink}{apos});
+{selector} a[href*={quote}brain:{quote}]::after {{
+  content: url({quote}{backLinkImageString64}{quote});
   padding: 0.125em;
 }}
-{selector} a[href*={apos}http{apos}]::after {{
-  content: url({apos}{webImageString64}{apos});
+{selector} a[href*={quote}http{quote}]::after {{
+  content: url({quote}{webImageString64}{quote});
   padding: 0.125em;
 }}
 

@@ -40,7 +40,7 @@ namespace Keza.View
             new SimpleCache<int, List<AutoDisposingList<TextLine>>>(1000, 5);
 
         private readonly object lineYInfoCacheLock = new object();
-        private List<LineYInfo> lineYInfoCache = new List<LineYInfo>(new List<LineYInfo>());
+        private List<LineYInfo> lineYInfoCache = new List<LineYInfo>();
 
         private int lineCacheHits = 0;
         private int lineCacheMisses = 0;
@@ -545,8 +545,8 @@ namespace Keza.View
             }
 
             var start = 0;
-            var res = usePlaceholderWhenEmpty ? (Document.LineCountWithPlaceholder - 1) : (Document.LineCount - 1);
-            var end = res;
+            var lastLineNum = usePlaceholderWhenEmpty ? (Document.LineCountWithPlaceholder - 1) : (Document.LineCount - 1);
+            var end = lastLineNum;
             while (start <= end)
             {
                 int currentPivot = start + (end - start) / 2;
@@ -574,8 +574,8 @@ namespace Keza.View
             }
             else
             {
-                yOffset = -(yPosition - lineYInfoCache[res].Y);
-                return res;
+                yOffset = -(yPosition - lineYInfoCache[lastLineNum].Y);
+                return lastLineNum;
             }
         }
 
@@ -612,8 +612,7 @@ namespace Keza.View
         /// </summary>
         internal LogicalLineHeightInfo GetLogicalLineHeightInfo(int logicalLineNumber)
         {
-            var info = lineYInfoCache[logicalLineNumber];
-            return info.HeightInfo;
+            return lineYInfoCache[logicalLineNumber].HeightInfo;
         }
     }
 }
