@@ -40,28 +40,28 @@ namespace Keza.View
 
 			// Half the drawn handle size in view units; the BothBottom style makes it 1.6 times
 			// larger, so 5 becomes 8.
-			float halfInteractSize = 5;
+			float halfVisualSize = 5;
 			if (style == SelectionDragHandlesStyle.BothBottom)
 			{
-				halfInteractSize *= 1.6f;
+				halfVisualSize *= 1.6f;
 			}
 
 			// With large touch targets the hit area grows to 2.5 times the drawn half-size while
 			// the drawn size stays the same, e.g. 5 becomes 12.5.
-			float halfTouchSize = KezaPreferences.ShouldUseLargeTouchTargets ? (halfInteractSize * 2.5f) : halfInteractSize;
+			float halfTouchSize = KezaPreferences.ShouldUseLargeTouchTargets ? (halfVisualSize * 2.5f) : halfVisualSize;
 
 			// TopAndBottom centres the handle on the caret. BothBottom shifts it half a handle
 			// right for End and left for Start, so its square corner sits at the caret.
 			float x = style == SelectionDragHandlesStyle.TopAndBottom
 				? inputRectangle.MidX
-				: selectionEnd == SelectionHandle.SelectionEnd.End ? (inputRectangle.MidX + halfInteractSize) : (inputRectangle.MidX - halfInteractSize);
+				: selectionEnd == SelectionHandle.SelectionEnd.End ? (inputRectangle.MidX + halfVisualSize) : (inputRectangle.MidX - halfVisualSize);
 			// Only the Start end in TopAndBottom style sits above the caret rectangle; every other
 			// case hangs below it.
 			float y = selectionEnd == SelectionHandle.SelectionEnd.Start && style == SelectionDragHandlesStyle.TopAndBottom
-				? inputRectangle.Top - halfInteractSize
-				: inputRectangle.Bottom + halfInteractSize;
+				? inputRectangle.Top - halfVisualSize
+				: inputRectangle.Bottom + halfVisualSize;
 
-			rectVisual = new SKRect(x - halfInteractSize, y - halfInteractSize, x + halfInteractSize, y + halfInteractSize);
+			rectVisual = new SKRect(x - halfVisualSize, y - halfVisualSize, x + halfVisualSize, y + halfVisualSize);
 			rectInteract = new SKRect(x - halfTouchSize, y - halfTouchSize, x + halfTouchSize, y + halfTouchSize);
 
 			lock (controlsLock)
@@ -265,14 +265,14 @@ namespace Keza.View
 		{
 			if (Style == SelectionDragHandlesStyle.BothBottom)
 			{
-				float selectionMidX = (RectVisual.Left + RectVisual.Right) * 0.5f;
-				float selectionMidY = (RectVisual.Top + RectVisual.Bottom) * 0.5f;
+				float handleMidX = (RectVisual.Left + RectVisual.Right) * 0.5f;
+				float handleMidY = (RectVisual.Top + RectVisual.Bottom) * 0.5f;
 
 				SKRect cornerRect;
 
 				if (WhichEndOfSelection == SelectionEnd.End)
 				{
-					cornerRect = new SKRect(RectVisual.Left, RectVisual.Top, selectionMidX, selectionMidY);
+					cornerRect = new SKRect(RectVisual.Left, RectVisual.Top, handleMidX, handleMidY);
 
 					canvas.DrawOval(RectVisual, InteractionControlsManager.selectionHandleStrokePaint);
 					canvas.DrawRect(cornerRect, InteractionControlsManager.selectionHandleStrokePaint);
@@ -282,7 +282,7 @@ namespace Keza.View
 				}
 				else // Start
 				{
-					cornerRect = new SKRect(selectionMidX, RectVisual.Top, RectVisual.Right, selectionMidY);
+					cornerRect = new SKRect(handleMidX, RectVisual.Top, RectVisual.Right, handleMidY);
 
 					canvas.DrawOval(RectVisual, InteractionControlsManager.selectionHandleStrokePaint);
 					canvas.DrawRect(cornerRect, InteractionControlsManager.selectionHandleStrokePaint);

@@ -22,47 +22,47 @@ namespace Keza.View
 			return rect;
 		}
 
-		public static SKRect InterpolateRect(SKRect s, SKRect d, float progress, EaseType easeType) {
-			// Progress of 1 or more snaps exactly to d, so float rounding in the easing cannot
+		public static SKRect InterpolateRect(SKRect start, SKRect dest, float progress, EaseType easeType) {
+			// Progress of 1 or more snaps exactly to dest, so float rounding in the easing cannot
 			// leave the rect short of its target.
-			if(progress >= 1) return d;
+			if(progress >= 1) return dest;
 
 			switch(easeType) {
 				case EaseType.EaseIn:
 					return new SKRect(
-						InterpolateEaseIn(s.Left, d.Left, progress),
-						InterpolateEaseIn(s.Top, d.Top, progress),
-						InterpolateEaseIn(s.Right, d.Right, progress),
-						InterpolateEaseIn(s.Bottom, d.Bottom, progress));
+						InterpolateEaseIn(start.Left, dest.Left, progress),
+						InterpolateEaseIn(start.Top, dest.Top, progress),
+						InterpolateEaseIn(start.Right, dest.Right, progress),
+						InterpolateEaseIn(start.Bottom, dest.Bottom, progress));
 				case EaseType.EaseOut:
 					return new SKRect(
-						InterpolateEaseOut(s.Left, d.Left, progress),
-						InterpolateEaseOut(s.Top, d.Top, progress),
-						InterpolateEaseOut(s.Right, d.Right, progress),
-						InterpolateEaseOut(s.Bottom, d.Bottom, progress));
+						InterpolateEaseOut(start.Left, dest.Left, progress),
+						InterpolateEaseOut(start.Top, dest.Top, progress),
+						InterpolateEaseOut(start.Right, dest.Right, progress),
+						InterpolateEaseOut(start.Bottom, dest.Bottom, progress));
 				case EaseType.EaseInAndOut:
 					return new SKRect(
-						InterpolateEaseInAndOut(s.Left, d.Left, progress),
-						InterpolateEaseInAndOut(s.Top, d.Top, progress),
-						InterpolateEaseInAndOut(s.Right, d.Right, progress),
-						InterpolateEaseInAndOut(s.Bottom, d.Bottom, progress));
+						InterpolateEaseInAndOut(start.Left, dest.Left, progress),
+						InterpolateEaseInAndOut(start.Top, dest.Top, progress),
+						InterpolateEaseInAndOut(start.Right, dest.Right, progress),
+						InterpolateEaseInAndOut(start.Bottom, dest.Bottom, progress));
 				case EaseType.Linear:
 					return new SKRect(
-						InterpolateLinear(s.Left, d.Left, progress),
-						InterpolateLinear(s.Top, d.Top, progress),
-						InterpolateLinear(s.Right, d.Right, progress),
-						InterpolateLinear(s.Bottom, d.Bottom, progress));
+						InterpolateLinear(start.Left, dest.Left, progress),
+						InterpolateLinear(start.Top, dest.Top, progress),
+						InterpolateLinear(start.Right, dest.Right, progress),
+						InterpolateLinear(start.Bottom, dest.Bottom, progress));
 				default:
 					throw new Exception("Unsupported easeType");
 			}
 		}
 
-		public static float InterpolateLinear(float s, float d, float progress) {
-			if(progress >= 1) return d;
+		public static float InterpolateLinear(float start, float dest, float progress) {
+			if(progress >= 1) return dest;
 			// Only this linear form clamps negative progress to 0; the easing methods extrapolate
 			// when progress is below 0.
 			progress = Math.Max(0, Math.Min(progress, 1));
-			return s + ((d - s) * progress);
+			return start + ((dest - start) * progress);
 		}
 
 		public static float InterpolateEaseInAndOut(float start, float dest, float progress) {
@@ -72,7 +72,7 @@ namespace Keza.View
 			// Time is doubled so each half of the curve runs over 0..1. At progress 0.25 time is
 			// 0.5, giving start + change*0.125; at 0.5 the result is the midpoint.
 			float time = progress * 2;
-			if((time) < 1)
+			if(time < 1)
 			{
 				return change / 2f * time * time + start;
 			}
@@ -217,9 +217,8 @@ namespace Keza.View
 				break;
 			}
 			
-			SKRect f = SKRect.Empty;
-			Split(rect1,out f,out remainder,amt,edge);
-			return f;
+			Split(rect1,out SKRect slice,out remainder,amt,edge);
+			return slice;
 		}
 
 		/// <summary>

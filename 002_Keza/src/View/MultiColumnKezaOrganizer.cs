@@ -202,11 +202,11 @@ namespace Keza.View
 			}
 		}
 
-		protected override void OnDocumentHeightChanged(bool isHeightChangedIsDueToResize)
+		protected override void OnDocumentHeightChanged(bool isHeightChangeDueToResize)
 		{
 			KezaWrapperView.KezaInvokeOnMainThreadAndWait(() => {
 				LayoutColumns();
-				if (isHeightChangedIsDueToResize)
+				if (isHeightChangeDueToResize)
 				{
 					ActiveKezaSheet.ScrollAfterResize();
 					SetNeedsDisplay();
@@ -253,8 +253,7 @@ namespace Keza.View
 			int visibleTop = (int)Math.Max(0, visibleRect.Top - KezaViewConstants.VerticalOverdrawLimit);
 			int visibleBottom = (int)visibleRect.Bottom + KezaViewConstants.VerticalOverdrawLimit;
 
-			int xBefore = 0;
-			layoutXOffset = xBefore + xOffset;
+			layoutXOffset = xOffset;
 
 			for (int colNum = 0; colNum < kezaSheets.Length; ++colNum)
 			{
@@ -272,18 +271,18 @@ namespace Keza.View
 					// Round the bottom up so a partly visible tile is still drawn; a local bottom
 					// of 2001 gives an end of 3000, covering the 2000 tile.
 					int drawEndY = ((visibleBottom - (int)yOffset + KezaViewConstants.MaxCanvasHeight - 1) / KezaViewConstants.MaxCanvasHeight) * KezaViewConstants.MaxCanvasHeight;
-					for (int renderHeight = drawStartY; renderHeight < drawEndY; renderHeight += KezaViewConstants.MaxCanvasHeight)
+					for (int viewY = drawStartY; viewY < drawEndY; viewY += KezaViewConstants.MaxCanvasHeight)
 					{
-						if (!sheetKezaCanvasViews.ContainsKey(renderHeight))
+						if (!sheetKezaCanvasViews.ContainsKey(viewY))
 						{
-							sheetKezaCanvasViews[renderHeight] = KezaWrapperView.AddKezaCanvasView(kezaSheets[colNum]);
+							sheetKezaCanvasViews[viewY] = KezaWrapperView.AddKezaCanvasView(kezaSheets[colNum]);
 							SKRect dirtyRect = new SKRect(0, 0, ColumnWidth, KezaViewConstants.MaxCanvasHeight);
-							sheetKezaCanvasViews[renderHeight].SetNeedsDisplay(dirtyRect);
+							sheetKezaCanvasViews[viewY].SetNeedsDisplay(dirtyRect);
 						}
 
-						SKRect kezaCanvasViewFrame = new SKRect(colNum * ColumnWidth + layoutXOffset, renderHeight + yOffset, colNum * ColumnWidth + layoutXOffset + ColumnWidth, renderHeight + yOffset + KezaViewConstants.MaxCanvasHeight);
+						SKRect kezaCanvasViewFrame = new SKRect(colNum * ColumnWidth + layoutXOffset, viewY + yOffset, colNum * ColumnWidth + layoutXOffset + ColumnWidth, viewY + yOffset + KezaViewConstants.MaxCanvasHeight);
 						kezaCanvasViewFrame = MathHelper.Scale(kezaCanvasViewFrame, Scale);
-						KezaWrapperView.SetKezaCanvasViewFrame(sheetKezaCanvasViews[renderHeight], kezaCanvasViewFrame);
+						KezaWrapperView.SetKezaCanvasViewFrame(sheetKezaCanvasViews[viewY], kezaCanvasViewFrame);
 					}
 				}
 			}
@@ -300,19 +299,18 @@ namespace Keza.View
 					var sheetKezaCanvasViews = columnsOfKezaCanvasViews[colNum];
 					int drawStartY = ((visibleTop - (int)yOffset) / KezaViewConstants.MaxCanvasHeight) * KezaViewConstants.MaxCanvasHeight;
 					int drawEndY = ((visibleBottom - (int)yOffset + KezaViewConstants.MaxCanvasHeight - 1) / KezaViewConstants.MaxCanvasHeight) * KezaViewConstants.MaxCanvasHeight;
-					foreach (int renderHeight in sheetKezaCanvasViews.Keys)
+					foreach (int viewY in sheetKezaCanvasViews.Keys)
 					{
-						if (renderHeight < drawStartY || renderHeight >= drawEndY)
+						if (viewY < drawStartY || viewY >= drawEndY)
 						{
-							KezaWrapperView.RemoveKezaCanvasView(sheetKezaCanvasViews[renderHeight]);
-							removeKeys.Add(renderHeight);
+							KezaWrapperView.RemoveKezaCanvasView(sheetKezaCanvasViews[viewY]);
+							removeKeys.Add(viewY);
 						}
 					}
 
 					foreach (int removeKey in removeKeys)
 					{
-						IKezaCanvasView outCanvas;
-						sheetKezaCanvasViews.TryRemove(removeKey, out outCanvas);
+						sheetKezaCanvasViews.TryRemove(removeKey, out _);
 					}
 				}
 			}
@@ -323,9 +321,9 @@ namespace Keza.View
 				if (kezaSheets[colNum] == null)
 				{
 					var sheetKezaCanvasViews = columnsOfKezaCanvasViews[colNum];
-					foreach (int renderHeight in sheetKezaCanvasViews.Keys)
+					foreach (int viewY in sheetKezaCanvasViews.Keys)
 					{
-						KezaWrapperView.RemoveKezaCanvasView(sheetKezaCanvasViews[renderHeight]);
+						KezaWrapperView.RemoveKezaCanvasView(sheetKezaCanvasViews[viewY]);
 					}
 					sheetKezaCanvasViews.Clear();
 				}
@@ -570,7 +568,7 @@ namespace Keza.View
 			}
 
 			// Number of whole columns that fit at the current scale, at least one.
-			int targetLiveColumns = Math.Max(1, (int)((float)Width / Scale) / ColumnWidth);
+			int targetLiveColumns = Math.Max(1, (int)(Width / Scale) / ColumnWidth);
 			if (targetLiveColumns != numLiveColumns)
 			{
 				AdjustSheetStatuses(targetLiveColumns);

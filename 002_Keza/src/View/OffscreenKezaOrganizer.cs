@@ -106,10 +106,10 @@ namespace Keza.View
 		/// <summary>
 		/// Renders on a pool thread and returns at once. Progress reports the pages written so far
 		/// and a fraction of total height, ending with 1 when the sheet says the end was reached.
-		/// Any exception is logged and swallowed, so FinishedCallback is not invoked on failure and
+		/// Any exception is logged and swallowed, so finishedCallback is not invoked on failure and
 		/// the caller must not wait on it alone.
 		/// </summary>
-		public void SaveToPdf(string path, int pointWidth, int pointHeight, Action<int, float> ProgressCallback, Action FinishedCallback)
+		public void SaveToPdf(string path, int pointWidth, int pointHeight, Action<int, float> progressCallback, Action finishedCallback)
 		{
 			System.Threading.Tasks.Task.Run(() =>
 			{
@@ -129,7 +129,7 @@ namespace Keza.View
 							int pageCount = 0;
 							using SKPaint backgroundPaint = new SKPaint() {Color = this.CurrentTheme.BackgroundColor};
 							// The page cap bounds the output even when height keeps growing. A
-							// TotalHeight of zero produces no pages, but FinishedCallback still
+							// TotalHeight of zero produces no pages, but finishedCallback still
 							// runs.
 							while (pointY < kezaSheet.TotalHeight && pageCount < KezaViewConstants.MaxPagesToOutput)
 							{
@@ -162,12 +162,12 @@ namespace Keza.View
 
 								if (reachedEnd)
 								{
-									ProgressCallback?.Invoke(pageCount, 1);
+									progressCallback?.Invoke(pageCount, 1);
 									break;
 								}
 								else
 								{
-									ProgressCallback?.Invoke(pageCount, pointY / kezaSheet.TotalHeight);
+									progressCallback?.Invoke(pageCount, pointY / kezaSheet.TotalHeight);
 								}
 								
 								// Each page must move Y forward by at least 10 points. If Draw
@@ -187,7 +187,7 @@ namespace Keza.View
 							document.Close();
 						}
 
-						if (FinishedCallback != null) FinishedCallback();
+						if (finishedCallback != null) finishedCallback();
 					});
 				}
 				catch (Exception e)
@@ -252,7 +252,7 @@ namespace Keza.View
 			get => true;
 			set
 			{
-				if (value == false) throw new NotSupportedException();
+				if (!value) throw new NotSupportedException();
 			}
 		}
 
@@ -318,7 +318,7 @@ namespace Keza.View
 			get => true;
 			set
 			{
-				if (value == false) throw new NotSupportedException();
+				if (!value) throw new NotSupportedException();
 			}
 		}
 
@@ -330,7 +330,7 @@ namespace Keza.View
 			get => false;
 			set
 			{
-				if (value == true) throw new NotSupportedException();
+				if (value) throw new NotSupportedException();
 			}
 		}
 

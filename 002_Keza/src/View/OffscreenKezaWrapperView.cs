@@ -163,7 +163,7 @@ namespace Keza.View
 			throw new NotImplementedException();
 		}
 
-    public void ShowContextMenu(float x, float y, Keza.Model.TextPosition textPosition) {
+    public void ShowContextMenu(float x, float y, TextPosition textPosition) {
       throw new NotImplementedException();
     }
 

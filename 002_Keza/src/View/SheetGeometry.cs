@@ -114,7 +114,7 @@ namespace Keza.View
                         if (firstPositionOfNextLine < currentPosition)
                         {
                             firstPositionOfNextLine = currentPosition;
-                            secondRect = new SKRect(firstRect.Left, firstRect.Top, firstRect.Right, firstRect.Bottom);
+                            secondRect = firstRect;
 
                             if (endPosition > firstPositionOfNextLine)
                             {
@@ -390,12 +390,12 @@ namespace Keza.View
         public float GetStartingXForTextLine(TextLine textLine, bool includeTextLineMarginAndJustification)
         {
             var groupWidth = this.GetGroupWidth(textLine.StartPosition.LogicalLineNumber, textLine.GroupNumber, false);
-            int previousGroupwidth = 0;
-            // previousGroupwidth holds the width of group 0, the row-label column. In a table it
+            int firstGroupWidth = 0;
+            // firstGroupWidth holds the width of group 0, the row-label column. In a table it
             // is subtracted again, so group 0 sits to the left of MarginLeft.
             if (textLine.GroupNumber == 0)
             {
-                previousGroupwidth = groupWidth;
+                firstGroupWidth = groupWidth;
             }
 
             int previousGroupsWidth = 0;
@@ -406,7 +406,7 @@ namespace Keza.View
 
                 if (groupCounter == 0)
                 {
-                    previousGroupwidth = widthForPreviousGroup;
+                    firstGroupWidth = widthForPreviousGroup;
                 }
             }
 
@@ -427,7 +427,7 @@ namespace Keza.View
                     justification = Justification.Right;
                 }
 
-                x += this.KezaSheet.TableCellPadding - previousGroupwidth;
+                x += this.KezaSheet.TableCellPadding - firstGroupWidth;
 
                 groupWidth -= this.KezaSheet.TableCellPadding * 2;
 
@@ -587,7 +587,7 @@ namespace Keza.View
             {
                 var textLine = textLineGroup[textLineGroupCounter];
                 float startX = this.GetStartingXForTextLine(textLine, false);
-                float startXNoJustify = this.GetStartingXForTextLine(textLine, true);
+                float startXJustified = this.GetStartingXForTextLine(textLine, true);
                 float height = textLine.GetHeight(this.Document);
                 // If Y is below a text line, it steps to the next wrapped line. Below the last
                 // line of a text block that is not a table, it maps to the end of the document.
@@ -647,10 +647,10 @@ namespace Keza.View
                     bool isLastSequenceOnLine = textSequenceCounter == textLine.SequenceCount - 1;
 
                     float measureText = this.KezaSheet.MeasureText(textSequence, textLine, -1);
-                    if ((startXNoJustify + measureText) > point.X)
+                    if ((startXJustified + measureText) > point.X)
                     {
                         //We found where they wanted to be.
-                        var characterOffset = this.KezaSheet.FindCharacterClosest(textSequence, textLine, point.X - startXNoJustify, out isBefore);
+                        var characterOffset = this.KezaSheet.FindCharacterClosest(textSequence, textLine, point.X - startXJustified, out isBefore);
 
                         // A hit past the last character on a line is pulled back one, so the
                         // position stays on this line and does not wrap to the next.
@@ -667,12 +667,12 @@ namespace Keza.View
                         {
                             position = this.Document.ValidateTextPosition(position, DirectionPreference.None, this.KezaSheet.HideSystemText, false);
                         }
-                        isDirectlyOverSequence = startXNoJustify < point.X;
+                        isDirectlyOverSequence = startXJustified < point.X;
 
                         return position;
                     }
 
-                    startXNoJustify += measureText;
+                    startXJustified += measureText;
 
                     lastSequence = textSequence;
                     textSequenceCounter++;
@@ -680,12 +680,11 @@ namespace Keza.View
 
                 sequenceClosestToPoint = lastSequence;
                 isBefore = false;
-                var offset2 = 0;
 
                 // Past the right end of the line the position is the end of the last sequence. On
                 // wrapped lines other than the last, it is one character back so it stays on this
                 // line.
-                return TextPosition.FromPosition(lastSequence.Position, (lastSequence.Text.Length - ((textLineCounter == textLineGroup.Count - 1) ? 0 : 1)) + offset2);
+                return TextPosition.FromPosition(lastSequence.Position, (lastSequence.Text.Length - ((textLineCounter == textLineGroup.Count - 1) ? 0 : 1)));
             }
 
             sequenceClosestToPoint = null;
@@ -965,14 +964,14 @@ namespace Keza.View
                 {
                     var columns = MarkdownParseUtilities.GetColumnsFromTableLine(this.Document.GetLogicalLine(line, false), out _);
 
-                    string logicalLine;
+                    string cellText;
                     if (columns.Length > column)
                     {
-                        logicalLine = columns[column];
+                        cellText = columns[column];
                     }
                     else
                     {
-                        logicalLine = "";
+                        cellText = "";
                     }
 
                     // Only the inner value columns get the scaled minimum width. The first and
@@ -983,10 +982,10 @@ namespace Keza.View
                         minWidth = 0;
                     }
 
-                    var ptype = MarkdownParseUtilities.GetParagraphType(logicalLine, "", out var justification, out var tabCount, out _, this.KezaSheet.KezaWrapperView.KezaOrganizer.GetJustification);
-                    MarkdownParseUtilities.GetIndents(ptype, MarkdownParseUtilities.GetTabCount(logicalLine), tabCount, true, out var firstLineIndent, out var otherLineIndent, out var rightIndent);
+                    var ptype = MarkdownParseUtilities.GetParagraphType(cellText, "", out var justification, out var tabCount, out _, this.KezaSheet.KezaWrapperView.KezaOrganizer.GetJustification);
+                    MarkdownParseUtilities.GetIndents(ptype, MarkdownParseUtilities.GetTabCount(cellText), tabCount, true, out var firstLineIndent, out var otherLineIndent, out var rightIndent);
 
-                    var textLines = this.KezaSheet.GetTextLines(logicalLine, "", "", this.KezaSheet.AvailableWidth, this.StartLine, 0, column, Justification.Default, this.KezaSheet.DisableWordWrap);
+                    var textLines = this.KezaSheet.GetTextLines(cellText, "", "", this.KezaSheet.AvailableWidth, this.StartLine, 0, column, Justification.Default, this.KezaSheet.DisableWordWrap);
 
                     bool firstLine = true;
                     foreach (var textLine in textLines)
@@ -1034,11 +1033,11 @@ namespace Keza.View
             else
             {
                 //Make sure the any minimum sizes don't get squeezed when there is more text in other columns.
-                int maxTotalWidth = totalWidths / this.Columns / 2;
+                int minColumnWidth = totalWidths / this.Columns / 2;
                 totalWidths = 0;
                 for (int column = 0; column < this.Columns; column++)
                 {
-                    columnWidths[column] = Math.Max(columnWidths[column], maxTotalWidth);
+                    columnWidths[column] = Math.Max(columnWidths[column], minColumnWidth);
                     totalWidths += columnWidths[column];
                 }
 

@@ -671,23 +671,23 @@ namespace Keza.View
 
                 // With MaxCanvasHeight 4096 and a scale of 2, tiles are 2048 UI units high; a
                 // visible top of 5000 gives a minimum of 2952, rounded down to 2048.
-                int maxCanvasHeight = (int)(KezaViewConstants.MaxCanvasHeight / KezaWrapperView.UiToLogicalScale);
-                int candidateMin = (int)Math.Max(0, visibleRect.Top - maxCanvasHeight);
-                int candidateMax = (int)Math.Min(MasterKezaSheet.TotalHeight / KezaWrapperView.UiToLogicalScale, visibleRect.Bottom + maxCanvasHeight);
+                int tileHeight = (int)(KezaViewConstants.MaxCanvasHeight / KezaWrapperView.UiToLogicalScale);
+                int candidateMin = (int)Math.Max(0, visibleRect.Top - tileHeight);
+                int candidateMax = (int)Math.Min(MasterKezaSheet.TotalHeight / KezaWrapperView.UiToLogicalScale, visibleRect.Bottom + tileHeight);
 
-                // we want to sort to multiples of maxCanvasHeight to ensure we keep canvas views from unnecessary recreation/dereferencing
-                candidateMin = (candidateMin / maxCanvasHeight) * maxCanvasHeight;
+                // we want to sort to multiples of tileHeight to ensure we keep canvas views from unnecessary recreation/dereferencing
+                candidateMin = (candidateMin / tileHeight) * tileHeight;
                 // The maximum is rounded up, so a value of 5000 with 2048-unit tiles gives 6144.
-                candidateMax = ((candidateMax + maxCanvasHeight - 1) / maxCanvasHeight) * maxCanvasHeight;
+                candidateMax = ((candidateMax + tileHeight - 1) / tileHeight) * tileHeight;
 
-                for (int candidate = candidateMin; candidate < candidateMax; candidate += maxCanvasHeight)
+                for (int candidate = candidateMin; candidate < candidateMax; candidate += tileHeight)
                 {
                     if (!kezaCanvasViews.ContainsKey(candidate))
                     {
                         kezaCanvasViews[candidate] = KezaWrapperView.AddKezaCanvasView(MasterKezaSheet);
                     }
                     KezaWrapperView.SetKezaCanvasViewFrame(kezaCanvasViews[candidate], new SKRect(0, candidate, Width,
-                        candidate + maxCanvasHeight));
+                        candidate + tileHeight));
                 }
 
                 // remove ones that need to be dereferenced
@@ -812,9 +812,9 @@ namespace Keza.View
             MasterKezaSheet?.RefreshVisibleLines();
         }
 
-        protected virtual void OnDocumentHeightChanged(bool isHeightChangedIsDueToResize)
+        protected virtual void OnDocumentHeightChanged(bool isHeightChangeDueToResize)
         {
-            if(isHeightChangedIsDueToResize)
+            if(isHeightChangeDueToResize)
             {
                 ActiveKezaSheet.ScrollAfterResize();
                 SetNeedsDisplay();
@@ -997,7 +997,7 @@ namespace Keza.View
             MasterKezaSheet.ReplaceLinkAt(position, name, address);
         }
 
-        public bool CanInsertLinkAt(Keza.Model.TextPosition start, Keza.Model.TextPosition end)
+        public bool CanInsertLinkAt(TextPosition start, TextPosition end)
         {
             return MasterKezaSheet.CanInsertLinkAt(start, end);
         }

@@ -205,10 +205,7 @@ namespace Keza.View
 
 					paint.TextSize = TextSequence.TextSize;
 
-					bool fakeBold;
-					bool fakeItalic;
-					bool isSerif;
-					paint.Typeface = Type.TypefaceManager.Instance.GetTypeface(TextSequence, kezaSheet.UseFixedWidthFont, out isSerif, out fakeBold, out fakeItalic);
+					paint.Typeface = Type.TypefaceManager.Instance.GetTypeface(TextSequence, kezaSheet.UseFixedWidthFont, out _, out bool fakeBold, out bool fakeItalic);
 
 					paint.FakeBoldText = fakeBold;
 					paint.TextSkewX = fakeItalic ? KezaViewConstants.FakeItalicSkew : 0f;
@@ -232,19 +229,17 @@ namespace Keza.View
 								// selected.
 								if (TextSequence.BackgroundColor.Alpha == 255 && kezaSheet.CursorState.SelectionExists && kezaSheet.CursorState.Intersects(backStart, backEnd))
 								{
-									TextLine selectionStartLine;
 									// Selection fill covers the whole contiguous background. When
 									// the selection starts on another line, the left edge of the
 									// pre-selection part falls back to the background's left edge.
-									var selectionStartX = kezaSheet.GetPointFromTextPosition (kezaSheet.CursorState.SelectionStart, out float _, out float _, out float _, out float _, out selectionStartLine).X;
+									var selectionStartX = kezaSheet.GetPointFromTextPosition (kezaSheet.CursorState.SelectionStart, out float _, out float _, out float _, out float _, out TextLine selectionStartLine).X;
 									if (selectionStartLine.EndPosition != TextLine.EndPosition)
 									{
 										selectionStartX = contiguousBackgroundBounds.Left;
 									}
-									TextLine selectionEndLine;
 									// Likewise, a selection ending on another line extends the
 									// selected part to the background's right edge.
-									var selectionEndX = kezaSheet.GetPointFromTextPosition (kezaSheet.CursorState.SelectionEnd, out float _, out float _, out float _, out float _, out selectionEndLine).X;
+									var selectionEndX = kezaSheet.GetPointFromTextPosition (kezaSheet.CursorState.SelectionEnd, out float _, out float _, out float _, out float _, out TextLine selectionEndLine).X;
 									if (selectionEndLine.EndPosition != TextLine.EndPosition)
 									{
 										selectionEndX = contiguousBackgroundBounds.Right;
@@ -344,11 +339,11 @@ namespace Keza.View
 							paint.Color = vtsm.kezaColors.ImagePlaceholder;
 							paint.Style = SKPaintStyle.Stroke;
 							paint.StrokeWidth = KezaViewConstants.ImagePlaceholderStrokeWidth;
-							var bounds = OuterBounds;
+							var imageBounds = OuterBounds;
 
-							canvas.DrawRect (bounds, paint);
-							canvas.DrawLine (bounds.Left, bounds.Top, bounds.Right, bounds.Bottom, paint);
-							canvas.DrawLine (bounds.Left, bounds.Bottom, bounds.Right, bounds.Top, paint);
+							canvas.DrawRect (imageBounds, paint);
+							canvas.DrawLine (imageBounds.Left, imageBounds.Top, imageBounds.Right, imageBounds.Bottom, paint);
+							canvas.DrawLine (imageBounds.Left, imageBounds.Bottom, imageBounds.Right, imageBounds.Top, paint);
 							paint.Style = SKPaintStyle.Fill;
 						}
 						else if (OuterBounds.Width > 0)
@@ -367,22 +362,22 @@ namespace Keza.View
 								if (!resizingState.IsResizing || resizingState.SourceHandle.TextSequence != TextSequence)
 								{
 
-									var bounds = OuterBounds;
+									var imageBounds = OuterBounds;
 									if (TextSequence.Image.IsSvg)
 									{
 										var svg = TextSequence.Image.GetSvg(); 
-										var scale = bounds.Width / svg.Picture.CullRect.Width;
+										var scale = imageBounds.Width / svg.Picture.CullRect.Width;
 										var matrix = SKMatrix.CreateScale(scale, scale);
-										matrix.TransX = bounds.Left;
-										matrix.TransY = bounds.Top;
+										matrix.TransX = imageBounds.Left;
+										matrix.TransY = imageBounds.Top;
 
 										canvas.DrawPicture(svg.Picture, ref matrix);
 									}
 									else
 									{
-										using (var bmp = TextSequence.Image.GetScaledBitmap(bounds.Width * skiaToLogicalScale, bounds.Height * skiaToLogicalScale))
+										using (var bmp = TextSequence.Image.GetScaledBitmap(imageBounds.Width * skiaToLogicalScale, imageBounds.Height * skiaToLogicalScale))
 										{
-											canvas.DrawBitmap (bmp, bounds);
+											canvas.DrawBitmap (bmp, imageBounds);
 										}
 									}
 
@@ -392,7 +387,7 @@ namespace Keza.View
 									{
 										kezaSheet.SelectionPaint.Style = SKPaintStyle.Stroke;
 										kezaSheet.SelectionPaint.StrokeWidth = KezaViewConstants.ImageSelectionStrokeWidth;
-										canvas.DrawRect (bounds, kezaSheet.SelectionPaint);
+										canvas.DrawRect (imageBounds, kezaSheet.SelectionPaint);
 										kezaSheet.SelectionPaint.Style = SKPaintStyle.Fill;
 									}
 								}
