@@ -2480,9 +2480,9 @@ namespace Keza.View
             }
         }
 
-        public bool IsHeightChangedIsDueToResize
+        public bool IsHeightChangeDueToResize
         {
-            get { return this.ViewInfoCache.IsHeightChangedIsDueToResize; }
+            get { return this.ViewInfoCache.IsHeightChangeDueToResize; }
         }
 
         public DateTime PendingDocumentHeightChangedDateTime

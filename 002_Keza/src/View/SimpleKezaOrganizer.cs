@@ -788,7 +788,7 @@ namespace Keza.View
             lastHeightSet = MasterKezaSheet.TotalHeight;
             KezaWrapperView.SetDocumentHeight(HeightForWrapperView);
             documentHeightSetDateTime = DateTime.UtcNow;
-            OnDocumentHeightChanged(MasterKezaSheet.IsHeightChangedIsDueToResize);
+            OnDocumentHeightChanged(MasterKezaSheet.IsHeightChangeDueToResize);
             MasterKezaSheet.PendingDocumentHeightChangedDateTime = DateTime.MinValue;
         }
 

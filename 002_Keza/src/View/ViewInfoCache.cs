@@ -67,7 +67,7 @@ namespace Keza.View
         /// True when the last height change was stamped less than 10 ms after the resize stamp, or
         /// at any time before it, since a negative difference also passes.
         /// </summary>
-        public bool IsHeightChangedIsDueToResize { get { return (PendingDocumentHeightChangedDateTime - HeightChangedDueToResizeDateTime).TotalMilliseconds < 10; } }
+        public bool IsHeightChangeDueToResize { get { return (PendingDocumentHeightChangedDateTime - HeightChangedDueToResizeDateTime).TotalMilliseconds < 10; } }
         public bool IsInUse { get { return kezaSheets.Count > 0; } }
         public bool IsBackgroundHeightCaching { get; private set; }
 
@@ -220,7 +220,7 @@ namespace Keza.View
                     TotalHeight = oldHeight;
                 }
 
-                // Stamped after TotalHeight is set so that IsHeightChangedIsDueToResize treats
+                // Stamped after TotalHeight is set so that IsHeightChangeDueToResize treats
                 // this change as coming from the resize.
                 HeightChangedDueToResizeDateTime = DateTime.UtcNow;
             }
