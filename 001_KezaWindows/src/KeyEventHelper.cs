@@ -52,9 +52,9 @@ namespace Keza.Windows
             if (keysToIgnoreHashSet == null)
             {
                 keysToIgnoreHashSet = new HashSet<Key>();
-                foreach (Key keytoIgnore in keysToIgnore)
+                foreach (Key keyToIgnore in keysToIgnore)
                 {
-                    keysToIgnoreHashSet.Add(keytoIgnore);
+                    keysToIgnoreHashSet.Add(keyToIgnore);
                 }
             }
             return keysToIgnoreHashSet.Contains(key);
@@ -84,9 +84,9 @@ namespace Keza.Windows
             {
                 // Negative means a dead key such as an accent was stored; the space default is
                 // kept.
-                case (-1):
+                case -1:
                     break;
-                case (0):
+                case 0:
                     break;
                 case 1:
                     {

@@ -49,8 +49,6 @@ namespace Keza.Windows
             }
             canvas.Save();
 
-            var window = Window.GetWindow(this);
-
             canvas.Scale(KezaSheet.Scale);
             // Offset in sheet units: with TopOffset 200, Scale 2 and YOffsetFromView 40, yOffset
             // is 200/2 - 40 = 60.

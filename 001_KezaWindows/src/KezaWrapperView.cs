@@ -134,8 +134,8 @@ namespace Keza.Windows
 			}
 			else if (formats.Contains("UniformResourceLocator"))
 			{
-				string html = e.Data.GetData("System.String") as string;
-				KezaOrganizer.Paste(html, false);
+				string url = e.Data.GetData("System.String") as string;
+				KezaOrganizer.Paste(url, false);
 			}
 			else if (formats.Contains("FileDrop"))
 			{
@@ -159,51 +159,16 @@ namespace Keza.Windows
 
 		private void SetupSystemCommands()
 		{
-			ExecutedRoutedEventHandler executedRoutedEventHandler;
-			CommandBinding commandBinding;
-
-			executedRoutedEventHandler = new ExecutedRoutedEventHandler((object o, ExecutedRoutedEventArgs a) =>
-			{
-				Cut();
-			});
-			commandBinding = new CommandBinding(ApplicationCommands.Cut, executedRoutedEventHandler);
-			CommandBindings.Add(commandBinding);
-
-			executedRoutedEventHandler = new ExecutedRoutedEventHandler((object o, ExecutedRoutedEventArgs a) =>
-			{
-				Copy(false);
-			});
-			commandBinding = new CommandBinding(ApplicationCommands.Copy, executedRoutedEventHandler);
-			CommandBindings.Add(commandBinding);
-
-			executedRoutedEventHandler = new ExecutedRoutedEventHandler((object o, ExecutedRoutedEventArgs a) =>
-			{
-				Paste(false);
-			});
-			commandBinding = new CommandBinding(ApplicationCommands.Paste, executedRoutedEventHandler);
-			CommandBindings.Add(commandBinding);
-
-			executedRoutedEventHandler = new ExecutedRoutedEventHandler((object o, ExecutedRoutedEventArgs a) =>
-			{
-				KezaOrganizer.PerformUndo();
-			});
-			commandBinding = new CommandBinding(ApplicationCommands.Undo, executedRoutedEventHandler);
-			CommandBindings.Add(commandBinding);
-
-			executedRoutedEventHandler = new ExecutedRoutedEventHandler((object o, ExecutedRoutedEventArgs a) =>
-			{
-				KezaOrganizer.PerformRedo();
-			});
-			commandBinding = new CommandBinding(ApplicationCommands.Redo, executedRoutedEventHandler);
-			CommandBindings.Add(commandBinding);
-
-			executedRoutedEventHandler = new ExecutedRoutedEventHandler((object o, ExecutedRoutedEventArgs a) =>
+			CommandBindings.Add(new CommandBinding(ApplicationCommands.Cut, (o, a) => Cut()));
+			CommandBindings.Add(new CommandBinding(ApplicationCommands.Copy, (o, a) => Copy(false)));
+			CommandBindings.Add(new CommandBinding(ApplicationCommands.Paste, (o, a) => Paste(false)));
+			CommandBindings.Add(new CommandBinding(ApplicationCommands.Undo, (o, a) => KezaOrganizer.PerformUndo()));
+			CommandBindings.Add(new CommandBinding(ApplicationCommands.Redo, (o, a) => KezaOrganizer.PerformRedo()));
+			CommandBindings.Add(new CommandBinding(ApplicationCommands.SelectAll, (o, a) =>
 			{
 				KezaOrganizer.MoveCursor(MoveCursorCommand.StartOfDocument, false, false);
 				KezaOrganizer.MoveCursor(MoveCursorCommand.EndOfDocument, true, false);
-			});
-			commandBinding = new CommandBinding(ApplicationCommands.SelectAll, executedRoutedEventHandler);
-			CommandBindings.Add(commandBinding);
+			}));
 		}
 
 		#endregion // Constructor
@@ -389,7 +354,7 @@ namespace Keza.Windows
 				pointerDownEventArgs.Handled = true;
 				KezaOrganizer.OnPointerDown((float)p.X, (float)p.Y, e.ClickCount, button, Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift),
 					Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl),
-					Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt), Keyboard.IsKeyDown(Key.LWin) || Keyboard.IsKeyDown(Key.RWin), false, out bool handled);
+					Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt), Keyboard.IsKeyDown(Key.LWin) || Keyboard.IsKeyDown(Key.RWin), false, out _);
 			}
 		}
 
@@ -908,9 +873,9 @@ namespace Keza.Windows
 		{
 			get
 			{
-				if ((VisualParent != null) && (VisualParent is ScrollContentPresenter))
+				if (VisualParent is ScrollContentPresenter presenter)
 				{
-					return (float)((ScrollContentPresenter)VisualParent).ActualHeight;
+					return (float)presenter.ActualHeight;
 				}
 				return (float)Height;
 			}
@@ -1061,9 +1026,7 @@ namespace Keza.Windows
 
 		public void ShowContextMenu(float x, float y, Keza.Model.TextPosition textPosition)
 		{
-			Keza.Model.TextPosition start;
-			Keza.Model.TextPosition end;
-			string word = KezaOrganizer.Document.GetWordAt(textPosition, out start, out end);
+			string word = KezaOrganizer.Document.GetWordAt(textPosition, out Keza.Model.TextPosition start, out Keza.Model.TextPosition end);
 
 			if (KezaOrganizer.IsSpellcheckCorrectionAvailable(word))
 			{
