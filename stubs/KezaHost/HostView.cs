@@ -1,4 +1,4 @@
-// Stand-in for the WPF host view (001_KezaWindows/src/KezaWrapperView.cs and KezaCanvasView.cs), which
+// Stand-in for the WPF host view (Keza.Windows/src/KezaWrapperView.cs and KezaCanvasView.cs), which
 // can't run on Linux. A plain host with no screen: it creates and starts an organizer as KezaWrapperView
 // does; animation handlers run when the caller advances a frame, and then each canvas asked to redraw
 // draws its sheet into an SKBitmap; work sent to the main thread runs at once on the thread that made the
