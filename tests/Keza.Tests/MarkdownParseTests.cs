@@ -55,8 +55,8 @@ namespace Keza.Tests
 		[InlineData(ParagraphType.BulletTodo, 1, 1, true, 0f, 0f, 0f)]
 		public void Indents(ParagraphType type, int tabCount, int blockquoteLevel, bool isTable, float firstRow, float otherRows, float right)
 		{
-			MarkdownParseUtilities.GetIndents(type, tabCount, blockquoteLevel, isTable, out float hanging, out float spacing, out float containing);
-			Assert.Equal((firstRow, otherRows, right), (hanging, spacing, containing));
+			MarkdownParseUtilities.GetIndents(type, tabCount, blockquoteLevel, isTable, out float firstLineIndent, out float otherLineIndent, out float rightIndent);
+			Assert.Equal((firstRow, otherRows, right), (firstLineIndent, otherLineIndent, rightIndent));
 		}
 
 		[Fact]

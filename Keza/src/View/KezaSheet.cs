@@ -317,7 +317,7 @@ namespace Keza.View
             }
 
             float measureResult;
-            bool isFixedWidth = false;
+            bool isSubstituteFont = false;
 
             if (sequence.IsTabs)
             {
@@ -334,7 +334,7 @@ namespace Keza.View
             {
                 string text = sequence.Text;
 
-                measurePaint.Typeface = TypefaceManager.Instance.GetTypeface(sequence, this.UseFixedWidthFont, out isFixedWidth, out bool fakeIsBold, out bool fakeIsItalic);
+                measurePaint.Typeface = TypefaceManager.Instance.GetTypeface(sequence, this.UseFixedWidthFont, out isSubstituteFont, out bool fakeIsBold, out bool fakeIsItalic);
                 measurePaint.FakeBoldText = fakeIsBold;
                 measurePaint.TextSkewX = fakeIsItalic ? KezaViewConstants.FakeItalicSkew : 0.0f;
                 measurePaint.TextSize = sequence.TextSize;
@@ -360,8 +360,8 @@ namespace Keza.View
             {
                 // TruncateAt isn't included as part of the sequence, so we can't include in a key. Note that all uses of
                 // TruncateAt involve text wrapping, so the results aren't cached with the sequence anyway.
-                // We also can't cache widths of fixed width fonts.
-                if (truncateAt == -1 && !isFixedWidth)
+                // We also can't cache widths measured with a substitute font.
+                if (truncateAt == -1 && !isSubstituteFont)
                 {
                     string key = sequence.KeyForWidthCache;
                     // On a hit the cached width is returned instead of the one just measured, so
@@ -3644,7 +3644,7 @@ namespace Keza.View
             // Animation needs a previous rect; the first placement snaps.
             if (!aniCursorRect.IsEmpty && !skipAnimation && KezaPreferences.AnimateCursorMovement)
             {
-                // If we were already animate the cursor, then we don't want to reset the "src" animation rect.
+                // A cursor that is still animating shows no trail for this move.
                 bool wasAlreadyAnimating = destAniCursorRect != aniCursorRect;
                 srcAniCursorRect = destAniCursorRect; // We might not actually move anywhere.
                 destAniCursorRect = GetAniRect(destState);
