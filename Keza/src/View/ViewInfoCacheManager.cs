@@ -13,13 +13,11 @@ namespace Keza.View
     /// </summary>
     public class ViewInfoCacheManager
     {
-        private static ViewInfoCacheManager instance = new ViewInfoCacheManager();
+        private static readonly ViewInfoCacheManager instance = new ViewInfoCacheManager();
         public static ViewInfoCacheManager Instance
         {
             get
             {
-                if (instance == null)
-                    instance = new ViewInfoCacheManager();
                 return instance;
             }
         }
